@@ -1,0 +1,9 @@
+namespace zaldarel
+{
+    public partial class IOOld2
+    {
+        public IOOld2()
+        {
+        }
+    }
+}

@@ -1,0 +1,108 @@
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+using SixLabors.ImageSharp.Processing;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using zaldarel.Geometry;
+
+namespace zaldarel
+{
+    public static partial class TillingNoiseGen
+    {
+        public static int GenNumber = 0;
+        public static Dictionary<int, StaticVoxelSampled<Vector<int>>> TexPool = new Dictionary<int, StaticVoxelSampled<Vector<int>>>();
+        private static Random rand = new Random(3);
+        static PerlinNoise perlin;
+        public static double ColorDistance(Vector<int> e1, Vector<int> e2)
+        {
+            var rmean = (e1.x + e2.x) / 2;
+            var r = e1.x - e2.x;
+            var g = e1.y - e2.y;
+            var b = e1.z - e2.z;
+            // Weighted RGB distance where the red and blue weights shift with the mean red level;
+            // each ">> 8" divides by 256. Equal colours give 0.
+            return Math.Sqrt((((512 + rmean) * r * r) >> 8) + 4 * g * g + (((767 - rmean) * b * b) >> 8));
+        }
+        public static StaticVoxelSampled<Vector<int>> OrderedGet()
+        {
+            // The post-increment hands out seeds 0, 1, 2 and so on across calls.
+            StaticVoxelSampled<Vector<int>> ret = GenOrLoadTex3D(GenNumber++, 64);
+            return ret;
+        }
+        public static List<StaticVoxelSampled<Vector<int>>> RandomGet(int batchCount, int maxCount, int maxTexInMemory)
+        {
+            // Partial Fisher-Yates shuffle: after the loop, the first batchCount entries are
+            // distinct indices drawn from 0 to maxCount - 1. batchCount must not exceed maxCount.
+            var permu = Enumerable.Range(0, maxCount).ToArray();
+            for (int i = 0; i < batchCount; i++)
+            {
+                var a = rand.Next(i, maxCount);
+                (permu[a], permu[i]) = (permu[i], permu[a]);
+            }
+            var list = new List<StaticVoxelSampled<Vector<int>>>(batchCount);
+            for (int i = 0; i < batchCount; i++)
+            {
+                var a = permu[i];
+                if (TexPool.ContainsKey(a))
+                    list.Add(TexPool[a]);
+                else
+                {
+                    var tex = GenOrLoadTex3D(a, 64);
+                    list.Add(tex);
+                    // The pool only grows until it holds maxTexInMemory entries. Textures picked
+                    // after that are regenerated on every call and never cached.
+                    if (TexPool.Count() < maxTexInMemory)
+                        TexPool.Add(a, tex);
+                }
+            }
+            return list;
+        }
+        public static void CheakVoxel(int count, int size = 128)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                var seed = i;
+                var name = string.Format("tex3D/cheak/tex3D_{0}", seed);
+                // Uses the seed unshifted, so these textures differ from GenOrLoadTex3D's for the
+                // same index.
+                rand = new Random(seed);
+                perlin = new PerlinNoise(rand);
+                GenTexture3DLDR(name, size,
+                    (int)rand.Next(3, 8), (float)rand.NextDouble() * 0.5f + 0.2f,
+                    (int)rand.Next(2, 4), (float)rand.NextDouble() * 0.4f + 0.4f);
+            }
+        }
+        public static StaticVoxelSampled<Vector<int>> GenOrLoadTex3D(int seed, int size)
+        {
+            string name = string.Format("tex3D/tex3D_{0}", seed);
+            // Reseeding the shared generator and noise makes the same seed always yield the same
+            // texture. It also resets the sequence that RandomGet draws from. The four draws below
+            // must keep their order, or existing seeds give different textures.
+            rand = new Random(seed + 7);
+            perlin = new PerlinNoise(rand);
+            var result = GenTexture3DLDR(name, size,
+                (int)rand.Next(3, 8), (float)rand.NextDouble() * 0.5f + 0.2f,
+                (int)rand.Next(2, 4), (float)rand.NextDouble() * 0.4f + 0.4f);
+            return result;
+        }
+    }
+
+    public static partial class TillingNoiseGenOld
+    {
+
+        public static StaticVoxelSampled<Vector<int>> TestGen(Random rand = null)
+        {
+            rand = rand ?? new Random();
+            StaticVoxelSampled<Vector<int>> vox = null;
+            for (int i = 0; i < 1; i++)
+            {
+                Vector<float> redBase = new Vector<float>((float)rand.NextDouble(), (float)rand.NextDouble(), (float)rand.NextDouble());
+                vox = GenTexture3DLDR(string.Format("tex3D_{0}", i), 64, redBase, (int)rand.Next(5000), (float)rand.NextDouble() / 0.5f, (int)rand.Next(4, 7), (float)rand.NextDouble() / 3 + 0.5f);
+            }
+            return vox;
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using zaldarel.Geometry;
+using System.Collections.Generic;
+
+namespace zaldarel
+{
+  /// <summary>
+  /// Holds the edit and display distances for one level of detail of the voxel world.
+  /// </summary>
+  public class LevelOfDetail
+  {
+    public int EditDistance, DisplayDistance;
+    private HashSet<Vector<int>> Edit, Display;
+    private Vector<int> Position;
+
+    public LevelOfDetail(int EditDistance, int DisPlayDistance)
+    {
+      this.EditDistance = EditDistance;
+      DisplayDistance = DisPlayDistance;
+      Edit = new HashSet<Vector<int>>();
+      Display = new HashSet<Vector<int>>();
+    }
+  }
+}
