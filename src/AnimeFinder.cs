@@ -8,13 +8,13 @@ namespace zaldarel
 {
 	public class Serializer
 	{
-		public static void Add(Type TObject, Type TTarget) => Serialize.Serializer[TObject] = new Serialize.ByType.ExplicitSerializer(TObject, TTarget);
-		public static void Add<TObject, TTarget>(Func<TObject, TTarget> serializer, Func<TTarget, TObject> deserializer) => Serialize.Serializer[typeof(TObject)] = new Serialize.ByType.Serializer(typeof(TObject), typeof(TTarget), i => serializer((TObject)i), i => deserializer((TTarget)i));
-		public static void Add<TObject, TElement>(Func<TObject, System.Collections.Generic.IEnumerable<TElement>> serializer, Func<TObject, System.Collections.Generic.IEnumerable<TElement>, TObject> deserializer) => Serialize.Serializer[typeof(TObject)] = new Serialize.ByCustom.Serializer<TObject, TElement>(serializer, deserializer);
-		public static void Add<TObject, TKey, TValue>(Func<TObject, System.Collections.Generic.IEnumerable<ValueTuple<TKey, TValue>>> serializer, Func<TObject, System.Collections.Generic.IEnumerable<ValueTuple<TKey, TValue>>, TObject> deserializer) => Serialize.Serializer[typeof(TObject)] = new Serialize.ByCustom.DictionarySerializer<TObject, TKey, TValue>(serializer, deserializer);
-		public static void Add<TObject, TValue>(Func<TObject, System.Collections.Generic.IEnumerable<ValueTuple<string, TValue>>> serializer, Func<TObject, System.Collections.Generic.IEnumerable<ValueTuple<string, TValue>>, TObject> deserializer) => Serialize.Serializer[typeof(TObject)] = new Serialize.ByCustom.StringDictionarySerializer<TObject, TValue>(serializer, deserializer);
-		public static void Add(Type Type, params Member[] param) => Serialize.Serializer[Type] = new Serialize.ByMember.Serializer(Type, param);
-		public static void Add(Type Type, params ValueTuple<Member, bool>[] param) => Serialize.Serializer[Type] = new Serialize.ByMember.Serializer(Type, param.Select(i => i.Item1).ToArray(), param.Select(i => i.Item2).ToArray());
+		public static void Add(Type TObject, Type TTarget) => Serialization.Serialize.Serializer[TObject] = new Serialization.Serialize.ByType.ExplicitSerializer(TObject, TTarget);
+		public static void Add<TObject, TTarget>(Func<TObject, TTarget> serializer, Func<TTarget, TObject> deserializer) => Serialization.Serialize.Serializer[typeof(TObject)] = new Serialization.Serialize.ByType.Serializer(typeof(TObject), typeof(TTarget), i => serializer((TObject)i), i => deserializer((TTarget)i));
+		public static void Add<TObject, TElement>(Func<TObject, System.Collections.Generic.IEnumerable<TElement>> serializer, Func<TObject, System.Collections.Generic.IEnumerable<TElement>, TObject> deserializer) => Serialization.Serialize.Serializer[typeof(TObject)] = new Serialization.Serialize.ByCustom.Serializer<TObject, TElement>(serializer, deserializer);
+		public static void Add<TObject, TKey, TValue>(Func<TObject, System.Collections.Generic.IEnumerable<ValueTuple<TKey, TValue>>> serializer, Func<TObject, System.Collections.Generic.IEnumerable<ValueTuple<TKey, TValue>>, TObject> deserializer) => Serialization.Serialize.Serializer[typeof(TObject)] = new Serialization.Serialize.ByCustom.DictionarySerializer<TObject, TKey, TValue>(serializer, deserializer);
+		public static void Add<TObject, TValue>(Func<TObject, System.Collections.Generic.IEnumerable<ValueTuple<string, TValue>>> serializer, Func<TObject, System.Collections.Generic.IEnumerable<ValueTuple<string, TValue>>, TObject> deserializer) => Serialization.Serialize.Serializer[typeof(TObject)] = new Serialization.Serialize.ByCustom.StringDictionarySerializer<TObject, TValue>(serializer, deserializer);
+		public static void Add(Type Type, params Member[] param) => Serialization.Serialize.Serializer[Type] = new Serialization.Serialize.ByMember.Serializer(Type, param);
+		public static void Add(Type Type, params ValueTuple<Member, bool>[] param) => Serialization.Serialize.Serializer[Type] = new Serialization.Serialize.ByMember.Serializer(Type, param.Select(i => i.Item1).ToArray(), param.Select(i => i.Item2).ToArray());
 	}
 	public static class Binary
 	{
@@ -30,7 +30,7 @@ namespace zaldarel
 				B.Add(1);
 				if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>)) type = type.GenericTypeArguments[0];
 			}
-			if ((Serialize.ByFunc.IsSerializableAsSingleValue(type) || zaldarel.Extension.IsSerializable(Serialize.ByFunc, type)) || (type != typeof(object) && type != typeof(Serialize.Object) && type != typeof(Type) &&
+			if ((Serialize.ByFunc.IsSerializableAsSingleValue(type) || global::zaldarel.Extension.IsSerializable(Serialize.ByFunc, type)) || (type != typeof(object) && type != typeof(Serialize.Object) && type != typeof(Type) &&
 				type != typeof(Type).GetType() && Serialize.ByMember.ItemType(type) == null))
 			{
 				o.ToByte(type, B, out _);
@@ -75,7 +75,7 @@ namespace zaldarel
 				case "System.UInt64": if (BitConverter.IsLittleEndian) B.AddRange(BitConverter.GetBytes((ulong)o).Reverse()); else B.AddRange(BitConverter.GetBytes((ulong)o)); break;
 				case "System.UInt16": if (BitConverter.IsLittleEndian) B.AddRange(BitConverter.GetBytes((ushort)o).Reverse()); else B.AddRange(BitConverter.GetBytes((ushort)o)); break;
 				default:
-					if (zaldarel.Extension.IsSerializable(Serialize.ByDictionary, type))
+					if (global::zaldarel.Extension.IsSerializable(Serialize.ByDictionary, type))
 					{
 						count = 0;
 						foreach (var ar in ((ICustomSerializeAsArray)Serialize.ByDictionary).Serialize(o, type))
@@ -89,7 +89,7 @@ namespace zaldarel
 						var itemType = Serialize.ByFunc.SerializeInfoSingleValue(type);
 						ToByteWithHead(Serialize.ByFunc.SerializeSingleValue(type, o), itemType, B);
 					}
-					else if (zaldarel.Extension.IsSerializable(Serialize.ByFunc, type))
+					else if (global::zaldarel.Extension.IsSerializable(Serialize.ByFunc, type))
 						foreach (var ar in Serialize.ByFunc.SerializeAsList(o, type)) ToByteWithHead(ar.Item1, ar.Item2, B);
 					else if (Serialize.ByMember.IsSerializable(type))
 						foreach (var ar in Serialize.ByMember.SerializeAsList(o, type)) ToByteWithHead(ar.Item1, ar.Item2, B);
@@ -121,7 +121,7 @@ namespace zaldarel
 				if (NullableByte != 1) throw new o0IllegalDataException("NullableByte: " + NullableByte);
 				if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>)) type = type.GenericTypeArguments[0];
 			}
-			if ((Serialize.ByFunc.IsSerializableAsSingleValue(type) || zaldarel.Extension.IsSerializable(Serialize.ByFunc, type)) || (type != typeof(object) && type != typeof(Serialize.Object) && type != typeof(Type) &&
+			if ((Serialize.ByFunc.IsSerializableAsSingleValue(type) || global::zaldarel.Extension.IsSerializable(Serialize.ByFunc, type)) || (type != typeof(object) && type != typeof(Serialize.Object) && type != typeof(Type) &&
 				type != typeof(Type).GetType() && Serialize.ByMember.ItemType(type) == null))
 			{
 				b.FromByte(ByteCount, ref o, type, ref StartIndex);
@@ -185,7 +185,7 @@ namespace zaldarel
 					o = System.Text.Encoding.UTF8.GetString(b.Sub(StartIndex, StartIndex = ArrayCount == uint.MaxValue ? ByteCount : StartIndex + (int)ArrayCount).ToArray());
 					break;
 				default:
-					if (zaldarel.Extension.IsSerializable(Serialize.ByDictionary, type))
+					if (global::zaldarel.Extension.IsSerializable(Serialize.ByDictionary, type))
 					{
 						Type ValueType = typeof((string, object));
 						List<(string, object)> p = new List<(string, object)>();
@@ -212,7 +212,7 @@ namespace zaldarel
 						b.FromByteWithHead(ByteCount, ref dat, itemType, ref StartIndex);
 						Serialize.ByFunc.DeserializeSingleValue(type, ref o, dat);
 					}
-					else if (zaldarel.Extension.IsSerializable(Serialize.ByFunc, type))
+					else if (global::zaldarel.Extension.IsSerializable(Serialize.ByFunc, type))
 					{
 						var SerializeInfo = Serialize.ByFunc.SerializeInfo(type);
 						Dictionary<string, object> serialize = new Dictionary<string, object>();

@@ -17,7 +17,7 @@ namespace zaldarel {
 					return To(a);
 				}
 				
-				foreach (var i in zaldarel.Cast.CastRule(typeof(ToT))) {
+				foreach (var i in global::zaldarel.Cast.CastRule(typeof(ToT))) {
 					if ((To = i.MakeDelagate<T, ToT>()) != null) return To(a);
 				}
 				
@@ -26,12 +26,12 @@ namespace zaldarel {
 			};
 			// Init runs after To is assigned, so a conversion reached during Init finds the
 			// resolver rather than null.
-			zaldarel.Cast.Init();
+			global::zaldarel.Cast.Init();
 		}
 		
 		private static object UnsafeTo(object o) => To((T)o);
 		
 		private static Func<T, ToT> ToDelagate(System.Reflection.MemberTypes memberType, bool Static = false, string MemberName = null, Func<string, bool> NameFilter = null, bool SpecialNameCheck = false)
-			=> zaldarel.Expression.Expression.MakeDelagate<Func<T, ToT>>(memberType, Static, MemberName, NameFilter, SpecialNameCheck, null);
+			=> global::zaldarel.Expression.Expression.MakeDelagate<Func<T, ToT>>(memberType, Static, MemberName, NameFilter, SpecialNameCheck, null);
 	}
 }

@@ -78,10 +78,31 @@ namespace zaldarel {
                     )
                 };
             /// <summary>
-            /// Throws KeyNotFoundException unless _Rotate has been filled for that pair; nothing
-            /// shown here fills it.
+            /// Looks the pair up in the table that Rotate fills on first use.
             /// </summary>
             public static Direction90 operator *(in Rotation90 a,in Direction90 b) => Rotate[(a,b)];
+            /// <summary>
+            /// All 24 x 6 pairs: X' = DirectionX, Z' = DirectionZ, Y' = Z' x X'; Right/Left go to
+            /// +-X', Up/Down to +-Y', Forward/Back to +-Z'.
+            /// </summary>
+            static System.Collections.Generic.Dictionary<ValueTuple<Rotation90,Direction90>,Direction90> Rotate{
+                get{
+                    if(_Rotate==null){
+                        var table=new System.Collections.Generic.Dictionary<ValueTuple<Rotation90,Direction90>,Direction90>();
+                        foreach(byte i in global::zaldarel.Extension.Range(Count)){
+                            var r=(Rotation90)i;
+                            Vector<int> x=r.DirectionX,z=r.DirectionZ;
+                            var y=z.Cross(x);
+                            foreach(byte d in global::zaldarel.Extension.Range(Direction90.Count)){
+                                var v=((Direction90)d).Value switch{0=>-x,1=>x,2=>-y,3=>y,4=>-z,_=>z};
+                                table.Add((r,(Direction90)d),(Direction90)v);
+                            }
+                        }
+                        _Rotate=table;
+                    }
+                    return _Rotate;
+                }
+            }
 
             static System.Collections.Generic.Dictionary<ValueTuple<Rotation90,Direction90>,Direction90> _Rotate;
             static System.Collections.Generic.Dictionary<Rotation90,Rotation90> _Inversed;

@@ -17,7 +17,7 @@ using Vector3D = zaldarel.Geometry.Vector<int>;
 
 namespace zaldarel
 {
-	public static class Extension
+	public static partial class Extension
 	{
 		/// <summary>
 		/// Count() enumerates the source once and the loop enumerates it again, so a lazy source
@@ -829,24 +829,13 @@ namespace zaldarel
                 yield return v + Position;
         }
         /// <summary>
-        /// Steps a ray from Start toward End across the three axis-aligned planes, with at most 100
-        /// steps. It stops early when the next start point is NaN.
+        /// Milliseconds since 1970-01-01 of the given time.
         /// </summary>
-        public static IEnumerable<Vector3D> ThroughVoxel(this Vector<float> Start, Vector<float> End)
-        {
-            var ray = new Ray<float>(Start, End - Start);
-            var planes = new Vector<float>[] { new Vector<float>(1, 0, 0), new Vector<float>(0, 1, 0), new Vector<float>(0, 0, 1) }.To(v => new Plane3D(v, ray.Start));
-            var CurPos = new Vector<float>(0, 0, 0);
-            for (int i = 0; i < 100 && (CurPos - End).Length > 1; i++)
-            {
-                var rayPlane = planes.Min(p => new RayPlane<float>(ray, p));
-                var nextRay = new Ray<float>(rayPlane.CurPos, ray.Direction);
-                if (nextRay.Start.isNaN)
-                    yield break;
-                foreach (var v in planes)
-                    v.Position = nextRay.Start;
-            }
-        }
+        public static long ToTimestampMilliseconds(this DateTime t) => zaldarel.ToTimestampMilliseconds(t);
+        /// <summary>
+        /// The long that ToByte wrote, in the same byte order.
+        /// </summary>
+        public static long ToLong(this IEnumerable<byte> b) => b.FromByte<long>();
         /// <summary>
         /// Reduces the number of distinct values in the grid to at most compressToMaxTypeCount by
         /// merging one value into its nearest neighbour per round, where nearness comes from
@@ -1008,68 +997,67 @@ namespace zaldarel
                 Voxel.Set(t.Key, t.Value, false);
         }
         /// <summary>
-        /// Yields every entry by its storage index from 0 to Count - 1.
+        /// Yields every set (non-default) cell in x, y, z order.
         /// </summary>
-        public static IEnumerable<(Vector3D,T)> Range<T>(this IMatrix3D<T> Voxel) {
-            for (int i = 0; i < Voxel.Count; ++i)
-                yield return Voxel.GetEater(i);
-        }
+        public static IEnumerable<(Vector3D pos, T value)> Range<T>(this IMatrix3D<T> Voxel) =>
+            Range(Voxel, new Vector3D(0, 0, 0), Voxel.Size);
         /// <summary>
-        /// Walks the box between Min and Max and skips cells that are not set, so only stored cells
-        /// are returned.
+        /// Walks the box from Min (inclusive) to Max (exclusive), clamped to the grid, and skips
+        /// cells that are not set, so only stored cells are returned.
         /// </summary>
-        public static IEnumerable<(Vector3D, T)> Range<T>(this IMatrix3D<T> Voxel, Vector3D Min, Vector3D Max)
+        public static IEnumerable<(Vector3D pos, T value)> Range<T>(this IMatrix3D<T> Voxel, Vector3D Min, Vector3D Max)
         {
-            foreach (var v in Max.Range(Min))
-            {
-                if (!Voxel.IsSet(v))
-                    continue;
-                yield return (v, Voxel[v]);
-            }
+            var Size = Voxel.Size;
+            for (int z = Math.Max(Min.z, 0); z < Math.Min(Max.z, Size.z); z++)
+                for (int y = Math.Max(Min.y, 0); y < Math.Min(Max.y, Size.y); y++)
+                    for (int x = Math.Max(Min.x, 0); x < Math.Min(Max.x, Size.x); x++)
+                    {
+                        var v = Voxel[x, y, z];
+                        if (!v.IsDefault())
+                            yield return (new Vector3D(x, y, z), v);
+                    }
         }
         /// <summary>
-        /// Axis 0, 1 and 2 pick the fixed coordinate as x, y or z. Any other value throws, both
-        /// when building cells and when choosing a branch.
+        /// Axis 0, 1 and 2 pick the fixed coordinate as x, y or z. Any other value throws.
         /// </summary>
-        public static IEnumerable<(Vector3D, T)> Face<T>(this IMatrix3D<T> Voxel, byte Axis, int Position) {
-            var PlaneFunc = new Func<Vector2D, Vector3D>(V2 => {
-                switch (Axis)
-                {
-                    case 0:
-                        return new Vector3D(Position, V2.x, V2.y);
-                    case 1:
-                        return new Vector3D(V2.x, Position, V2.y);
-                    case 2:
-                        return new Vector3D(V2.x, V2.y, Position);
-                    default:
-                        throw new ArgumentException("Unexpected Axis Value: " + Axis);
-                }
-            });
-            var Size = Voxel.Size;
-            switch (Axis)
-            {
-                case 0:
-                    foreach (var v in PlaneFunc(new Vector2D(Size.Y, Size.Z)).DivAxis((Vector2D V) => V.x, Vector2D.Null, Vector2D.FromX(Size.Z), Vector2D.FromY(Size.Y), Size)
-                        .Set(PlaneFunc(new Vector2D(Size.Z, Size.Y)).DivAxis((Vector2D V) => V.y, Vector2D.Null, Vector2D.FromY(Size.Y), Vector2D.FromX(Size.Z), Size)))
-                        if (Voxel.IsSet(v))
-                            yield return (v, Voxel[v]);
-                    break;
-                case 1:
-                    foreach (var v in PlaneFunc(new Vector2D(Size.X, Size.Z)).DivAxis((Vector2D V) => V.x, Vector2D.Null, Vector2D.FromX(Size.Z), Vector2D.FromY(Size.X), Size)
-                        .Set(PlaneFunc(new Vector2D(Size.Z, Size.X)).DivAxis((Vector2D V) => V.y, Vector2D.Null, Vector2D.FromY(Size.X), Vector2D.FromX(Size.Z), Size)))
-                        if (Voxel.IsSet(v))
-                            yield return (v, Voxel[v]);
-                    break;
-                case 2:
-                    foreach (var v in PlaneFunc(new Vector2D(Size.X, Size.Y)).DivAxis((Vector2D V) => V.x, Vector2D.Null, Vector2D.FromY(Size.X), Vector2D.FromX(Size.Y), Size)
-                        .Set(PlaneFunc(new Vector2D(Size.Y, Size.X)).DivAxis((Vector2D V) => V.y, Vector2D.Null, Vector2D.FromY(Size.X), Vector2D.FromX(Size.Y), Size)))
-                        if (Voxel.IsSet(v))
-                            yield return (v, Voxel[v]);
-                    break;
-                default:
-                    throw new ArgumentException("Unexpected Axis Value: " + Axis);
-            }
+        public static IEnumerable<(Vector3D pos, T value)> Face<T>(this IMatrix3D<T> Voxel, byte Axis, int Position) {
+            if (Axis > 2) throw new ArgumentException("Unexpected Axis Value: " + Axis);
+            var Min = new Vector3D(Axis == 0 ? Position : 0, Axis == 1 ? Position : 0, Axis == 2 ? Position : 0);
+            var Max = new Vector3D(Axis == 0 ? Position + 1 : Voxel.Size.x, Axis == 1 ? Position + 1 : Voxel.Size.y, Axis == 2 ? Position + 1 : Voxel.Size.z);
+            return Range(Voxel, Min, Max);
         }
+        /// <summary>
+        /// Pastes Operator into the sampled grid with its origin at pos; default cells clear the
+        /// target only with emptyAsRemove. With removeSample, samples no cell references any more
+        /// are removed, as Set(T, ...) does.
+        /// </summary>
+        public static void Set<T>(this StaticVoxelSampled<T> Voxel, Matrix3DInf<T>.ISample Sample, IMatrix3D<T> Operator, Vector3D pos, bool emptyAsRemove, bool removeSample)
+        {
+            var old = new HashSet<int>();
+            var s = Operator.Size;
+            for (int z = 0; z < s.z; z++)
+                for (int y = 0; y < s.y; y++)
+                    for (int x = 0; x < s.x; x++)
+                    {
+                        var v = Operator[x, y, z];
+                        if (v.IsDefault() && !emptyAsRemove) continue;
+                        var p = new Vector3D(pos.x + x, pos.y + y, pos.z + z);
+                        if (!Voxel.Tiling && !Voxel.IndexValid(p)) continue;
+                        old.Add(Voxel.Element[Voxel.Index(p)]);
+                        Voxel.Element[Voxel.Index(p)] = Sample.IndexOf(v);
+                    }
+            if (!removeSample) return;
+            old.Remove(-1);
+            foreach (var e in Voxel.Element) old.Remove(e);
+            Sample.Remove(old);
+        }
+        /// <summary>
+        /// The cell nearest to a real position: each coordinate rounds half up.
+        /// </summary>
+        public static T ElementAt<T>(this IMatrix3DInf<T> Voxel, double x, double y, double z) =>
+            Voxel[(int)Math.Floor(x + 0.5), (int)Math.Floor(y + 0.5), (int)Math.Floor(z + 0.5)];
+        public static T ElementAt<T>(this IMatrixInf<T> Matrix, double x, double y) =>
+            Matrix[(int)Math.Floor(x + 0.5), (int)Math.Floor(y + 0.5)];
         internal static List<IPolygon<T>> VoxelSurface<T>(in Vector3D pos, 
             bool left, bool right, bool down, bool up, bool back, bool forward) where T : IComparable<T>
             => VoxelSurface<T>(pos.x, pos.y, pos.z, left, right, down, up, back, forward);
@@ -1409,20 +1397,20 @@ namespace zaldarel
         /// When no type is given, the runtime type of o chooses the serializer. Pass a type to
         /// serialize as a base or interface type.
         /// </summary>
-        public static void ToByteStream(this object o, Stream stream, Type type = null) => Serialization.Binary.Serializer[type ?? o.GetType()].Serialize(o, stream);
+        public static void ToByteStream(this object o, System.IO.Stream stream, Type type = null) => Serialization.Binary.Serializer[type ?? o.GetType()].Serialize(o, stream);
         public static byte[] ToByteStream(this object o, Type type = null) => Serialization.Binary.Serializer[type ?? o.GetType()].Serialize(o);
         /// <summary>
         /// A type is required, because the bytes carry no type that could be used here.
         /// </summary>
-        public static object FromByteStream(this Stream stream, Type type)
+        public static object FromByteStream(this System.IO.Stream stream, Type type)
         {
             if (type == null)
                 throw new Exception("zaldarel FromByte null Type");
             return Serialization.Binary.Serializer[type].Deserialize(stream);
         }
-        public static T FromByteStream<T>(this Stream stream) => (T)stream.FromByteStream(typeof(T));
+        public static T FromByteStream<T>(this System.IO.Stream stream) => (T)stream.FromByteStream(typeof(T));
 
-        public static void FromByteStream(this Stream stream, Type type, ref object o)
+        public static void FromByteStream(this System.IO.Stream stream, Type type, ref object o)
         {
             if (type == null)
                 throw new Exception("zaldarel FromByte null Type");
@@ -1449,18 +1437,18 @@ namespace zaldarel
         /// <summary>
         /// Same serializer selection as the binary path. Indent controls pretty printing.
         /// </summary>
-        public static void ToJsonStream(this object o, Stream stream, Type type = null, bool Indent = false) => Serialization.Json.Serializer[type ?? o.GetType()].Serialize(o, stream, Indent);
+        public static void ToJsonStream(this object o, System.IO.Stream stream, Type type = null, bool Indent = false) => Serialization.Json.Serializer[type ?? o.GetType()].Serialize(o, stream, Indent);
         public static string ToJsonStream(this object o, Type type = null, bool Indent = false) => Serialization.Json.Serializer[type ?? o.GetType()].Serialize(o, Indent);
 
-        public static object FromJsonStream(this Stream stream, Type type)
+        public static object FromJsonStream(this System.IO.Stream stream, Type type)
         {
             if (type == null)
                 throw new Exception("zaldarel FromByte null Type");
             return Serialization.Json.Serializer[type].Deserialize(stream);
         }
-        public static T FromJsonStream<T>(this Stream stream) => (T)stream.FromJsonStream(typeof(T));
+        public static T FromJsonStream<T>(this System.IO.Stream stream) => (T)stream.FromJsonStream(typeof(T));
 
-        public static void FromJsonStream(this Stream stream, Type type, ref object o)
+        public static void FromJsonStream(this System.IO.Stream stream, Type type, ref object o)
         {
             if (type == null)
                 throw new Exception("zaldarel FromByte null Type");
@@ -1503,8 +1491,8 @@ namespace zaldarel
         /// <summary>
         /// Writes the whole buffer from offset 0.
         /// </summary>
-        public static void Write(this Stream stream, byte[] buffer) => stream.Write(buffer, 0, buffer.Length);
-        public static void Write(this Stream stream, IEnumerable<byte> buffer)
+        public static void Write(this System.IO.Stream stream, byte[] buffer) => stream.Write(buffer, 0, buffer.Length);
+        public static void Write(this System.IO.Stream stream, IEnumerable<byte> buffer)
         {
             byte[] bytes = buffer.ToArray();
             stream.Write(bytes, 0, bytes.Length);
@@ -1512,7 +1500,7 @@ namespace zaldarel
         /// <summary>
         /// Allocates exactly count bytes and calls Stream.Read once.
         /// </summary>
-        public static byte[] Read(this Stream stream, int count)
+        public static byte[] Read(this System.IO.Stream stream, int count)
         {
             byte[] buffer = new byte[count];
             stream.Read(buffer, 0, count);
@@ -1522,7 +1510,7 @@ namespace zaldarel
         /// Reads from the current position for Length bytes. The stream must be seekable, and its
         /// length must fit in an int.
         /// </summary>
-        public static byte[] Read(this Stream stream) => Read(stream, (int)stream.Length);
+        public static byte[] Read(this System.IO.Stream stream) => Read(stream, (int)stream.Length);
     }
 }
 #pragma warning restore SecurityIntelliSenseCS // MS Security rules violation

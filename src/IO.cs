@@ -9,7 +9,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
-using zlib;
 namespace zaldarel
 {
     public static class IO
@@ -276,7 +275,7 @@ namespace zaldarel
             System.IO.File.WriteAllText(path, csv, Encoding.UTF8);
         }
 
-        private static void CopyStream(Stream input, Stream output)
+        private static void CopyStream(System.IO.Stream input, System.IO.Stream output)
         {
             int cacheSize = 2000;
             byte[] cache = new byte[cacheSize];
@@ -291,12 +290,11 @@ namespace zaldarel
         public static byte[] JavascriptZlibInflate(byte[] str)
         {
             MemoryStream ret = new MemoryStream();
-            var s = new zlib.ZOutputStream(ret);
             var stream = new MemoryStream(str);
-            stream.Position = 0;
+            var s = new System.IO.Compression.ZLibStream(stream, System.IO.Compression.CompressionMode.Decompress);
             try
             {
-                CopyStream(stream, s);
+                CopyStream(s, ret);
             }
             finally
             {
@@ -688,7 +686,7 @@ namespace zaldarel
                 public RSAAES(Crypto.RSA RSA = null, Crypto.AES DefaultAES = null)
                 {
                     this.RSA = RSA ?? new Crypto.RSA(1024, null);
-                    this.DefaultAES = DefaultAES ?? new zaldarel.Crypto.AESDynamic("zaldarel", default);
+                    this.DefaultAES = DefaultAES ?? new Crypto.AESDynamic("zaldarel", default);
                 }
                 ///<summary>解密客户端传来的数据，返回分包和对应的AES加解密工具，失败则返回default</summary>
                 public (BreakPointServer.Pack pack, Crypto.AES aes) Decode(IEnumerable<byte> Ciphertext)
@@ -1133,7 +1131,7 @@ namespace zaldarel
                 public RSAAES(Crypto.RSAPublic RSA = null, Crypto.AES DefaultAES = null)
                 {
                     this.RSA = RSA;
-                    this.DefaultAES = DefaultAES ?? new zaldarel.Crypto.AESDynamic("zaldarel", default);
+                    this.DefaultAES = DefaultAES ?? new Crypto.AESDynamic("zaldarel", default);
                 }
                 ///<summary>使用服务器的RSA密钥加密编号和传输数据，超出RSA容量的部分用以编号为密钥的AES加密</summary>
                 ///<param name="ClientID">编号，0表示服务器和客户端首次连接</param>

@@ -104,7 +104,7 @@ namespace zaldarel
                     if (clientMessage.ClientID == 0)
                     {
                         //请求公钥
-                        return aes.Encode(Rsaaes.RSA.PublicKey);
+                        return aes.Encode(Rsaaes.RSA.PublicKeyBinary);
                     }
                     else if (clientMessage.ClientID < 0)
                     {
@@ -187,7 +187,7 @@ namespace zaldarel
                         else if (clientMessage.MessageID < 0)
                         {
                             //继续http请求
-                            var messages = SQLMessage.Select.WhereEqual<Message>(new Message(clientMessage.ClientID, clientMessage.MessageID, clientMessage.PackID, null, 0))
+                            var messages = SQLMessage.Select.WhereEqual(new Message(clientMessage.ClientID, clientMessage.MessageID, clientMessage.PackID, null, 0))
                                 .Execute();
                             if (messages.Count() > 0)
                             {

@@ -94,7 +94,7 @@ namespace zaldarel {
 					default:
 						Type EnumerableItemType;
 						if ((EnumerableItemType = Serialize.ByMember.ItemType(type)) == null) {
-							Serialize.MemberWithMemberInfo[] MemberInfo = Serialize.ByMember.SerializeMemberInfo(type).Member;
+							Serialize.MemberWithMemberInfo[] MemberInfo = Serialize.ByMember.SerializeMemberInfo(type).arr;
 							// Value tuples are written as arrays of their items rather than
 							// objects keyed by Item1, Item2 and so on.
 							if (type.FullName.StartsWith("System.ValueTuple`")) {
@@ -496,7 +496,7 @@ namespace zaldarel {
 									} else if (type.FullName.StartsWith("System.ValueTuple`")) {
 
 										o = FormatterServices.GetUninitializedObject(type);
-										var MemberInfo = Serialize.ByMember.SerializeMemberInfo(type).Member;
+										var MemberInfo = Serialize.ByMember.SerializeMemberInfo(type).arr;
 										// Each tuple item takes one character of the string by
 										// position.
 										foreach (int ii in MemberInfo.Index())
@@ -546,9 +546,9 @@ namespace zaldarel {
 							var dic = new Dictionary<string, object>();
 							{
 								void f0(ref int sk) { S.ArrayFromJsonCollection(ref sk,
-									() => SerializeInfo[dic.Count % SerializeInfo.Length].Type,
+									() => SerializeInfo[dic.Count % SerializeInfo.Length].Item2,
 									null,
-									io => dic.Add(SerializeInfo[dic.Count % SerializeInfo.Length].Name, io));
+									io => dic.Add(SerializeInfo[dic.Count % SerializeInfo.Length].Item1, io));
 								}
 								void f1(ref int sk) {
 									var SerializeInfoDic = new Dictionary<string, Type>();
@@ -636,7 +636,7 @@ namespace zaldarel {
 									null,
 									io => {
 										object a = FormatterServices.GetUninitializedObject(EnumerableItemType);
-										var MemberInfo = Serialize.ByMember.SerializeMemberInfo(EnumerableItemType).Member;
+										var MemberInfo = Serialize.ByMember.SerializeMemberInfo(EnumerableItemType).arr;
 										// Members 0 and 1 are the key and value fields of the
 										// pair.
 										MemberInfo[0].Set(a, Key);

@@ -2,15 +2,14 @@ namespace zaldarel
 {
     using System;
     using System.Diagnostics;
-    using Mono.Data.Sqlite;
 
-    using SQL;
-    using Simple;
+    using static global::zaldarel.SQL;
     using System.Runtime.CompilerServices;
 
+    internal static class o0config { public static bool FrameClient; }
     public class Log
     {
-        public static readonly Table<Log> SQLLog = null;
+        public static Table<Log> SQLLog { get; set; }
         [PrimaryKey]
         public long Timestamp { get; protected set; } = 0;
         public string log { get; protected set; } = null;

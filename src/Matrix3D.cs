@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 namespace zaldarel
 {
-    using zaldarel.Geometry;
-    using zaldarel.Num;
+    using global::zaldarel.Geometry;
+    using global::zaldarel.Num;
     using static Num.Extension;
-    using CompareOperator;
-    using Collections;
 
     /// <summary>
     /// Dense 3D grid stored as one flat array in x-fastest order; Element length must equal Size.x
@@ -93,24 +91,41 @@ namespace zaldarel
         #region ex
 
         /// <summary>
-        /// Writes with the untiled formula regardless of Tiling and always returns null;
-        /// removeSample has no effect here.
+        /// Writes through Index, so Tiling wraps positions; always returns null, removeSample has
+        /// no effect here.
         /// </summary>
         public HashSet<int> Set(T item, IEnumerable<Vector<int>> pos, bool removeSample = true)
         {
             foreach (var p in pos)
             {
                 // For Size (4, 3, 2), position (1, 2, 1) gives 1 + 2*4 + 1*12 = 21.
-                var i = p.x + p.y * Size.x + p.z * Size.x * Size.y;
+                var i = Index(p);
                 Element[i] = item;
             }
             return null;
         }
-        public IEnumerator<(Vector<int> pos, T element)> GetEnumerator() => Extension.Range<T>(this).GetEnumerator();
+        /// <summary>
+        /// Pastes Operator with its origin at Pos. Default cells clear the target only with
+        /// EmptyAsRemove; positions outside the grid wrap with Tiling and are skipped without.
+        /// </summary>
+        public void Set(IMatrix3D<T> Operator, in Vector<int> Pos, bool EmptyAsRemove = true)
+        {
+            var s = Operator.Size;
+            for (int z = 0; z < s.z; z++)
+                for (int y = 0; y < s.y; y++)
+                    for (int x = 0; x < s.x; x++)
+                    {
+                        var v = Operator[x, y, z];
+                        if (v.IsDefault() && !EmptyAsRemove) continue;
+                        if (!Tiling && !IndexValid(Pos.x + x, Pos.y + y, Pos.z + z)) continue;
+                        this[Pos.x + x, Pos.y + y, Pos.z + z] = v;
+                    }
+        }
+        public IEnumerator<(Vector<int> pos, T value)> GetEnumerator() => Extension.Range<T>(this).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-        public IEnumerable<(Vector<int> pos, T element)> Range(in Vector<int> Min, in Vector<int> Max) => Extension.Range(this, Min, Max);
-        public IEnumerable<(Vector<int> pos, T element)> Face(byte Axis, int Position) => Extension.Face(this, Axis, Position);
-        IEnumerable<(Vector<int> pos, T element)> IMatrix3DInf<T>.Range(in Vector<int> Min, in Vector<int> Max) => Range(Min, Max);
+        public IEnumerable<(Vector<int> pos, T value)> Range(in Vector<int> Min, in Vector<int> Max) => Extension.Range(this, Min, Max);
+        public IEnumerable<(Vector<int> pos, T value)> Face(byte Axis, int Position) => Extension.Face(this, Axis, Position);
+        IEnumerable<(Vector<int> pos, T value)> IMatrix3DInf<T>.Range(in Vector<int> Min, in Vector<int> Max) => Range(Min, Max);
         #endregion
     }
 }

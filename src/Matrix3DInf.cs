@@ -1,4 +1,5 @@
 using zaldarel.Geometry;
+using zaldarel.Num;
 using System;
 using System.Linq;
 using System.Collections;
@@ -12,7 +13,7 @@ namespace zaldarel {
         /// </summary>
         [Serialize] public readonly int ChunkSize;
         [Serialize] public Dictionary<Vector<int>, Matrix3D<T>> Chunk;
-        Matrix3D<T> NewChunk => new Matrix3D<T>(new Vector<int>(ChunkSize, ChunkSize, ChunkSize), default, true);
+        Matrix3D<T> NewChunk => new Matrix3D<T>(new Vector<int>(ChunkSize, ChunkSize, ChunkSize), default(T), true);
 
         public Matrix3DInf(int ChunkSize = 8) {
             Chunk = new Dictionary<Vector<int>, Matrix3D<T>>();
@@ -39,12 +40,12 @@ namespace zaldarel {
         }
         IEnumerable<(Vector<int> pos, T value)> IMatrix3DInf<T>.Range(in Vector<int> Min, in Vector<int> Max) => Range(Min, Max);
         /// <summary>
-        /// A slice only touches chunks whose key on Axis equals Position / ChunkSize. Inside those
-        /// chunks it reads local layer Position % ChunkSize, so with size 8, Position 19 reads
-        /// layer 3 of chunk 2.
+        /// A slice only touches chunks whose key on Axis equals Position / ChunkSize (floored).
+        /// Inside those chunks it reads local layer Position mod ChunkSize, so with size 8,
+        /// Position 19 reads layer 3 of chunk 2 and Position -1 layer 7 of chunk -1.
         /// </summary>
         public IEnumerable<(Vector<int> pos, T value)> Face(byte Axis, int Position) {
-            int BlockPos = Position % ChunkSize;
+            int BlockPos = Position.Mod(ChunkSize);
             Func<Vector<int>, bool> Judger;
             switch (Axis) {
                 case 0: Judger = blockPos => blockPos.x == BlockPos; break;
@@ -53,11 +54,61 @@ namespace zaldarel {
                 default: throw new Exception("不能获取无轴向的面");
             }
             foreach (var item in Chunk)
-                if (item.Key[Axis] == Position / ChunkSize)
+                if (item.Key[Axis] == Position.Divide(ChunkSize))
                     foreach (var j in item.Value.Face(Axis, BlockPos))
                         yield return (item.Key * ChunkSize + j.pos, j.value);
         }
         void IMatrix3DInf<T>.Set(IMatrix3D<T> Operator, in Vector<int> Pos, bool EmptyAsRemove) => Set(Operator, Pos, EmptyAsRemove);
+        Vector<int> ChunkKey(int x, int y, int z) => new Vector<int>(x.Divide(ChunkSize), y.Divide(ChunkSize), z.Divide(ChunkSize));
+        /// <summary>
+        /// A missing chunk reads as default; a write creates the chunk unless the value is default.
+        /// </summary>
+        public T this[int x, int y, int z] {
+            get {
+                var key = ChunkKey(x, y, z);
+                return Chunk.TryGetValue(key, out var c) ? c[x - key.x * ChunkSize, y - key.y * ChunkSize, z - key.z * ChunkSize] : default;
+            }
+            set {
+                var key = ChunkKey(x, y, z);
+                if (!Chunk.TryGetValue(key, out var c)) {
+                    if (value.IsDefault()) return;
+                    Chunk.Add(key, c = NewChunk);
+                }
+                c[x - key.x * ChunkSize, y - key.y * ChunkSize, z - key.z * ChunkSize] = value;
+            }
+        }
+        public T this[in Vector<int> pos] {
+            get => this[pos.x, pos.y, pos.z];
+            set => this[pos.x, pos.y, pos.z] = value;
+        }
+        /// <summary>
+        /// Keys of the existing chunks that meet the box Min (inclusive) to Max (exclusive).
+        /// </summary>
+        public IEnumerable<Vector<int>> BaseChunks(Vector<int> Min, Vector<int> Max) {
+            var kMin = ChunkKey(Min.x, Min.y, Min.z);
+            var kMax = ChunkKey(Max.x - 1, Max.y - 1, Max.z - 1);
+            return Chunk.Keys.Where(k => k.x >= kMin.x && k.y >= kMin.y && k.z >= kMin.z && k.x <= kMax.x && k.y <= kMax.y && k.z <= kMax.z).ToArray();
+        }
+        /// <summary>
+        /// pos in the chunk's own coordinates, clamped to 0..ChunkSize per axis.
+        /// </summary>
+        public Vector<int> BaseBlock(Vector<int> chunk, Vector<int> pos) {
+            var l = pos - chunk * ChunkSize;
+            return new Vector<int>(Math.Clamp(l.x, 0, ChunkSize), Math.Clamp(l.y, 0, ChunkSize), Math.Clamp(l.z, 0, ChunkSize));
+        }
+        public HashSet<int> Set(T item, IEnumerable<Vector<int>> pos, bool removeSample = true) {
+            foreach (var p in pos) this[p] = item;
+            return null;
+        }
+        public void Set(IMatrix3D<T> Operator, in Vector<int> Pos, bool EmptyAsRemove = true) {
+            var s = Operator.Size;
+            for (int z = 0; z < s.z; z++)
+                for (int y = 0; y < s.y; y++)
+                    for (int x = 0; x < s.x; x++) {
+                        var v = Operator[x, y, z];
+                        if (!v.IsDefault() || EmptyAsRemove) this[Pos.x + x, Pos.y + y, Pos.z + z] = v;
+                    }
+        }
         /// <summary>
         /// Palette where indices stay stable. Freed slots are kept in Removed and handed out again
         /// before any new index is appended.

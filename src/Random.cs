@@ -80,6 +80,10 @@ namespace zaldarel
             return retVal;
         }
         public virtual int NextInt { get => InternalSample(); }
+        /// <summary>
+        /// One draw in [0, int.MaxValue), the same value NextInt gives.
+        /// </summary>
+        public virtual int Next() => InternalSample();
         private double GetSampleForLargeRange()
         {
             int result = InternalSample();

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using static zaldarel.Svelto.Extension;
+using static zaldarel.Extension;
 
 namespace zaldarel
 {
@@ -189,7 +189,7 @@ namespace zaldarel
             if (item_type == null || item_type == typeof(object))
             {
                 var dic = new Dictionary<string, object>();
-                foreach (var mem in Serialize.ByMember.SerializeMemberInfo(type).DataContractMembers)
+                foreach (var mem in Serialize.ByMember.SerializeMemberInfo(type).arr)
                     dic.Add(mem.Name, mem.Get(in o));
                 return dic;
             }
@@ -249,7 +249,7 @@ namespace zaldarel
             if (item_type == null || item_type == typeof(object))
             {
                 var members = Serialize.ByMember.SerializeMemberInfo(type);
-                var mems = members.DataContractMemberDic;
+                var mems = members.dic;
                 // GetUninitializedObject runs no constructor, so field initializers and
                 // constructor logic are skipped. Only the keys in dic are set.
                 if (o == null) o = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(type);
@@ -333,7 +333,7 @@ namespace zaldarel
             // MemberType and name.
             Cast<MemberInfo, string>.To = a => a is MethodInfo b ? b.To<MethodInfo, string>() : a is PropertyInfo d ? d.To<PropertyInfo, string>() : a is ConstructorInfo g ? (g.To<ConstructorInfo, string>()) : a is FieldInfo j ? (j.To<FieldInfo, string>()) : "UnknowMemberType: " + a.MemberType + ": " + a.Name;
 
-            ((Dictionary<(Type, Type), Func<object, object>>)typeof(Svelto.Extension).GetField("UnsafeToBuffer", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).GetValue(null))
+            ((Dictionary<(Type, Type), Func<object, object>>)typeof(Extension).GetField("UnsafeToBuffer", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).GetValue(null))
                 .Replace((new Action(() => { }).Method.GetType(), typeof(string)), o => Cast<MethodInfo, string>.To((MethodInfo)o));
         }
         /// <summary>

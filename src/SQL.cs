@@ -29,6 +29,22 @@ namespace zaldarel
         /// </summary>
         public static readonly bool Debug = true;
 
+        /// <summary>
+        /// A reader value (long, double, string, byte[] or DBNull) as the member's type: DBNull
+        /// or null gives null or the type's default; an enum goes through Enum.ToObject; other
+        /// convertible values through Convert.ChangeType with the invariant culture.
+        /// </summary>
+        public static object ToMemberType(object value, Type type)
+        {
+            if (value == null || value is DBNull) return type.IsValueType ? Activator.CreateInstance(type) : null;
+            if (type.IsInstanceOfType(value)) return value;
+            var t = Nullable.GetUnderlyingType(type) ?? type;
+            if (t.IsEnum) return Enum.ToObject(t, value);
+            if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(t))
+                return Convert.ChangeType(value, t, System.Globalization.CultureInfo.InvariantCulture);
+            return value;
+        }
+
         #region Attributes
         /// <summary>
         /// use attribute.PrimaryKey to distinct primary key instead of first ID field
@@ -115,21 +131,40 @@ namespace zaldarel
         public IDbCommand CreateCommand(CommandSlice Command)
         {
             IDbCommand dbCommand = Connection.CreateCommand();
+            int n = 0;
             foreach (var p in Command.GetParameters())
-                dbCommand.Parameters.Add(CreateParameter(p));
+                dbCommand.Parameters.Add(CreateParameter(p, "@p" + n++));
 
-            dbCommand.CommandText = Command.ToString();
+            dbCommand.CommandText = NameMarkers(Command.ToString());
             return dbCommand;
+        }
+        /// <summary>
+        /// The builders write positional "?" markers; each one outside quoted text becomes @p0,
+        /// @p1, ... in order, across all statements of the text, matching the parameter names.
+        /// </summary>
+        static string NameMarkers(string text)
+        {
+            var sb = new System.Text.StringBuilder(text.Length + 16);
+            char quote = '\0';
+            int n = 0;
+            foreach (var c in text)
+            {
+                if (quote != '\0') { if (c == quote) quote = '\0'; sb.Append(c); }
+                else if (c == '\'' || c == '"') { quote = c; sb.Append(c); }
+                else if (c == '?') sb.Append("@p").Append(n++);
+                else sb.Append(c);
+            }
+            return sb.ToString();
         }
 
         /// <summary>
-        /// The name defaults to null because the statements use positional "?" markers, which are
-        /// matched by the order of the parameters.
+        /// The name matches the marker that CreateCommand writes for the parameter's position; a
+        /// null value is bound as DBNull.
         /// </summary>
         public IDbDataParameter CreateParameter(object value, string name = null)
         {
             var dbp = command.CreateParameter();
-            dbp.Value = value;
+            dbp.Value = value ?? DBNull.Value;
             dbp.ParameterName = name;
             return dbp;
         }
@@ -548,21 +583,10 @@ namespace zaldarel
             public readonly SQL SQL;
 
             /// <summary>
-            /// Only members marked with Serialize are mapped; fields made for auto-properties are
-            /// skipped, and properties must have both get and set.
+            /// The members of Member, so keys and non-keys come from the same list that
+            /// Serialize.ByMember gives (every field when nothing is marked).
             /// </summary>
-            public static MemberInfo[] GetMember()
-            {
-                List<MemberInfo> Member = new List<MemberInfo>();
-                foreach (var f in typeof(T).GetFields(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public))
-                    if (!f.IsAutoField() && f.GetCustomAttribute<Serialize>() != null)
-                        Member.Add(f);
-                foreach (var p in typeof(T).GetProperties(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public))
-                    if (p.CanWrite && p.CanRead && p.GetCustomAttribute<Serialize>() != null)
-                        Member.Add(p);
-
-                return Member.ToArray();
-            }
+            public static MemberInfo[] GetMember() => Member.Select(m => m.Info).ToArray();
             public static Serialize.MemberWithMemberInfo[] Member { get { return Serialize.ByMember.SerializeMemberInfo(typeof(T)).Item1; } }
 
             /// <summary>
@@ -733,12 +757,10 @@ namespace zaldarel
                     string command = " INTO " + Name;
                     List<object> parameter = new List<object>();
 
-                    List<MemberInfo> PrimaryKeyWithValue = new List<MemberInfo>(PrimaryKey);
-                    foreach (var p in NonPrimaryKey)
+                    List<MemberInfo> PrimaryKeyWithValue = new List<MemberInfo>();
+                    foreach (var p in PrimaryKey.Concat(NonPrimaryKey))
                     {
-                        // The cast to long means an AutoIncrement member that is not a boxed long
-                        // throws InvalidCastException.
-                        if (p.DeclaringAttribute<AutoIncrement>(false) == null || (long)Reflection.GetValue(p, values) != 0)
+                        if (p.DeclaringAttribute<AutoIncrement>(false) == null || Convert.ToInt64(Reflection.GetValue(p, values)) != 0)
                             PrimaryKeyWithValue.Add(p);
                     }
 
@@ -784,7 +806,7 @@ namespace zaldarel
                     {
                         bool condition;
                         if (p.Info.DeclaringAttribute<AutoIncrement>(false) != null)
-                            condition = (long)p.Get(values) != 0;
+                            condition = Convert.ToInt64(p.Get(values)) != 0;
                         else condition = true;
 
                         if (condition)
@@ -1156,10 +1178,10 @@ namespace zaldarel
 
                     try
                     {
-                        if (ret == null)
+                        if (ret == null || ret is DBNull)
                             return Default;
 
-                        return (T2)ret;
+                        return (T2)ToMemberType(ret, typeof(T2));
                     }
                     catch (System.Exception e)
                     {
@@ -1238,10 +1260,6 @@ namespace zaldarel
 
                         var reader = command.ExecuteReader();
 
-                        // The command is disposed before the reader is read; the reader is still
-                        // used afterwards until it is closed below.
-                        command.Dispose();
-
                         try
                         {
                             // Members whose column is missing from the result are remembered after
@@ -1259,7 +1277,7 @@ namespace zaldarel
                                     {
                                         try
                                         {
-                                            m.Set(data, reader[m.Name]);
+                                            m.Set(data, ToMemberType(reader[m.Name], m.Type));
                                         }
                                         catch (IndexOutOfRangeException)
                                         {
@@ -1279,6 +1297,7 @@ namespace zaldarel
 
                         reader.Close();
                         reader.Dispose();
+                        command.Dispose();
                         return result;
                     }
                 }

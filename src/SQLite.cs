@@ -1,6 +1,6 @@
 using System.Linq;
 using System.IO;
-using Mono.Data.Sqlite;
+using Microsoft.Data.Sqlite;
 
 namespace zaldarel
 {
@@ -72,7 +72,7 @@ namespace zaldarel
             => Command += " LIMIT " + Limit.ToString();
 
         protected override void CommandAddOffset(ref string Command, long Offset)
-            => Command += " OFFSET " + Offset.ToString();
+            => Command += " LIMIT -1 OFFSET " + Offset.ToString();
 
         /// <summary>
         /// SQLite's two-argument form is "LIMIT offset, count", so the offset comes first, e.g.

@@ -83,7 +83,7 @@ namespace zaldarel {
 				for (var i = type; i != null; i = i.BaseType) {
 					foreach (var j in i.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static)) {
 						if (j.GetCustomAttribute<Deserialize>() == null) continue;
-						var DeserializeDelagate = zaldarel.Expression.Expression.MakeDelagate<Func<IEnumerable<(string k, object v)>, object>>(j);
+						var DeserializeDelagate = global::zaldarel.Expression.Expression.MakeDelagate<Func<IEnumerable<(string k, object v)>, object>>(j);
 						if (DeserializeDelagate == null) throw new Exception("zaldarel Serialize By Dictionary Deserialize Cannot MakeDelagate");
 						Info.Add(type, (System.Math.Min(SubClassPriority, MemberPriority), DeserializeDelagate));
 						return Info[type].Priority;
@@ -96,7 +96,7 @@ namespace zaldarel {
 				throw new Exception("zaldarel Serialize By Dictionary Did Not Declare Deserialize");
 			}
 			
-			IEnumerable<(object k, Type v)> ICustomSerializeAsArray.Serialize(object o, Type type) {
+			IEnumerable<(object v, Type type)> ICustomSerializeAsArray.Serialize(object o, Type type) {
 				foreach (var i in (o as ISerializeAsDictionary).Serialize) yield return (i, i.GetType());
 			}
 			
@@ -364,7 +364,7 @@ namespace zaldarel {
 					// Walks from the root base class down; each level is inserted at the front of
 					// all, so the final order runs from the most derived type's members back to
 					// the root.
-					foreach (var i in ((IEnumerable<Type>)types).Reversed()) {
+					foreach (var i in ((IEnumerable<Type>)types).Reverse()) {
 						bool HadAttribute = false;
 						var lst = new List<MemberInfo>();
 						foreach (var j in i.GetMembers(reflection)) {

@@ -4,8 +4,8 @@ using System.Linq;
 
 namespace zaldarel
 {
-    using zaldarel.Geometry;
-    using zaldarel.Num;
+    using global::zaldarel.Geometry;
+    using global::zaldarel.Num;
     using static Num.Extension;
 
     /// <summary>
@@ -48,20 +48,19 @@ namespace zaldarel
         /// </summary>
         public int VoxelIndex(int x, int y, int z)
         {
-            // Uses the untiled formula, so Tiling has no effect on this access.
-            var i = Element[x + y * Size.x + z * Size.x * Size.y];
+            var i = Element[Index(x, y, z)];
             if (i == -1) return 0; else return i;
         }
         public new T this[int x, int y, int z]
         {
             get
             {
-                var i = Element[x + y * Size.x + z * Size.x * Size.y];
+                var i = Element[Index(x, y, z)];
                 if (i == -1) return default; else return PSample[i];
             }
             set
             {
-                var i = x + y * Size.x + z * Size.x * Size.y;
+                var i = Index(x, y, z);
                 // Stores the sample's index as returned by IndexOf; the sample store decides what
                 // happens for a value not yet present.
                 Element[i] = PSample.IndexOf(value);
@@ -86,17 +85,16 @@ namespace zaldarel
             var removeSamples = new HashSet<int>();
             foreach (var p in pos)
             {
-                var i = p.x + p.y * Size.x + p.z * Size.x * Size.y;
+                var i = Index(p);
                 if (removeSample)
                     removeSamples.TryAdd(Element[i]);
                 Element[i] = s;
             }
             // Without removal the set is always empty, since nothing was added to it.
             if (!removeSample) return removeSamples;
+            removeSamples.Remove(-1);
             foreach (var r in removeSamples.ToArray())
             {
-                // -1 is the empty marker, not a sample, so it is never checked or removed.
-                if (r == -1) continue;
                 foreach (var e in Element)
                     if (e == r)
                     {
@@ -111,11 +109,11 @@ namespace zaldarel
         {
             Extension.Set(this, PSample, Operator, Pos, EmptyAsRemove, true);
         }
-        public new IEnumerator<(Vector<int> pos, T element)> GetEnumerator() => Extension.Range<T>(this).GetEnumerator();
+        public new IEnumerator<(Vector<int> pos, T value)> GetEnumerator() => Extension.Range<T>(this).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-        public new IEnumerable<(Vector<int> pos, T element)> Range(in Vector<int> Min, in Vector<int> Max) => Extension.Range<T>(this, Min, Max);
-        public new IEnumerable<(Vector<int> pos, T element)> Face(byte Axis, int Position) => Extension.Face<T>(this, Axis, Position);
-        IEnumerable<(Vector<int> pos, T element)> IMatrix3DInf<T>.Range(in Vector<int> Min, in Vector<int> Max) => Range(Min, Max);
+        public new IEnumerable<(Vector<int> pos, T value)> Range(in Vector<int> Min, in Vector<int> Max) => Extension.Range<T>(this, Min, Max);
+        public new IEnumerable<(Vector<int> pos, T value)> Face(byte Axis, int Position) => Extension.Face<T>(this, Axis, Position);
+        IEnumerable<(Vector<int> pos, T value)> IMatrix3DInf<T>.Range(in Vector<int> Min, in Vector<int> Max) => Range(Min, Max);
         #endregion
     }
 }

@@ -75,6 +75,48 @@ namespace zaldarel
                     (int)rand.Next(2, 4), (float)rand.NextDouble() * 0.4f + 0.4f);
             }
         }
+        /// <summary>
+        /// name is a cache file under the current directory: an existing file is loaded; else a
+        /// size^3 texture of colours (x, y, z = r, g, b in 0..255) is generated from the noise the
+        /// caller just seeded, tiling over size cells, then saved under name and returned.
+        /// octaves, persistence and frequencyFactor shape the fractal noise; contrast scales it.
+        /// </summary>
+        public static StaticVoxelSampled<Vector<int>> GenTexture3DLDR(string name, int size, int octaves, float persistence, int frequencyFactor, float contrast)
+        {
+            byte[] data;
+            if (System.IO.File.Exists(name))
+                data = System.IO.File.ReadAllBytes(name);
+            else
+            {
+                data = new byte[size * size * size * 3];
+                const int basePeriod = 4;
+                float scale = (float)basePeriod / size;
+                System.Threading.Tasks.Parallel.For(0, size, z =>
+                {
+                    for (int y = 0; y < size; y++)
+                        for (int x = 0; x < size; x++)
+                            for (int c = 0; c < 3; c++)
+                            {
+                                // Each channel reads the noise shifted by its own offset, which
+                                // keeps the period.
+                                var n = perlin.Fractal((x + c * size / 3f) * scale, (y + c * size / 5f) * scale, (z + c * size / 7f) * scale, basePeriod, octaves, persistence, frequencyFactor);
+                                data[((z * size + y) * size + x) * 3 + c] = (byte)Math.Round((Math.Clamp(n / contrast, -1f, 1f) + 1) * 127.5f);
+                            }
+                });
+                var directory = System.IO.Path.GetDirectoryName(name);
+                if (!string.IsNullOrEmpty(directory)) System.IO.Directory.CreateDirectory(directory);
+                System.IO.File.WriteAllBytes(name, data);
+            }
+            var tex = new StaticVoxelSampled<Vector<int>>(new Vector<int>(size, size, size), new Matrix3DInf<Vector<int>>.DictionarySample());
+            for (int z = 0; z < size; z++)
+                for (int y = 0; y < size; y++)
+                    for (int x = 0; x < size; x++)
+                    {
+                        var i = ((z * size + y) * size + x) * 3;
+                        tex[x, y, z] = new Vector<int>(data[i], data[i + 1], data[i + 2]);
+                    }
+            return tex;
+        }
         public static StaticVoxelSampled<Vector<int>> GenOrLoadTex3D(int seed, int size)
         {
             string name = string.Format("tex3D/tex3D_{0}", seed);
@@ -87,22 +129,6 @@ namespace zaldarel
                 (int)rand.Next(3, 8), (float)rand.NextDouble() * 0.5f + 0.2f,
                 (int)rand.Next(2, 4), (float)rand.NextDouble() * 0.4f + 0.4f);
             return result;
-        }
-    }
-
-    public static partial class TillingNoiseGenOld
-    {
-
-        public static StaticVoxelSampled<Vector<int>> TestGen(Random rand = null)
-        {
-            rand = rand ?? new Random();
-            StaticVoxelSampled<Vector<int>> vox = null;
-            for (int i = 0; i < 1; i++)
-            {
-                Vector<float> redBase = new Vector<float>((float)rand.NextDouble(), (float)rand.NextDouble(), (float)rand.NextDouble());
-                vox = GenTexture3DLDR(string.Format("tex3D_{0}", i), 64, redBase, (int)rand.Next(5000), (float)rand.NextDouble() / 0.5f, (int)rand.Next(4, 7), (float)rand.NextDouble() / 3 + 0.5f);
-            }
-            return vox;
         }
     }
 }

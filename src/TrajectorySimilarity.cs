@@ -4,8 +4,8 @@ using System.Linq;
 
 namespace zaldarel
 {
-    using zaldarel.AI;
-    using zaldarel.Num;
+    using global::zaldarel.AI;
+    using global::zaldarel.Num;
 
     public static class TrajectorySimilarity
     {

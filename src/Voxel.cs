@@ -1,6 +1,6 @@
 namespace zaldarel
 {
-    using zaldarel.Geometry;
+
     using System.Runtime.CompilerServices;
 
     /// <summary>

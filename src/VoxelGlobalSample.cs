@@ -1,4 +1,6 @@
+using System;
 using zaldarel.Geometry;
+using zaldarel.Num;
 using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,8 +9,8 @@ namespace zaldarel {
     public partial class VoxelGlobalSample<T> : IMatrix3DInf<T> {
         [Serialize] public int ChunkSize;
         /// <summary>
-        /// Chunks hold palette indices, not values. Each cell is resolved through PSample on every
-        /// read.
+        /// Chunks hold palette indices plus one, 0 marking an empty cell. Each cell is resolved
+        /// through PSample on every read.
         /// </summary>
         [Serialize] public Dictionary<Vector<int>, Matrix3D<int>> Chunk;
         /// <summary>
@@ -39,22 +41,22 @@ namespace zaldarel {
             // Matrix3DInf.
             foreach (var item in Chunk)
                 foreach (var j in item.Value.Range())
-                    yield return (item.Key * ChunkSize + j.pos, PSample[j.value]);
+                    yield return (item.Key * ChunkSize + j.pos, PSample[j.value - 1]);
         }
         public IEnumerator<(Vector<int> pos, T value)> GetEnumerator() => Range().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public IEnumerable<(Vector<int> pos, T value)> Range(Vector<int> Min, Vector<int> Max) {
             foreach (var item in BaseChunks(Min, Max))
                 foreach (var j in Chunk[item].Range(BaseBlock(item, Min), BaseBlock(item, Max)))
-                    yield return (item * ChunkSize + j.pos, PSample[j.value]);
+                    yield return (item * ChunkSize + j.pos, PSample[j.value - 1]);
         }
         IEnumerable<(Vector<int> pos, T value)> IMatrix3DInf<T>.Range(in Vector<int> Min, in Vector<int> Max) => Range(Min, Max);
         /// <summary>
-        /// Chunks are picked by Position / ChunkSize on Axis, and the local layer read is Position
-        /// % ChunkSize.
+        /// Chunks are picked by Position / ChunkSize (floored) on Axis, and the local layer read
+        /// is Position mod ChunkSize.
         /// </summary>
         public IEnumerable<(Vector<int> pos, T value)> Face(byte Axis, int Position) {
-            int BlockPos = Position % ChunkSize;
+            int BlockPos = Position.Mod(ChunkSize);
             System.Func<Vector<int>, bool> Judger;
             switch (Axis) {
                 case 0: Judger = blockPos => blockPos.x == BlockPos; break;
@@ -63,10 +65,74 @@ namespace zaldarel {
                 default: throw new System.Exception("不能获取无轴向的面");
             }
             foreach (var item in Chunk)
-                if (item.Key[Axis] == Position / ChunkSize)
+                if (item.Key[Axis] == Position.Divide(ChunkSize))
                     foreach (var j in item.Value.Face(Axis, BlockPos))
-                        yield return (item.Key * ChunkSize + j.pos, PSample[j.value]);
+                        yield return (item.Key * ChunkSize + j.pos, PSample[j.value - 1]);
         }
         void IMatrix3DInf<T>.Set(IMatrix3D<T> Operator, in Vector<int> Pos, bool EmptyAsRemove) => Set(Operator, Pos, EmptyAsRemove);
+        Vector<int> ChunkKey(int x, int y, int z) => new Vector<int>(x.Divide(ChunkSize), y.Divide(ChunkSize), z.Divide(ChunkSize));
+        int Id(int x, int y, int z) {
+            var key = ChunkKey(x, y, z);
+            return Chunk.TryGetValue(key, out var c) ? c[x - key.x * ChunkSize, y - key.y * ChunkSize, z - key.z * ChunkSize] : 0;
+        }
+        void SetId(int x, int y, int z, int id) {
+            var key = ChunkKey(x, y, z);
+            if (!Chunk.TryGetValue(key, out var c)) {
+                if (id == 0) return;
+                Chunk.Add(key, c = new Matrix3D<int>(new Vector<int>(ChunkSize, ChunkSize, ChunkSize), 0, true));
+            }
+            c[x - key.x * ChunkSize, y - key.y * ChunkSize, z - key.z * ChunkSize] = id;
+        }
+        public T this[int x, int y, int z] {
+            get { var id = Id(x, y, z); return id == 0 ? default : PSample[id - 1]; }
+            set => SetId(x, y, z, PSample.IndexOf(value) + 1);
+        }
+        public T this[in Vector<int> pos] {
+            get => this[pos.x, pos.y, pos.z];
+            set => this[pos.x, pos.y, pos.z] = value;
+        }
+        /// <summary>
+        /// Keys of the existing chunks that meet the box Min (inclusive) to Max (exclusive).
+        /// </summary>
+        public IEnumerable<Vector<int>> BaseChunks(Vector<int> Min, Vector<int> Max) {
+            var kMin = ChunkKey(Min.x, Min.y, Min.z);
+            var kMax = ChunkKey(Max.x - 1, Max.y - 1, Max.z - 1);
+            return Chunk.Keys.Where(k => k.x >= kMin.x && k.y >= kMin.y && k.z >= kMin.z && k.x <= kMax.x && k.y <= kMax.y && k.z <= kMax.z).ToArray();
+        }
+        /// <summary>
+        /// pos in the chunk's own coordinates, clamped to 0..ChunkSize per axis.
+        /// </summary>
+        public Vector<int> BaseBlock(Vector<int> chunk, Vector<int> pos) {
+            var l = pos - chunk * ChunkSize;
+            return new Vector<int>(Math.Clamp(l.x, 0, ChunkSize), Math.Clamp(l.y, 0, ChunkSize), Math.Clamp(l.z, 0, ChunkSize));
+        }
+        /// <summary>
+        /// Points every listed cell at item's sample; with removeSample, the palette ids no cell
+        /// references any more are removed from the palette and returned.
+        /// </summary>
+        public HashSet<int> Set(T item, IEnumerable<Vector<int>> pos, bool removeSample = true) {
+            var id = PSample.IndexOf(item) + 1;
+            var old = new HashSet<int>();
+            foreach (var p in pos) {
+                old.Add(Id(p.x, p.y, p.z));
+                SetId(p.x, p.y, p.z, id);
+            }
+            old.Remove(0);
+            old.Remove(id);
+            if (!removeSample) return new HashSet<int>();
+            foreach (var c in Chunk.Values) foreach (var e in c.Element) old.Remove(e);
+            var re = old.Select(i => i - 1).ToHashSet();
+            PSample.Remove(re);
+            return re;
+        }
+        public void Set(IMatrix3D<T> Operator, in Vector<int> Pos, bool EmptyAsRemove = true) {
+            var s = Operator.Size;
+            for (int z = 0; z < s.z; z++)
+                for (int y = 0; y < s.y; y++)
+                    for (int x = 0; x < s.x; x++) {
+                        var v = Operator[x, y, z];
+                        if (!v.IsDefault() || EmptyAsRemove) this[Pos.x + x, Pos.y + y, Pos.z + z] = v;
+                    }
+        }
     }
 }

@@ -16,7 +16,7 @@ namespace zaldarel
     }
     interface ICustomSerializeAsArray : ICustomSerialize
     {
-        IEnumerable<(object, Type)> Serialize(object o, Type type);
+        IEnumerable<(object v, Type type)> Serialize(object o, Type type);
         IEnumerable<Type> DeserializeType(Type type);
         void Deserialize(Type type, ref object o, IEnumerable<object> enumerable);
     }
@@ -28,9 +28,9 @@ namespace zaldarel
     }
     interface ICustomSerializeAsStringDictionary : ICustomSerialize
     {
-        IEnumerable<(string, object, Type)> Serialize(object o, Type type);
+        IEnumerable<(string k, object v, Type type)> Serialize(object o, Type type);
         IEnumerable<Type> DeserializeType(Type type);
-        void Deserialize(Type type, ref object o, IEnumerable<(string, object)> enumerable);
+        void Deserialize(Type type, ref object o, IEnumerable<(string k, object v)> enumerable);
     }
 
     /// <summary>
@@ -45,7 +45,7 @@ namespace zaldarel
     /// <summary>
     /// 2D grid addressed by integer or real coordinates. Real coordinates are read-only.
     /// </summary>
-    public interface IMatrixInf<T> : System.Collections.Generic.IEnumerable<(Geometry2D.Vector<int>, T)>
+    public interface IMatrixInf<T> : System.Collections.Generic.IEnumerable<(Geometry2D.Vector<int> Position, T Value)>
     {
         T this[int x, int y] { get; set; }
         T this[in Geometry2D.Vector<int> pos] { get; set; }
@@ -55,28 +55,28 @@ namespace zaldarel
 
         void Clear();
     }
-    public interface IMatrix<T> : IMatrixInf<T>, System.Collections.Generic.IEnumerable<(Geometry2D.Vector<int>,T)>
+    public interface IMatrix<T> : IMatrixInf<T>
     {
         Geometry2D.Vector<int> Size { get; }
     }
     /// <summary>
     /// 3D grid. Face enumerates the cells of the plane at Position along the axis numbered Axis.
     /// </summary>
-    public interface IMatrix3DInf<T> : System.Collections.Generic.IEnumerable<(Geometry.Vector<int>, T)>
+    public interface IMatrix3DInf<T> : System.Collections.Generic.IEnumerable<(Geometry.Vector<int> pos, T value)>
     {
         T this[int x, int y, int z] { get; set; }
         T this[in Geometry.Vector<int> pos] { get; set; }
         T this[double x, double y, double z] { get; }
         T this[in Geometry.Vector<double> pos] { get; }
-        System.Collections.Generic.IEnumerable<(Geometry.Vector<int>, T)> Range(in Geometry.Vector<int> Min, in Geometry.Vector<int> Max);
+        System.Collections.Generic.IEnumerable<(Geometry.Vector<int> pos, T value)> Range(in Geometry.Vector<int> Min, in Geometry.Vector<int> Max);
 
         void Clear();
         System.Collections.Generic.HashSet<int> Set(T item, System.Collections.Generic.IEnumerable<Geometry.Vector<int>> pos, bool removeSample = true);
         void Set(IMatrix3D<T> Operator, in Geometry.Vector<int> Pos, bool EmptyAsRemove = true);
-        System.Collections.Generic.IEnumerable<(Geometry.Vector<int>, T)> Face(Byte Axis, int Position);
+        System.Collections.Generic.IEnumerable<(Geometry.Vector<int> pos, T value)> Face(Byte Axis, int Position);
 
     }
-    public interface IMatrix3D<T> : IMatrix3DInf<T>, System.Collections.Generic.IEnumerable<(Geometry.Vector<int>, T)>
+    public interface IMatrix3D<T> : IMatrix3DInf<T>
     {
         Geometry.Vector<int> Size { get; }
     }
@@ -91,6 +91,10 @@ namespace zaldarel
     {
         T Serialize { get; }
     }
+    public interface ISerializeAsArray<T> : ISerializeAsType<IEnumerable<T>> { }
+    public interface ISerializeAsDictionary<TKey, TValue> : ISerializeAsArray<(TKey, TValue)> { }
+    public interface ISerializeAsDictionary<TValue> : ISerializeAsDictionary<string, TValue> { }
+    public interface ISerializeAsDictionary : ISerializeAsDictionary<object> { }
 }
 namespace zaldarel.Game
 {
@@ -123,7 +127,7 @@ namespace zaldarel.Geometry
     public interface IMesh<T> where T : IComparable<T>
     {
         Vector<T>[] Vertex { get; }
-        (int, int, int)[] TriangleVertex { get; }
+        (int x, int y, int z)[] TriangleVertex { get; }
         Triangle<T>[] Triangle { get; }
         int Count { get; }
         T Volume { get; }
@@ -168,19 +172,21 @@ namespace zaldarel.Stream
     {
         void Write(T value);
     }
+    public interface IStreamReader<T> : IEnumerator<T> { }
 }
 
 namespace zaldarel.Serialization
 {
     public interface IMember
     {
-        [zaldarel.Serialize]
+        [global::zaldarel.Serialize]
         Type Type { get; set; }
-        [zaldarel.Serialize]
+        [global::zaldarel.Serialize]
         string Name { get; set; }
         object Get(in object o);
         void Set(in object o, object v);
     }
+    public interface ISerializeAs { }
     public interface ISerializerGenerator
     {
         (int, ISerializeAs) Generate(Type type);

@@ -5,8 +5,8 @@ using System.Linq;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Collections;
-using zaldarel.Geometry2D;
-using zaldarel.Num;
+using global::zaldarel.Geometry2D;
+using global::zaldarel.Num;
 
 #region Matrix
 public class Matrix<T> : IMatrix<T>
@@ -42,14 +42,11 @@ public class Matrix<T> : IMatrix<T>
         Parallel.For(min.x, max.x, (x) => { for (int y = min.y; y < max.y; y++) this[x, y]=v ; });
     }
     public IEnumerable<(Vector<int>, T)> Range(Vector<int> Min,Vector<int> Max) {
-        if(Tiling)
-            foreach (var pos in Min.Range(null, Max - 1))
-                yield return (pos, this[pos.x % Size.x, pos.y % Size.y]);
-        else
-            foreach (var pos in Min.Range(null, Max - 1))
-                yield return (pos, this[pos.x, pos.y]);
+        for (int y = Min.y; y < Max.y; y++)
+            for (int x = Min.x; x < Max.x; x++)
+                yield return (new Vector<int>(x, y), this[x, y]);
     }
-    public IEnumerator<(Vector<int> Position, T Value)> GetEnumerator() { foreach (var pos in new Vector<int>(0, 0).Range(null, Size - 1)) yield return (pos, this[pos]); }
+    public IEnumerator<(Vector<int> Position, T Value)> GetEnumerator() { for (int y = 0; y < Size.y; y++) for (int x = 0; x < Size.x; x++) yield return (new Vector<int>(x, y), this[x, y]); }
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 #endregion
@@ -68,15 +65,32 @@ public class MatrixInf<T> : IMatrixInf<T>
     public T this[double x, double y] => this.ElementAt(x, y);
     public T this[in Vector<double> pos] => this[pos.x, pos.y];
     /// <summary>
-    /// Chunk keys are added directly to local positions, so the keys are taken to be already scaled
-    /// to world coordinates.
+    /// Chunk keys are chunk coordinates: world position is key times ChunkSize plus the local
+    /// position. Only non-default cells are yielded.
     /// </summary>
-    public IEnumerable<(Vector<int>, T)> Range() { foreach (var chunk in Chunk) foreach (var (Position, Value) in chunk.Value) yield return (Position + chunk.Key, Value); } public IEnumerator<(Vector<int> Position, T Value)> GetEnumerator() => Range().GetEnumerator(); IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    public IEnumerable<(Vector<int>, T)> Range() { foreach (var chunk in Chunk) foreach (var (Position, Value) in chunk.Value) if (!Value.IsDefault()) yield return (Position + chunk.Key * ChunkSize, Value); } public IEnumerator<(Vector<int> Position, T Value)> GetEnumerator() => Range().GetEnumerator(); IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     /// <summary>
-    /// NumDivision maps Min and Max to the chunk coordinates that cover them, and chunks absent
-    /// from the dictionary are skipped rather than created.
+    /// Max is exclusive. Min and Max map to the chunk coordinates that cover them, and chunks
+    /// absent from the dictionary are skipped rather than created.
     /// </summary>
-    public IEnumerable<(Vector<int>, T)> Range(Vector<int> Min, Vector<int> Max) { var P1 = Min.NumDivision(ChunkSize); var P2 = Max.NumDivision(ChunkSize); foreach (var chunkPos in P1.Range(null, P2)) if (Chunk.TryGetValue(chunkPos, out var mat)) foreach (var pos in (Min - chunkPos * ChunkSize).Range(new Vector<int>(0, 0), new Vector<int>(ChunkSize, ChunkSize) - 1, OffSet: chunkPos * ChunkSize)) yield return (pos, mat[pos - chunkPos * ChunkSize]); }
+    public IEnumerable<(Vector<int>, T)> Range(Vector<int> Min, Vector<int> Max) {
+        for (int cy = Min.y.Divide(ChunkSize); cy <= (Max.y - 1).Divide(ChunkSize); cy++)
+            for (int cx = Min.x.Divide(ChunkSize); cx <= (Max.x - 1).Divide(ChunkSize); cx++)
+                if (Chunk.TryGetValue(new Vector<int>(cx, cy), out var mat))
+                    foreach (var (Position, Value) in mat) {
+                        var pos = Position + new Vector<int>(cx, cy) * ChunkSize;
+                        if (!Value.IsDefault() && pos.x >= Min.x && pos.y >= Min.y && pos.x < Max.x && pos.y < Max.y) yield return (pos, Value);
+                    }
+    }
+    public T this[int x, int y] {
+        get { var key = new Vector<int>(x.Divide(ChunkSize), y.Divide(ChunkSize)); return Chunk.TryGetValue(key, out var c) ? c[x - key.x * ChunkSize, y - key.y * ChunkSize] : default; }
+        set {
+            var key = new Vector<int>(x.Divide(ChunkSize), y.Divide(ChunkSize));
+            if (!Chunk.TryGetValue(key, out var c)) { if (value.IsDefault()) return; Chunk.Add(key, c = NewChunk); }
+            c[x - key.x * ChunkSize, y - key.y * ChunkSize] = value;
+        }
+    }
+    public T this[in Vector<int> pos] { get => this[pos.x, pos.y]; set => this[pos.x, pos.y] = value; }
     IEnumerable<(Vector<int>, T)> IMatrixInf<T>.Range(Vector<int> Min, Vector<int> Max) => Range(Min, Max);
 }
 #endregion
@@ -105,9 +119,8 @@ public class Matrix : Matrix<float>
         // Element (x, y) is stored at x + y * Size.x, so Size.x counts columns and Size.y counts
         // rows; A may multiply B only when A's column count equals B's row count.
         if (a.Size.x != b.Size.y) throw new Exception("zaldarel FMatrix 当矩阵A的列数（column）等于矩阵B的行数（row）时，A与B可以相乘");
-        // The product takes b's size, so it has b's column count and a's row count only when a is
-        // square.
-        var c = new Matrix(b.Size);
+        // The product has b's column count and a's row count.
+        var c = new Matrix(new Vector<int>(b.Size.x, a.Size.y));
         for (int i = 0; i < c.Size.x; i++)
             for (int j = 0; j < c.Size.y; j++)
                 for (int k = 0; k < a.Size.x; k++)
@@ -122,26 +135,24 @@ public class Matrix : Matrix<float>
     /// </summary>
     public static Matrix operator /(Matrix a,float b) => a * (1 / b);
     /// <summary>
-    /// The result keeps this matrix's size rather than swapping width and height, so only square
-    /// matrices transpose fully.
+    /// The result swaps width and height.
     /// </summary>
-    public Matrix T { get { var newMat = new Matrix(Size); for (int i = 0; i < Size.x; i++) for (int j = 0; j < Size.y; j++) newMat[j, i] = this[i, j]; return newMat; } }
+    public Matrix T { get { var newMat = new Matrix(new Vector<int>(Size.y, Size.x)); for (int i = 0; i < Size.x; i++) for (int j = 0; j < Size.y; j++) newMat[j, i] = this[i, j]; return newMat; } }
     public float trace { get { if (Size.x != Size.y) throw new Exception("zaldarel FMatrix 非实对称矩阵"); float value = 0; for (int k = 0; k < Size.x; k++) value += this[k, k]; return value; } }
     /// <summary>
-    /// This sums wrapped diagonals and subtracts wrapped anti-diagonals, relying on tiling indices
-    /// so that i + j and i - j fold back into range; for a 2x2 matrix it gives m[0,0]*m[1,1] -
+    /// Gaussian elimination with row pivoting; for a 2x2 matrix it gives m[0,0]*m[1,1] -
     /// m[1,0]*m[0,1].
     /// </summary>
-    public float det { get { if (Size.x != Size.y) throw new Exception("zaldarel FMatrix 非实对称矩阵"); float value = 0; for (int i = 0; i < Size.x; i++) { float v = 1; for (int j = 0; j < Size.x; j++) v *= this[i + j, j]; value += v; } for (int i = 0; i < Size.x; i++) { float v = 1; for (int j = 0; j < Size.x; j++) v *= this[i - j, j]; value -= v; } return value; } }
+    public float det { get { if (Size.x != Size.y) throw new Exception("zaldarel FMatrix 非实对称矩阵"); int n = Size.x; var m = new Matrix(this); float value = 1; for (int k = 0; k < n; k++) { int p = k; for (int i = k + 1; i < n; i++) if (Math.Abs(m[k, i]) > Math.Abs(m[k, p])) p = i; if (m[k, p] == 0) return 0; if (p != k) { var r = m.GetRow(p); m.SetRow(p, m.GetRow(k)); m.SetRow(k, r); value = -value; } value *= m[k, k]; for (int i = k + 1; i < n; i++) { var f = m[k, i] / m[k, k]; for (int j = k; j < n; j++) m[j, i] -= f * m[j, k]; } } return value; } }
     public Matrix Inverse
     {
         get
         {
             if (Size.x != Size.y) throw new Exception("zaldarel FMatrix 非实对称矩阵"); int n = Size.x;
-            Matrix augmat = new Matrix(this);
-            // This inverts in place, pivoting on each diagonal entry in turn with no row swaps, so
-            // a zero pivot yields infinities or NaN rather than an exception.
-            for (int k = 0; k < n; k++) { for (int i = 0; i < n; i++) { if (i != k) augmat.Element[i * n + k] = -augmat.Element[i * n + k] / augmat.Element[k * n + k]; } augmat.Element[k * n + k] = 1f / augmat.Element[k * n + k]; for (int i = 0; i < n; i++) { if (i != k) { for (int j = 0; j < n; j++) if (j != k) augmat.Element[i * n + j] += augmat.Element[k * n + j] * augmat.Element[i * n + k]; } } for (int j = 0; j < n; j++) { if (j != k) augmat.Element[k * n + j] *= augmat.Element[k * n + k]; } }
+            Matrix m = new Matrix(this), augmat = Identity(n);
+            // Gauss-Jordan with row pivoting; a singular matrix yields infinities or NaN rather
+            // than an exception.
+            for (int k = 0; k < n; k++) { int p = k; for (int i = k + 1; i < n; i++) if (Math.Abs(m[k, i]) > Math.Abs(m[k, p])) p = i; if (p != k) { var r = m.GetRow(p); m.SetRow(p, m.GetRow(k)); m.SetRow(k, r); r = augmat.GetRow(p); augmat.SetRow(p, augmat.GetRow(k)); augmat.SetRow(k, r); } var d = m[k, k]; for (int j = 0; j < n; j++) { m[j, k] /= d; augmat[j, k] /= d; } for (int i = 0; i < n; i++) if (i != k) { var f = m[k, i]; for (int j = 0; j < n; j++) { m[j, i] -= f * m[j, k]; augmat[j, i] -= f * augmat[j, k]; } } }
             return augmat;
         }
     }
@@ -155,8 +166,9 @@ public class Matrix : Matrix<float>
 
         // Skipping ignoreExtremum values at each end lets outliers clamp to min or max instead of
         // stretching the scale; with 0, the true minimum and maximum are used.
-        var minC = Element.Min(ignoreExtremum + 1).Last();
-        var maxC = Element.Max(ignoreExtremum + 1).First();
+        var sorted = Element.OrderBy(v => v).ToArray();
+        var minC = sorted[ignoreExtremum];
+        var maxC = sorted[sorted.Length - 1 - ignoreExtremum];
         var minMaxCurrDiff = maxC - minC;
 
         if (minMaxCurrDiff == 0) return new Matrix(Size);

@@ -309,8 +309,8 @@ namespace zaldarel
             // Floating values go through the rounded conversion rather than an exact binary one.
             Cast<double, Fraction>.To = (a) => Fraction.FromDoubleRounded(a);
             Cast<float, Fraction>.To = (a) => Fraction.FromDoubleRounded(a);
-            Cast<ushort, Fraction>.To = (a) => (Fraction)a;
-            Cast<short, Fraction>.To = (a) => (Fraction)a;
+            Cast<ushort, Fraction>.To = (a) => (Fraction)(int)a;
+            Cast<short, Fraction>.To = (a) => (Fraction)(int)a;
             Cast<uint, Fraction>.To = (a) => (Fraction)a;
             Cast<int, Fraction>.To = (a) => (Fraction)a;
             Cast<ulong, Fraction>.To = (a) => (Fraction)a;

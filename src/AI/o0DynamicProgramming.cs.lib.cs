@@ -182,7 +182,7 @@ namespace zaldarel.AI
             /// </summary>
             public void Search(int StateCheckLimit)
             {
-                var queue = new zaldarel.AI.DynamicProgramming.PriorityQueue<State, float>();
+                var queue = new global::zaldarel.AI.DynamicProgramming.PriorityQueue<State, float>();
 
                 var state = problem.GetStartState();
                 queue.Push(state, 0.0f);
@@ -285,7 +285,7 @@ namespace zaldarel.AI
 
             public void Search(int StateCheckLimit)
             {
-                var queue = new zaldarel.AI.DynamicProgramming.PriorityQueue<State, float>();
+                var queue = new global::zaldarel.AI.DynamicProgramming.PriorityQueue<State, float>();
                 var state = problem.GetStartState();
                 queue.Push(state, 0.0f);
                 pathTree = new Dictionary<string, (State,float)>();

@@ -32,7 +32,7 @@ namespace CALRAREX
         public T Predict<T>(float x) where T : System.Collections.Generic.IEnumerable<float> 
         {
             var vals = new float[Models.Count];
-            foreach (var i in Models.Index())
+            for (int i = 0; i < Models.Count; i++)
                 vals[i] = (float)Models[i].Predict(x);
             // T needs a public constructor taking one float[] that holds one value per fitted
             // component, in fit order.
@@ -41,7 +41,7 @@ namespace CALRAREX
         public T Predict<T>(double x) where T : System.Collections.Generic.IEnumerable<double>
         {
             var vals = new double[Models.Count];
-            foreach (var i in Models.Index())
+            for (int i = 0; i < Models.Count; i++)
                 vals[i] = Models[i].Predict(x);
             return (T)Activator.CreateInstance(typeof(T), vals);
         }

@@ -546,8 +546,7 @@ namespace zaldarel.Expression
         }
 
         /// <summary>
-        /// PropertyInfo goes to the generic MemberInfo overload again, not to MakeDelagateGet or
-        /// MakeDelagateSet.
+        /// A PropertyInfo gives its getter for a Func delegate and its setter for an Action.
         /// </summary>
         public static TDelagate MakeDelagate<TDelagate>(this MemberInfo memberInfo, params Type[] targetCallTypes)
             where TDelagate : Delegate
@@ -556,7 +555,9 @@ namespace zaldarel.Expression
                 return method.MakeDelagate<TDelagate>(targetCallTypes);
 
             if (memberInfo is PropertyInfo property)
-                return property.MakeDelagate<TDelagate>(targetCallTypes);
+                return Reflection.Type<TDelagate>() == Reflection.DelagateType.Action
+                    ? property.MakeDelagateSet<TDelagate>(targetCallTypes)
+                    : property.MakeDelagateGet<TDelagate>(targetCallTypes);
 
             if (memberInfo is ConstructorInfo ctor)
                 return ctor.MakeDelagate<TDelagate>(targetCallTypes);
@@ -564,6 +565,35 @@ namespace zaldarel.Expression
             if (memberInfo is FieldInfo field)
                 return field.MakeDelagate<TDelagate>(targetCallTypes);
 
+            return null;
+        }
+
+        /// <summary>
+        /// Searches the generic arguments of TDelagate (each replaced by the target type at its
+        /// position, if given) for public members of kind memberType, static or instance, named
+        /// MemberName and passing NameFilter (each if given), special-named if SpecialNameCheck;
+        /// returns the first one that builds into the delegate, else null.
+        /// </summary>
+        public static TDelagate MakeDelagate<TDelagate>(MemberTypes memberType, bool Static = false, string MemberName = null, Func<string, bool> NameFilter = null, bool SpecialNameCheck = false, params Type[] targetCallTypes)
+            where TDelagate : Delegate
+        {
+            targetCallTypes ??= new Type[0];
+            var types = typeof(TDelagate).GetGenericArguments().Select((t, i) => i < targetCallTypes.Length && targetCallTypes[i] != null ? targetCallTypes[i] : t).Distinct();
+            var flags = BindingFlags.Public | (Static ? BindingFlags.Static : BindingFlags.Instance);
+            foreach (var type in types)
+                foreach (var member in type.GetMembers(flags))
+                {
+                    if (member.MemberType != memberType) continue;
+                    if (MemberName != null && member.Name != MemberName) continue;
+                    if (NameFilter != null && !NameFilter(member.Name)) continue;
+                    if (SpecialNameCheck && !(member is MethodBase m && m.IsSpecialName)) continue;
+                    try
+                    {
+                        var d = member.MakeDelagate<TDelagate>(targetCallTypes);
+                        if (d != null) return d;
+                    }
+                    catch (Exception) { }
+                }
             return null;
         }
     }

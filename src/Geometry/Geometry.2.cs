@@ -2,12 +2,31 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using zaldarel.Num;
-using zaldarel.Text;
 
 namespace zaldarel.Geometry
 {
-    public static class Geometry
+    public static partial class Geometry
     {
+        /// <summary>
+        /// (B-A)x(C-A) is the zero vector.
+        /// </summary>
+        public static bool IsCollinear<T>(this in Vector<T> A, in Vector<T> B, in Vector<T> C) where T : IComparable<T>
+            => (B - A).Cross(C - A) == Vector<T>.Zero;
+        /// <summary>
+        /// Newell normal: the sum of v[i] x v[i+1] round the loop, twice the area long.
+        /// </summary>
+        public static Vector<T> NewellNormal<T>(this IEnumerable<Vector<T>> vertex) where T : IComparable<T>
+        {
+            var v = vertex.ToArray();
+            var n = Vector<T>.Zero;
+            for (int i = 0; i < v.Length; i++) n += v[i].Cross(v[(i + 1) % v.Length]);
+            return n;
+        }
+        /// <summary>
+        /// Squared area of the loop: |Newell normal|^2 / 4.
+        /// </summary>
+        public static T AreaSquared<T>(this IEnumerable<Vector<T>> vertex) where T : IComparable<T>
+            => vertex.NewellNormal().LengthSquared.Multiply(0.25);
         /// <summary>
         /// Six times the signed volume of tetrahedron ABCD, as the 3x3 determinant of A-B, A-C and
         /// A-D. Its sign tells which side of plane BCD point A is on, and zero means all four
@@ -69,7 +88,17 @@ namespace zaldarel.Geometry
         public Vector<T> Normal => NormalNonNormalized.Normalized;
 
 
-        public Polygon(Vector<T>[] vertex, IPolygon<T>[] hole)
+        /// <summary>
+        /// Stores the vertices and sets the normal to their Newell normal; null gives an empty
+        /// polygon.
+        /// </summary>
+        protected void Assign(IEnumerable<Vector<T>> vertex)
+        {
+            _Vertex = vertex?.ToArray() ?? new Vector<T>[0];
+            _NormalNonNormalized = _Vertex.NewellNormal();
+        }
+
+        public Polygon(Vector<T>[] vertex, IPolygon<T>[] hole = null)
         {
             Assign(vertex);
             _Hole = hole?.ToList() ?? new List<IPolygon<T>>();
@@ -281,6 +310,28 @@ namespace zaldarel.Geometry
                     set.AddRange(unkonws);
                 }
 
+                return set;
+            }
+
+            /// <summary>
+            /// Splits the outline at every position it passes twice into simple loops; loops of
+            /// fewer than three vertices are dropped.
+            /// </summary>
+            public HashSet<MultiHolePolygon> SplitSelf()
+            {
+                var set = new HashSet<MultiHolePolygon>();
+                var stack = new List<Vector<T>>();
+                foreach (var v in Vertex ?? new Vector<T>[0])
+                {
+                    var i = stack.IndexOf(v);
+                    if (i >= 0)
+                    {
+                        if (stack.Count - i >= 3) set.Add(new MultiHolePolygon(stack.GetRange(i, stack.Count - i), outSide));
+                        stack.RemoveRange(i, stack.Count - i);
+                    }
+                    stack.Add(v);
+                }
+                if (stack.Count >= 3) set.Add(new MultiHolePolygon(stack, outSide));
                 return set;
             }
 
@@ -527,6 +578,51 @@ namespace zaldarel.Geometry
         #endregion
 
         #region Triangulate
+        /// <summary>
+        /// cur's cyclic neighbours in list; a negative result for a convex corner with no other
+        /// outline vertex inside or on (prev, cur, next), 2 for a degenerate corner, else 0.
+        /// </summary>
+        protected int UpdateVertexStatus(VertexRef cur, List<VertexRef> list, out VertexRef prev, out VertexRef next)
+        {
+            var index = list.IndexOf(cur);
+            prev = list[(index - 1 + list.Count) % list.Count];
+            next = list[(index + 1) % list.Count];
+            var turn = _NormalNonNormalized.Dot((cur.vertex - prev.vertex).Cross(next.vertex - cur.vertex)).CompareTo(Num<T>.Zero);
+            if (prev.vertex.IsCollinear(cur.vertex, next.vertex)) return 2;
+            cur.isConvexity = turn > 0;
+            if (turn <= 0) return 0;
+            foreach (var v in list)
+            {
+                if (v.vertex == prev.vertex || v.vertex == cur.vertex || v.vertex == next.vertex) continue;
+                if (v.vertex.IsInTriangle(prev.vertex, cur.vertex, next.vertex, _NormalNonNormalized) >= 0) return 0;
+            }
+            return -1;
+        }
+        /// <summary>
+        /// The ear test of GetTriangles: 2 for a degenerate corner, 1 for an ear, else 0. When a
+        /// vertex of a hole not yet spliced lies in the candidate ear, the hole nearest to cur is
+        /// paired with cur for splicing and 0 is returned.
+        /// </summary>
+        protected int UpdateVertexStatus(VertexRef cur, List<VertexRef> list, Dictionary<IPolygon<T>, List<VertexRef>> holes, Dictionary<IPolygon<T>, (VertexRef, VertexRef)> pair)
+        {
+            var result = UpdateVertexStatus(cur, list, out var prev, out var next);
+            if (result >= 0) return result;
+            (IPolygon<T> hole, VertexRef v, T d)? best = null;
+            foreach (var kv in holes)
+            {
+                if (pair.ContainsKey(kv.Key)) continue;
+                foreach (var h in kv.Value)
+                    if (h.vertex.IsInTriangle(prev.vertex, cur.vertex, next.vertex, _NormalNonNormalized) >= 0)
+                    {
+                        var d = (h.vertex - cur.vertex).LengthSquared;
+                        if (best == null || d.CompareTo(best.Value.d) < 0) best = (kv.Key, h, d);
+                    }
+            }
+            if (best == null) return 1;
+            pair[best.Value.hole] = (cur, best.Value.v);
+            return 0;
+        }
+
         protected Triangle<T>[] GetTriangles()
         {
             var list = new List<VertexRef>();

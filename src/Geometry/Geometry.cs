@@ -73,4 +73,15 @@ namespace zaldarel.Geometry
            a is null ? b is null : a.Equals(b);
         public static bool operator !=(Geometry<TGeometry, T> a, Geometry<TGeometry, T> b) => !(a == b);
     }
+    /// <summary>
+    /// Result of an intersection: a Vector&lt;T&gt; or a Line&lt;T&gt;.
+    /// </summary>
+    public interface IIntersection { }
+    /// <summary>
+    /// Side of a plane, as the int that Vector.IsOn returns.
+    /// </summary>
+    public static class PlaneSide
+    {
+        public const int Negative = -1, Center = 0, Positive = 1;
+    }
 }

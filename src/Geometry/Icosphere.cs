@@ -64,6 +64,51 @@ namespace zaldarel.Geometry
 		}
 
 		/// <summary>
+		/// A unit-sphere position scaled by radius, then by EllipsoidFactor per axis.
+		/// </summary>
+		private Vector<T> Scaled(in Vector<T> unit) => unit * radius * EllipsoidFactor;
+		/// <summary>
+		/// 12 base vertices on the sphere, then each level splits every face into four; the
+		/// midpoints are cached by their unordered end pair so neighbours share them.
+		/// </summary>
+		private void Create(int recursionLevel)
+		{
+			var unit = new List<Vector<T>>();
+			var t = ((1 + Math.Sqrt(5)) / 2).To<double, T>();
+			var one = Num<T>.One;
+			var zero = Num<T>.Zero;
+			foreach (var v in new Vector<T>[] {
+				new(one.Negative(), t, zero), new(one, t, zero), new(one.Negative(), t.Negative(), zero), new(one, t.Negative(), zero),
+				new(zero, one.Negative(), t), new(zero, one, t), new(zero, one.Negative(), t.Negative()), new(zero, one, t.Negative()),
+				new(t, zero, one.Negative()), new(t, zero, one), new(t.Negative(), zero, one.Negative()), new(t.Negative(), zero, one) })
+				unit.Add(v.Normalized);
+			foreach (var v in unit) vertices.Add(Scaled(v));
+			faces = GetBaseFaces();
+			int Middle(int a, int b)
+			{
+				var key = a < b ? (a, b) : (b, a);
+				if (middlePointIndexBuffer.TryGetValue(key, out var i)) return i;
+				unit.Add(((unit[a] + unit[b]) * 0.5).Normalized);
+				vertices.Add(Scaled(unit[unit.Count - 1]));
+				middlePointIndexBuffer.Add(key, i = vertices.Count - 1);
+				return i;
+			}
+			for (int level = 0; level < recursionLevel; level++)
+			{
+				var next = new List<int[]>();
+				foreach (var f in faces)
+				{
+					int ab = Middle(f[0], f[1]), bc = Middle(f[1], f[2]), ca = Middle(f[2], f[0]);
+					next.Add(new[] { f[0], ab, ca });
+					next.Add(new[] { f[1], bc, ab });
+					next.Add(new[] { f[2], ca, bc });
+					next.Add(new[] { ab, bc, ca });
+				}
+				faces = next;
+			}
+		}
+
+		/// <summary>
 		/// Twenty triangles over twelve base vertex indices; every index used here must exist in
 		/// vertices before the Mesh getter runs.
 		/// </summary>

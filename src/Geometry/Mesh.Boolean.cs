@@ -218,8 +218,10 @@ namespace zaldarel.Geometry
             /// <summary>
             /// The input must already be ordered with the largest polygon first, as
             /// CombineInSamePlane and ZlmCombine do. Lists of 0 or 1 polygons are returned
-            /// unchanged. This method changes the list it is given, removing entries, and may also
-            /// edit Hole lists.
+            /// unchanged. Polygons sharing an edge run in opposite directions form one group, and
+            /// each group comes back as one polygon: the border loop of largest area is its
+            /// outline; the other border loops and every hole of its members are its holes. A
+            /// polygon sharing no edge comes back unchanged.
             /// </summary>
             public static List<IPolygon<T>> CombineOrderedPolygonInSamePlane(List<IPolygon<T>> polygons)
             {
@@ -228,189 +230,83 @@ namespace zaldarel.Geometry
                     return polygons;
                 }
 
-                // This maps each vertex position to every polygon or hole that uses it, together
-                // with the vertex index there. A polygon that repeats a vertex would make Add
-                // throw on the duplicate key.
+                // Each vertex position maps to every polygon that uses it, with its index there.
                 var hash = new Dictionary<Vector<T>, Dictionary<IPolygon<T>, int>>();
-                var polygonSet = new HashSet<IPolygon<T>>();
-
-                void addToHash(IPolygon<T> polygon)
-                {
-                    foreach (var i in polygon.Index())
+                foreach (var polygon in polygons)
+                    for (int i = 0; i < polygon.Count; i++)
                     {
-                        var v = polygon[i];
-                        // The first owner of a vertex creates the inner dictionary, and later
-                        // owners are added to it.
-                        if (!hash.TryAdd(v, () => new Dictionary<IPolygon<T>, int> { { polygon, i } }))
-                        {
-                            hash[v].Add(polygon, i);
-                        }
+                        if (!hash.TryGetValue(polygon[i], out var at)) hash.Add(polygon[i], at = new Dictionary<IPolygon<T>, int>());
+                        if (!at.TryAdd(polygon, i)) throw new Exception("zaldarel Polygon Not Simplified");
                     }
+
+                // Edge P[i] -> P[i+1] is shared with Q when Q runs the same two vertices the other
+                // way; the answer is Q and its index of P[i].
+                (IPolygon<T> Q, int index)? Shared(IPolygon<T> P, int i)
+                {
+                    var from = hash[P[i]];
+                    var to = hash[P[(i + 1) % P.Count]];
+                    foreach (var (Q, qi) in from)
+                        if (Q != P && to.TryGetValue(Q, out var qj) && (qi - qj == 1 || qi - qj == 1 - Q.Count))
+                            return (Q, qi);
+                    return null;
+                }
+                // Crosses shared edges around vertex P[i] until the edge leaving it is unshared.
+                (IPolygon<T> P, int index) Chain(IPolygon<T> P, int i)
+                {
+                    i %= P.Count;
+                    for (int guard = 0; guard <= polygons.Count; guard++)
+                    {
+                        var s = Shared(P, i);
+                        if (s == null) return (P, i);
+                        (P, i) = s.Value;
+                    }
+                    throw new Exception("zaldarel Polygon Combine Chain Not Closed");
                 }
 
-                foreach (var i in polygons)
+                var result = new List<IPolygon<T>>();
+                var taken = new HashSet<IPolygon<T>>();
+                foreach (var first in polygons)
                 {
-                    var j = i;
-                    polygonSet.Add(j);
-                    addToHash(j);
-                    // Holes are indexed too, so a shared vertex can also link a polygon to a hole.
-                    foreach (var k in j.Hole)
-                    {
-                        addToHash(k);
-                    }
-                }
-
-                (IPolygon<T> ThisPolygon, int ThisIndex) compareHash(IPolygon<T> polygon,
-                    Dictionary<IPolygon<T>, int> FullPolygon, Dictionary<IPolygon<T>, int> HolePolygon)
-                {
-                    var f = FullPolygon.ToList();
-                    var h = HolePolygon.ToList();
-                    f.AddRange(h);
-                    // The comparer returns (a.Count - b.Count) * holeFix. It is nonzero only when
-                    // exactly one side is the queried polygon. If all entries are other polygons,
-                    // every comparison is 0, and f[0] is then whichever entry the unstable sort
-                    // leaves first.
-                    f.Sort(((a, b) =>
-                    {
-                        var fix = a.Key.Count - b.Key.Count;
-                        var holeFix = (b.Key == polygon ? 1 : 0) - (a.Key == polygon ? 1 : 0);
-                        var order = fix * holeFix;
-                        return order;
-                    }));
-                    var j = f[0];
-                    return (j.Key, j.Value);
-                }
-
-                (IPolygon<T> ThisPolygon, int ThisIndex) connectedChain(IPolygon<T> polygon, int thisIndex)
-                {
-                    // This is the set of owners of the vertex at thisIndex. When more than one
-                    // polygon shares it, the choice is delegated to compareHash.
-                    var p = hash[polygon[thisIndex]];
-                    if (p.Count > 1)
-                    {
-                        var a = compareHash(polygon, p, polygon.HoleHash[thisIndex]);
-                        return a;
-                    }
-
-                    var i = polygon.HoleHash[thisIndex];
-                    while (i.Count == 1)
-                    {
-                        var j = i.ToList()[0];
-                        var k = j.Key;
-                        j.Key.Hole.Remove(polygon);
-                        foreach (var l in polygon.Index())
+                    if (!taken.Add(first)) continue;
+                    // Flood through shared edges.
+                    var group = new List<IPolygon<T>> { first };
+                    for (int g = 0; g < group.Count; g++)
+                        for (int i = 0; i < group[g].Count; i++)
                         {
-                            var v = polygon[l];
-                            hash[v].Remove(polygon);
-                            if (hash[v].Count == 0)
-                            {
-                                hash.Remove(v);
-                            }
-
-                            hash[v].Add(j.Key, j.Value);
-                            i.Remove(j.Key);
-                            j = i.ToList()[0];
-                            var newPolygon = compareHash(k, hash[v], k.HoleHash[j.Value]);
+                            var s = Shared(group[g], i);
+                            if (s != null && taken.Add(s.Value.Q)) group.Add(s.Value.Q);
                         }
+                    if (group.Count == 1)
+                    {
+                        result.Add(first);
+                        continue;
                     }
-
-                    return compareHash(polygon, p, i);
+                    // Stitch the unshared edges into closed loops.
+                    var border = new HashSet<(IPolygon<T>, int)>();
+                    foreach (var member in group)
+                        for (int i = 0; i < member.Count; i++)
+                            if (Shared(member, i) == null) border.Add((member, i));
+                    var loops = new List<List<Vector<T>>>();
+                    while (border.Count > 0)
+                    {
+                        var start = border.First();
+                        var loop = new List<Vector<T>>();
+                        var cur = start;
+                        do
+                        {
+                            if (!border.Remove(cur)) throw new Exception("zaldarel Polygon Combine Border Not Closed");
+                            loop.Add(cur.Item1[cur.Item2]);
+                            cur = Chain(cur.Item1, cur.Item2 + 1);
+                        } while (cur != start);
+                        loops.Add(loop);
+                    }
+                    var outline = loops.OrderByDescending(i => i.AreaSquared()).First();
+                    var holes = loops.Where(i => i != outline).Select(i => (IPolygon<T>)new Polygon<T>(i, null)).ToList();
+                    foreach (var member in group) holes.AddRange(member.Hole);
+                    result.Add(new Polygon<T>(outline, holes));
                 }
-
-                (List<IPolygon<T>> full, List<IPolygon<T>> other) findFull(IPolygon<T> polygon)
-                {
-                    var full = new List<IPolygon<T>>();
-                    var other = new List<IPolygon<T>>();
-                    foreach (var i in polygon.Index())
-                    {
-                        // A vertex whose chain does not lead into one of this polygon's holes
-                        // counts the polygon as a full outline.
-                        if (!polygon.Hole.Contains(connectedChain(polygon, i).ThisPolygon))
-                        {
-                            full.Add(polygon);
-                        }
-                        else
-                        {
-                            if (other.Count == 0)
-                            {
-                                full.Add(polygon);
-                                continue;
-                            }
-
-                            if (other.Contains(connectedChain(polygon, i).ThisPolygon))
-                            {
-                                full.Add(polygon);
-                            }
-                            else
-                            {
-                                other.Add(polygon);
-                            }
-                        }
-                    }
-
-                    return (full, other);
-                }
-
-                var re = new List<IPolygon<T>>();
-                while (polygonSet.Count != 0)
-                {
-                    // Polygons consumed earlier, through a merge, are gone from polygonSet, so
-                    // stale entries at the head of the list are dropped.
-                    while (!polygonSet.Contains(polygons[0]))
-                    {
-                        polygons.RemoveAt(0);
-                    }
-
-                    var polygon = polygons[0];
-                    polygonSet.Remove(polygons[0]);
-                    polygons.RemoveAt(0);
-                    var (full, other) = findFull(polygon);
-                    IPolygon<T> result;
-                    // When overlaps split the outline into several full parts, the one with the
-                    // largest squared area becomes the base and the rest become its holes. For
-                    // example, with squared areas 9 and 4, the part of 9 is kept and the part of 4
-                    // is cut out.
-                    if (full.Count == 1)
-                    {
-                        result = full[0];
-                    }
-                    else
-                    {
-                        //重叠导致分离，此时取最大的多边形作为基础多边形，其余的挖空
-                        var fl = new List<(IPolygon<T>, T)>();
-                        foreach (var j in full)
-                        {
-                            fl.Add((j, j.AreaSquared()));
-                        }
-
-                        // The sort is descending by squared area, which avoids taking square
-                        // roots.
-                        fl.Sort(((a, b) => b.Item2.CompareTo(a.Item2)));
-                        result = fl[0].Item1;
-                        for (var j = 1; j < fl.Count; j++)
-                        {
-                            result.Hole.Add(fl[j].Item1);
-                        }
-                    }
-
-                    // Parts that were not classified are walked again. Their full parts become
-                    // holes of result, and any further parts are queued.
-                    while (other.Count != 0)
-                    {
-                        polygon = other[0];
-                        other.RemoveAt(0);
-                        var (newFull, newOther) = findFull(polygon);
-                        other.AddRange(newOther);
-                        result.Hole.AddRange(newFull);
-                    }
-
-                    re.Add(result);
-                }
-
-
-                return re;
+                return result;
             }
-
             /// <summary>
             /// This sorts by outer area, ignoring holes, in descending order. That meets the
             /// ordering precondition of CombineOrderedPolygonInSamePlane.
@@ -435,159 +331,49 @@ namespace zaldarel.Geometry
             }
 
             /// <summary>
-            /// 实现融合多边形的预处理，将多边形本身的断点对齐（不增删点）
-            /// 此处的断点指的是 共享的点 ，而非可见的点
+            /// 实现融合多边形的预处理，将多边形本身的断点对齐
+            /// A vertex of one polygon lying strictly inside an edge of another on the same line is
+            /// inserted into that edge, so neighbours share edges vertex for vertex. A polygon that
+            /// gains vertices is replaced at its list position, keeping its holes and normal.
             /// </summary>
             public static void AlignBreakPoint(List<IPolygon<T>> polygons)
             {
-                var l = new List<Task>();
-
-                // The key is a directed edge line. An edge that matches an existing key in reverse
-                // is logged in HoleLine instead, so opposite-running shared edges meet under one
-                // key.
-                var rayLineDic = new
-                    Dictionary<RayLine<T>,
-                        (List<(IPolygon<T> Polygon, int VertexIndex, int LineIndex)> LinePolygon, HashSet<Line<T>>
-                            HoleLine)>();
-                {
-                    foreach (var p in polygons)
+                // The ends of every outline edge, grouped by the infinite line through the edge.
+                var pointsOnLine = new Dictionary<RayLine<T>, HashSet<Vector<T>>>();
+                foreach (var polygon in polygons)
+                    for (int i = 0; i < polygon.Count; i++)
                     {
-                        l.Add(Task.Run(() =>
-                        {
-                            foreach (var i in p.Index())
-                            {
-                                var pa = p[i];
-                                var pb = p.PointAtNext(i);
-                                var r = new RayLine<T>(in pa, pb - pa, in pb);
-                                // This tries to register the edge as a new forward key, and ok2
-                                // tries to match it as the reverse of an existing key. If both
-                                // fail, the line already exists and the edge is appended to its
-                                // list.
-                                var ok1 = r.TryAddTo(rayLineDic, (p, i, i), (_, __, ___) => { });
-                                var ok2 = r.Reverse.TryAddTo(rayLineDic, value => { value.HoleLine.Add(p.GetLine(i)); },
-                                    (_, __, ___) => { });
-
-                                if (!(ok1 || ok2))
-                                {
-                                    var (_, List, __) = r.Replace(rayLineDic);
-                                    // Many polygon tasks append to the same LinePolygon list, so
-                                    // this add is locked on that list.
-                                    lock (List)
-                                    {
-                                        {
-                                            List.Add((p, i, i));
-                                        }
-                                    }
-                                }
-                            }
-                        }));
+                        var a = polygon[i];
+                        var b = polygon[(i + 1) % polygon.Count];
+                        var key = new RayLine<T>(in a, in b);
+                        if (!pointsOnLine.TryGetValue(key, out var set)) pointsOnLine.Add(key, set = new HashSet<Vector<T>>());
+                        set.Add(a);
+                        set.Add(b);
                     }
-
-                    Task.WaitAll(l.ToArray());
-                    l.Clear();
-                }
-
-                var toAddDic = new Dictionary<IPolygon<T>, List<(int, Vector<T>)>>();
-
+                for (int p = 0; p < polygons.Count; p++)
                 {
-                    foreach (var rl in rayLineDic)
+                    var polygon = polygons[p];
+                    var vertex = new List<Vector<T>>();
+                    bool changed = false;
+                    for (int i = 0; i < polygon.Count; i++)
                     {
-                        // Only lines shared by more than one reversed edge can have breakpoints
-                        // missing on one side.
-                        if (rl.Value.HoleLine.Count <= 1)
-                        {
-                            continue;
-                        }
-
-                        l.Add(Task.Run((() =>
-                        {
-                            foreach (var i in rl.Value.LinePolygon)
-                            {
-                                foreach (var j in rl.Value.LinePolygon)
-                                {
-                                    if (i.Polygon == j.Polygon)
-                                    {
-                                        continue;
-                                    }
-
-                                    // When VertexIndex equals LineIndex, only the start vertex of
-                                    // j's edge is considered. Otherwise both ends are, and each is
-                                    // queued for insertion into i's edge unless that edge is
-                                    // already a known hole line.
-                                    if (j.VertexIndex == j.LineIndex)
-                                    {
-                                        if (!rl.Value.HoleLine.Contains(new Line<T>(j.Polygon[j.VertexIndex],
-                                            j.Polygon[j.VertexIndex + 1])))
-                                        {
-                                            lock (toAddDic)
-                                            {
-                                                if (!toAddDic.TryAdd(i.Polygon,
-                                                    () => new List<(int, Vector<T>)> { (i.LineIndex, j.Polygon[j.VertexIndex]) }))
-                                                {
-                                                    toAddDic[i.Polygon].Add((i.LineIndex, j.Polygon[j.VertexIndex]));
-                                                }
-                                            }
-                                        }
-                                    }
-                                    else
-                                    {
-                                        if (!rl.Value.HoleLine.Contains(new Line<T>(j.Polygon[j.LineIndex],
-                                            j.Polygon[j.LineIndex + 1])))
-                                        {
-                                            lock (toAddDic)
-                                            {
-                                                if (!toAddDic.TryAdd(i.Polygon,
-                                                    () => new List<(int, Vector<T>)> { (i.LineIndex, j.Polygon[j.LineIndex + 1]) }))
-                                                {
-                                                    toAddDic[i.Polygon].Add((i.LineIndex, j.Polygon[j.LineIndex + 1]));
-                                                }
-                                            }
-                                        }
-
-                                        if (!rl.Value.HoleLine.Contains(new Line<T>(j.Polygon[j.VertexIndex],
-                                            j.Polygon[j.VertexIndex + 1])))
-                                        {
-                                            lock (toAddDic)
-                                            {
-                                                if (!toAddDic.TryAdd(i.Polygon,
-                                                    () => new List<(int, Vector<T>)> { (i.LineIndex, j.Polygon[j.VertexIndex]) }))
-                                                {
-                                                    toAddDic[i.Polygon].Add((i.LineIndex, j.Polygon[j.VertexIndex]));
-                                                }
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                        })));
+                        var a = polygon[i];
+                        var b = polygon[(i + 1) % polygon.Count];
+                        vertex.Add(a);
+                        var d = b - a;
+                        T ta = a.Dot(d), tb = b.Dot(d);
+                        // Points strictly between the ends, in order from a.
+                        var between = pointsOnLine[new RayLine<T>(in a, in b)]
+                            .Select(q => (q, t: q.Dot(d)))
+                            .Where(q => q.t.CompareTo(ta) > 0 && q.t.CompareTo(tb) < 0)
+                            .OrderBy(q => q.t)
+                            .Select(q => q.q).ToList();
+                        changed |= between.Count > 0;
+                        vertex.AddRange(between);
                     }
-
-                    Task.WaitAll(l.ToArray());
-                    l.Clear();
+                    if (changed) polygons[p] = new Polygon<T>(vertex, polygon.Hole, polygon.NormalNonNormalized);
                 }
-                {
-                    foreach (var i in toAddDic)
-                    {
-                        l.Add(Task.Run((() =>
-                        {
-                            // Insertions are sorted in descending order of edge index * 10 +
-                            // Adjust(point). Inserting at higher indices first keeps lower indices
-                            // valid. For example, edge 3 (30 + adjust) is inserted before edge 1
-                            // (10 + adjust). Each polygon is handled by one task, so its vertex
-                            // list is not shared.
-                            i.Value.Sort(
-                                (ab, cd) => -((int)(ab.Item1 * 10 + Adjust(ab.Item2)))
-                                    .CompareTo((int)(cd.Item1 * 10 + Adjust(cd.Item2))));
-                            foreach (var j in i.Value)
-                            {
-                                i.Key.InsertVertex(j.Item1, j.Item2);
-                            }
-                        })));
-                    }
-                }
-                Task.WaitAll(l.ToArray());
             }
-
             /// <summary>
             /// 假定若干多边形处于共面且连边
             /// 利用射线投影，融合相邻边

@@ -87,15 +87,14 @@ namespace zaldarel.Geometry
 		{
 			get
 			{
-				var a = new Triangle<T>[TriangleVertex.Length];
-				for (var b = 0; b < a.Length; b++)
+				var a = new List<Triangle<T>>(TriangleVertex.Length);
+				for (var b = 0; b < TriangleVertex.Length; b++)
 				{
-					// A triangle with two equal corners is left as null in the result, so entries
-					// still line up with TriangleVertex by index.
+					// A triangle with two equal corners is left out.
 					if (Vertex[TriangleVertex[b].x].CompareTo(Vertex[TriangleVertex[b].y]) != 0 && Vertex[TriangleVertex[b].y].CompareTo(Vertex[TriangleVertex[b].z]) != 0 && Vertex[TriangleVertex[b].z].CompareTo(Vertex[TriangleVertex[b].x]) != 0)
-						a[b] = new Triangle<T>(Vertex[TriangleVertex[b].x], Vertex[TriangleVertex[b].y], Vertex[TriangleVertex[b].z]);
+						a.Add(new Triangle<T>(Vertex[TriangleVertex[b].x], Vertex[TriangleVertex[b].y], Vertex[TriangleVertex[b].z]));
 				}
-				return a;
+				return a.ToArray();
 			}
 			protected set
 			{
@@ -206,7 +205,7 @@ namespace zaldarel.Geometry
 		/// Works like GetConnectedTriangle, but for polygon edges. Hole outlines are included and a
 		/// result entry is (polygon, edge start index).
 		/// </summary>
-		public static Dictionary<(IPolygon<T> a, int index), (IPolygon<T> a, int index)> GetConnectedPolygon(IEnumerable<IPolygon<T>> Polygon)
+		public static Dictionary<(IPolygon<T> a, int index), (IPolygon<T> ThisPolygon, int ThisIndex)> GetConnectedPolygon(IEnumerable<IPolygon<T>> Polygon)
 		{
 			var LineToTriangle = new Dictionary<Line<T>, (List<(IPolygon<T>, int)> forward, List<(IPolygon<T>, int)> backward)>();
 			var categorize = new Action<IPolygon<T>>(polygon =>
@@ -215,11 +214,13 @@ namespace zaldarel.Geometry
 				{
 					// The edge is stored from i+1 back to i, so its direction is reversed compared
 					// with the triangle version.
+					// The bucket follows the stored direction: forward when it runs from the smaller
+					// end to the larger, for a new key and an existing one alike.
 					var line = (polygon[(i + 1) % polygon.Count], polygon[i]);
-					var line2 = new Line<T>(line);
-					if (LineToTriangle.ContainsKey(line2)) LineToTriangle[line2].forward.Add((polygon, i));
-					else if (line2.A.CompareTo(line2.B) < 0) LineToTriangle.Add(line2, (new List<(IPolygon<T> polygon, int index)>() { (polygon, i) }, new List<(IPolygon<T>, int)>()));
-					else LineToTriangle.Add(line2, (new List<(IPolygon<T> polygon, int index)>(), new List<(IPolygon<T> polygon, int index)>() { (polygon, i) }));
+					var line2 = new Line<T>(line.Item1, line.Item2);
+					if (!LineToTriangle.ContainsKey(line2)) LineToTriangle.Add(line2, (new List<(IPolygon<T>, int)>(), new List<(IPolygon<T>, int)>()));
+					if (line.Item1.CompareTo(line.Item2) < 0) LineToTriangle[line2].forward.Add((polygon, i));
+					else LineToTriangle[line2].backward.Add((polygon, i));
 				}
 			});
 			foreach (var i in Polygon)
@@ -240,7 +241,7 @@ namespace zaldarel.Geometry
 				}
 				return @return;
 			});
-			var PolygonConnectedPolygon = new Dictionary<(IPolygon<T> a, int index), (IPolygon<T> a, int index)>();
+			var PolygonConnectedPolygon = new Dictionary<(IPolygon<T> a, int index), (IPolygon<T> ThisPolygon, int ThisIndex)>();
 			foreach (var i in LineToTriangle)
 			{
 				var forward = i.Value.forward;

@@ -215,6 +215,8 @@ namespace zaldarel.Geometry {
 		}
 		public static implicit operator Double.Quaternion(in Quaternion a) => new(a.x, a.y, a.z, a.w, false);
 		public static Quaternion Identity { get; } = new(0f, 0f, 0f, 1f, true);
+		public static Quaternion FormQuaternion(in Vector<float> fromX, in Vector<float> fromZ, in Vector<float> toX, in Vector<float> toZ, float degreeDistance = 1)
+			=> Double.Quaternion.FormQuaternion(fromX.To<double>(), fromZ.To<double>(), toX.To<double>(), toZ.To<double>(), degreeDistance);
 		float IQuaternion<Quaternion, float>.Angle(in Quaternion b) => Angle(b);
 	}
 }

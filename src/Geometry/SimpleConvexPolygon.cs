@@ -19,6 +19,7 @@ namespace zaldarel.Geometry{
 			set { index%=Count; if (index<0) index+=Count; Vertex[index]=value; }
 		}
 		public Vector<T> Normal => NormalNonNormalized.Normalized;
+		public Vector<T> NormalNonNormalized => Geometry.NewellNormal(Vertex);
 		public T AreaSquaredWithoutHole=> Geometry.AreaSquared(Vertex);
 		public IPolygon<T> Reversed => new SimpleConvexPolygon<T>(_Vertex.ToList().Reversed());
 		public IPolygon<T> Simplified => this;

@@ -51,6 +51,10 @@ namespace zaldarel.Geometry {
 		public Triangle<T> Reversed { get => new(in _A, in _C, in _B); }
 
 		public Vector<T> Normal => NormalNonNormalized.Normalized;
+		/// <summary>
+		/// (B-A)x(C-A): right-hand winding, twice the area long.
+		/// </summary>
+		public Vector<T> NormalNonNormalized => (_B - _A).Cross(_C - _A);
 
 		/// <summary>
 		/// Missing items fall back to default, so a sequence of one or two points still gives a

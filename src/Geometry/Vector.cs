@@ -100,7 +100,7 @@ namespace zaldarel.Geometry
         public int CompareTo(in Vector<T> b)
         {
             int v;
-            foreach (int i in Extension.Range(Count))
+            foreach (int i in global::zaldarel.Extension.Range(Count))
                 if ((v = this[i].CompareTo(b[i])) != 0) return v;
             return 0;
         }
@@ -121,7 +121,7 @@ namespace zaldarel.Geometry
                 return false;
 
             var b = (Vector<T>)o;
-            foreach (int i in Extension.Range(Count))
+            foreach (int i in global::zaldarel.Extension.Range(Count))
                 if (!this[i].Equals(b[i])) return false;
             return true;
         }
@@ -144,13 +144,28 @@ namespace zaldarel.Geometry
         public int IsOn(RayPlane<T> RP) => Dot(RP.Direction).CompareTo(RP.Origin.Dot(RP.Direction));
 
         public T Length => LengthSquared.Sqrt();
+        public Vector<T> Normalized => this / Length;
+
+        /// <summary>
+        /// For a point in the triangle's plane: 1 strictly inside, 0 on an edge or corner, -1
+        /// outside; either winding.
+        /// </summary>
+        public int IsInTriangle(in Vector<T> A, in Vector<T> B, in Vector<T> C, in Vector<T> normal)
+        {
+            int s1 = normal.Dot((B - A).Cross(this - A)).CompareTo(Num<T>.Zero);
+            int s2 = normal.Dot((C - B).Cross(this - B)).CompareTo(Num<T>.Zero);
+            int s3 = normal.Dot((A - C).Cross(this - C)).CompareTo(Num<T>.Zero);
+            bool neg = s1 < 0 || s2 < 0 || s3 < 0, pos = s1 > 0 || s2 > 0 || s3 > 0;
+            if (neg && pos) return -1;
+            return s1 != 0 && s2 != 0 && s3 != 0 ? 1 : 0;
+        }
 
         public T Radian(in Vector<T> b)
         {
             // Rounding can push the cosine just outside [-1,1], and a zero-length vector divides
             // by zero; a NaN result returns zero.
             double a =Math.Acos(Dot(b).Divide(Length).Divide(b.Length).To<T, double>());
-            return Double.IsNaN(a) ? Num<T>.Zero : a.To<double, T>();
+            return double.IsNaN(a) ? Num<T>.Zero : a.To<double, T>();
         }
         /// <summary>
         /// 57.2957... is 180/π, turning radians into degrees.
@@ -170,9 +185,7 @@ namespace zaldarel.Geometry
             T cos = Math.Cos(radians).To<double, T>();
             T sin = Math.Sin(radians).To<double, T>();
             T a = shaft.Dot(v).Multiply(Num<T>.One.Minus(cos));
-            // The cross product is taken with this vector, not the normalized v, so b keeps this
-            // vector's length.
-            var b = Cross(shaft);
+            var b = v.Cross(shaft);
 
             return new Vector<T>(v[0].Multiply(cos).Plus(b[0].Multiply(sin)).Plus(shaft[0].Multiply(a)),
               v[1].Multiply(cos).Plus(b[1].Multiply(sin)).Plus(shaft[1].Multiply(a)),

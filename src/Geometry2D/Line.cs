@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using zaldarel.Num;
 
 namespace zaldarel.Geometry2D
 {
@@ -98,6 +99,24 @@ namespace zaldarel.Geometry2D
 			var A = enumerator.MoveNext() ? enumerator.Current : default;
 			var B = enumerator.MoveNext() ? enumerator.Current : default;
 			this.Assign(A, B);
+		}
+
+		/// <summary>
+		/// t is the fraction along this line and u along L; null when parallel, or when
+		/// LineSegment and t or u is outside 0..1.
+		/// </summary>
+		public Vector<T>? Intersect(Line<T> L, out T t, out T u, bool LineSegment = true)
+		{
+			t = u = Num<T>.Zero;
+			var de = L.B.y.Minus(L.A.y).Multiply(B.x.Minus(A.x)).Minus(L.B.x.Minus(L.A.x).Multiply(B.y.Minus(A.y)));
+			if (de.CompareTo(Num<T>.Zero) == 0) return null;
+			var numeA = L.B.x.Minus(L.A.x).Multiply(A.y.Minus(L.A.y)).Minus(L.B.y.Minus(L.A.y).Multiply(A.x.Minus(L.A.x)));
+			var numeB = B.x.Minus(A.x).Multiply(A.y.Minus(L.A.y)).Minus(B.y.Minus(A.y).Multiply(A.x.Minus(L.A.x)));
+			t = numeA.Divide(de);
+			u = numeB.Divide(de);
+			if (LineSegment && (t.CompareTo(Num<T>.Zero) < 0 || t.CompareTo(Num<T>.One) > 0 || u.CompareTo(Num<T>.Zero) < 0 || u.CompareTo(Num<T>.One) > 0))
+				return null;
+			return new Vector<T>(t.Multiply(B.x.Minus(A.x)).Plus(A.x), t.Multiply(B.y.Minus(A.y)).Plus(A.y));
 		}
 
 		public Vector<T>? Intersect(Line<T> L, bool LineSegment = true)

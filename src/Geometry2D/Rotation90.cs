@@ -4,6 +4,7 @@ using l = System.Linq.Enumerable;
 
 using Extension = zaldarel.Extension;
 using Geo = zaldarel.Geometry;
+using zaldarel.Num;
 namespace zaldarel.Geometry2D
 {
 	public struct Rotation90

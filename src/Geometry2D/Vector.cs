@@ -48,6 +48,11 @@ namespace zaldarel.Geometry2D
 
 			return hash;
 		}
+		public Vector<T> Normalized => this / Length;
+		/// <summary>
+		/// The z of (b-a)x(c-a) is zero.
+		/// </summary>
+		public bool IsCollinear(in Vector<T> b, in Vector<T> c) => b.x.Minus(x).Multiply(c.y.Minus(y)).CompareTo(b.y.Minus(y).Multiply(c.x.Minus(x))) == 0;
 		public T Length
 		{
 			get => LengthSquared.Sqrt();
@@ -73,31 +78,31 @@ namespace zaldarel.Geometry2D
 		/// Length of either vector being zero gives a division by zero before Acos; the result lies
 		/// in 0..PI, so direction is lost.
 		/// </summary>
-		public T Radian(in Vector<T> b) => Math.Acos(Dot(in b).Divide(Length).Divide(b.Length).To<double>()).To<T>();
-		public T Angle(in Vector<T> b) => Radian(in b).Multiply((180 / Math.PI).To<T>());
+		public T Radian(in Vector<T> b) => Math.Acos(Dot(in b).Divide(Length).Divide(b.Length).To<T, double>()).To<double, T>();
+		public T Angle(in Vector<T> b) => Radian(in b).Multiply((180 / Math.PI).To<double, T>());
 			
 		
 		/// <summary>
 		/// 直角坐標系 x 指右 , y 指上
 		/// DirectionRadian 回傳值 0~2PI,由 x 軸正向逆時針量起
 		/// </summary>
-		public T DirectionRadian => y.CompareTo(Num<T>.Zero) > 0 ? Radian(Right) : Radian(Left).Plus(Math.PI.To<T>());
+		public T DirectionRadian => y.CompareTo(Num<T>.Zero) >= 0 ? Radian(Right) : Radian(Left).Plus(Math.PI.To<double, T>());
 
-		public T DirectionAngle => DirectionRadian.Multiply((180 / Math.PI).To<T>());
+		public T DirectionAngle => DirectionRadian.Multiply((180 / Math.PI).To<double, T>());
 
 		/// <param name="angle">旋轉幅度,單位是度,+-360是一圈,+是順時,-是逆時</param>
 		public Vector<T> Rotated(T angle)
 		{
 			// Degrees to radians; 90 becomes PI/2.
-			var radian = angle.To<double>() * Math.PI / 180d;
+			var radian = angle.To<T, double>() * Math.PI / 180d;
 			// The result is built from the normalized vector, so its length is 1 whatever the
 			// input length.
 			var a = Normalized;
-			var cos = Math.Cos(radian).To<T>();
-			var sin = Math.Sin(radian).To<T>();
+			var cos = Math.Cos(radian).To<double, T>();
+			var sin = Math.Sin(radian).To<double, T>();
 			// Adding sin times the clockwise perpendicular makes positive angles turn clockwise,
 			// as the parameter note says.
-			var v = Vertical;
+			var v = a.Vertical;
 			
 			return new Vector<T>(a[0].Multiply(cos).Plus(v[0].Multiply(sin)), a[1].Multiply(cos).Plus(v[1].Multiply(sin)));
 		}
@@ -107,7 +112,7 @@ namespace zaldarel.Geometry2D
 		public override string ToString() => Json.ToJson(this);
 
 		public Vector<ToT> To<ToT>() where ToT : IComparable<ToT>
-			=> new Vector<ToT>(x.To<ToT>(), y.To<ToT>());
+			=> new Vector<ToT>(x.To<T, ToT>(), y.To<T, ToT>());
 
 		#region IIndexedEnumerable<T>
 		public int Count => 2;
@@ -387,8 +392,6 @@ namespace zaldarel.Geometry2D
 			Assign(A, B, C, D);
 		}
 
-		public Vector<T> Normal => NormalNonNormalized.Normalized;
-
 		/// <summary>
 		/// Keeps A first and flips the winding, so A stays smallest after Assign.
 		/// </summary>
@@ -521,8 +524,6 @@ namespace zaldarel.Geometry2D
 			var C = En.MoveNext() ? En.Current : default;
 			Assign(A,B,C);
 		}
-
-		public Vector<T> Normal => NormalNonNormalized.Normalized;
 
 		public Triangle<T> Reversed => new Triangle<T>(_A, _C, _B);
 		IPolygon<T>        IPolygon<T>.Reversed => Reversed;

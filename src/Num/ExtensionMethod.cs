@@ -335,7 +335,7 @@ namespace zaldarel.Num
             if( One.IsDefault() ) foreach( var i in typeof( T ).GetMethods( BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static ) )
                     if( i.Name.ToLower()=="one" && i.ReturnType == typeof( T ) && i.GetParameters().Length==0  )
                     {
-                        One = (T) Reflection.GetValue( i );
+                        One = (T) i.Invoke( null, null );
                         break;
                     }
         }

@@ -148,7 +148,7 @@ namespace zaldarel.Serialization
                     WriteCount(stream, values.Count);
                     foreach (var t in values)
                     {
-                        var v = t.Value;
+                        var v = t.Instance;
                         var Type = t.Type;
                         Binary.Serializer[Type].SerializeFunc(v, stream);
                     }
@@ -156,7 +156,7 @@ namespace zaldarel.Serialization
                 }
                 foreach (var t in Serializer.Serialize(o))
                 {
-                    var v = t.Value;
+                    var v = t.Instance;
                     var Type = t.Type;
                     Binary.Serializer[Type].SerializeFunc(v, stream);
                 }

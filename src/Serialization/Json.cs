@@ -1,4 +1,4 @@
-using zaldarel.Serialize;
+using static zaldarel.Serialize;
 using zaldarel.Stream;
 using System;
 using System.Collections.Generic;
@@ -1262,7 +1262,7 @@ namespace zaldarel.Serialization
                                         )
                                     );
                                 }
-                                else if (type == typeof(object) || type == typeof(zaldarel.Serialize.Object))
+                                else if (type == typeof(object) || type == typeof(global::zaldarel.Serialize.Object))
                                 {
                                     // Writing dispatches on the runtime type of the value; reading
                                     // yields an Object wrapper holding the raw text until a type

@@ -53,14 +53,14 @@ namespace zaldarel.Serialization
         public delegate void DAsArrayDeserializeExist(IEnumerable<object> enumerable, ref object o);
         public interface IAsArray : IAsCollection
         {
-            IEnumerable<(object, Type)> Serialize(object o);
+            IEnumerable<(object Instance, Type Type)> Serialize(object o);
 
             IEnumerable<Type> DeserializeType { get; }
             /// <summary>
             /// Null means no element needs its existing value; each pair is an element type and
             /// whether it does.
             /// </summary>
-            Func<IEnumerable<(Type, bool)>> DeserializeTypeRequireInitialized { get; }
+            Func<IEnumerable<(Type Type, bool RequireInitialized)>> DeserializeTypeRequireInitialized { get; }
             Func<IEnumerable<object>, object> DeserializeNew { get; }
             DAsArrayDeserializeExist DeserializeExist { get; }
 
@@ -71,9 +71,9 @@ namespace zaldarel.Serialization
         public delegate void DAsDictionaryDeserializeExist(IEnumerable<(object, object)> enumerable, ref object o);
         public interface IAsDictionary : IAsCollection
         {
-            IEnumerable<(object, Type, object, Type)> Serialize(object o);
+            IEnumerable<(object Key, Type KeyT, object Element, Type ElementType)> Serialize(object o);
 
-            IEnumerable<(Type, Type)> DeserializeType { get; }
+            IEnumerable<(Type Key, Type Value)> DeserializeType { get; }
             Func<IEnumerable<(Type, bool, Type, bool)>> DeserializeTypeRequireInitialized { get; }
             Func<IEnumerable<(object, object)>, object> DeserializeNew { get; }
             DAsDictionaryDeserializeExist DeserializeExist { get; }
@@ -86,7 +86,7 @@ namespace zaldarel.Serialization
         /// </summary>
         public interface IAsStringDictionary : IAsCollection
         {
-            IEnumerable<(string, object, Type)> Serialize(object o);
+            IEnumerable<(string Key, object Instance, Type Type)> Serialize(object o);
             
             IEnumerable<Type> DeserializeType { get; }
             Func<IEnumerable<(Type, bool)>> DeserializeTypeRequireInitialized { get; }

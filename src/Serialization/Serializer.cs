@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using zaldarel.Serialization.Serialize;
+using static zaldarel.Serialization.Serialize;
 
 namespace zaldarel.Serialization
 {

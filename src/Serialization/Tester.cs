@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using zaldarel.Serialize;
+using static zaldarel.Serialize;
 
 namespace zaldarel.Serialization {
     public class Tester {

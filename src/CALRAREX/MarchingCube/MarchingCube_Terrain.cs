@@ -231,7 +231,6 @@ namespace CALRAREX.MarchingCube
                 }
             }
         }
-        private PerlinNoise Perlin;
 
         private float Size;
 
@@ -261,7 +260,6 @@ namespace CALRAREX.MarchingCube
         {
             Size = size;
             InitiateCubeVertex(ref CornersOS, size);
-            Perlin = new PerlinNoise();
         }
 
         public Dictionary<int, Mesh<float>> Build(in Vector<float> position, Func<Vector<float>,(float,int)> getMCValue, bool ifBuildFullCube = false)

@@ -214,6 +214,47 @@ namespace zaldarel.Geometry.Double
 
 		public static Quaternion Identity { get; } = new(0, 0, 0, 1, true);
 
+		/// <summary>
+		/// The rotation taking frame (fromX, fromZ) onto (toX, toZ): X is normalised, Z made
+		/// orthogonal to X and Y = Z x X; the matrix to * from^T as a unit quaternion. The X-Z angles
+		/// of the two frames may differ by degreeDistance degrees at most.
+		/// </summary>
+		public static Quaternion FormQuaternion(in Vector<double> fromX, in Vector<double> fromZ, in Vector<double> toX, in Vector<double> toZ, double degreeDistance = 1)
+		{
+			if (Math.Abs(fromX.Angle(fromZ) - toX.Angle(toZ)) > degreeDistance)
+				throw new ArgumentException("zaldarel Quaternion FormQuaternion: the frames' X-Z angles differ by more than degreeDistance");
+			static Vector<double>[] Frame(in Vector<double> x, in Vector<double> z)
+			{
+				var X = x.Normalized;
+				var Z = (z - X * X.Dot(z)).Normalized;
+				return new[] { X, Z.Cross(X), Z };
+			}
+			var f = Frame(fromX, fromZ);
+			var t = Frame(toX, toZ);
+			var m = new double[3, 3];
+			for (int r = 0; r < 3; r++)
+				for (int c = 0; c < 3; c++)
+					m[r, c] = t[0][r] * f[0][c] + t[1][r] * f[1][c] + t[2][r] * f[2][c];
+			double trace = m[0, 0] + m[1, 1] + m[2, 2], s;
+			if (trace > 0)
+			{
+				s = Math.Sqrt(trace + 1) * 2;
+				return new Quaternion((m[2, 1] - m[1, 2]) / s, (m[0, 2] - m[2, 0]) / s, (m[1, 0] - m[0, 1]) / s, s / 4);
+			}
+			if (m[0, 0] > m[1, 1] && m[0, 0] > m[2, 2])
+			{
+				s = Math.Sqrt(1 + m[0, 0] - m[1, 1] - m[2, 2]) * 2;
+				return new Quaternion(s / 4, (m[0, 1] + m[1, 0]) / s, (m[0, 2] + m[2, 0]) / s, (m[2, 1] - m[1, 2]) / s);
+			}
+			if (m[1, 1] > m[2, 2])
+			{
+				s = Math.Sqrt(1 + m[1, 1] - m[0, 0] - m[2, 2]) * 2;
+				return new Quaternion((m[0, 1] + m[1, 0]) / s, s / 4, (m[1, 2] + m[2, 1]) / s, (m[0, 2] - m[2, 0]) / s);
+			}
+			s = Math.Sqrt(1 + m[2, 2] - m[0, 0] - m[1, 1]) * 2;
+			return new Quaternion((m[0, 2] + m[2, 0]) / s, (m[1, 2] + m[2, 1]) / s, s / 4, (m[1, 0] - m[0, 1]) / s);
+		}
+
 		public static Quaternion Euler(in Vector<double> v)
 		{
 			double yaw = Extension.ToRadian(v.x);
@@ -328,9 +369,9 @@ namespace zaldarel.Geometry.Double
 		/// <summary>
 		/// Narrows each component to float, so precision is lost.
 		/// </summary>
-		public static implicit operator Geometry.Quaternion(in Quaternion a)
+		public static implicit operator global::zaldarel.Geometry.Quaternion(in Quaternion a)
 		{
-			return new Geometry.Quaternion((float)a.x, (float)a.y, (float)a.z, (float)a.w);
+			return new global::zaldarel.Geometry.Quaternion((float)a.x, (float)a.y, (float)a.z, (float)a.w);
 		}
 	}
 }

@@ -1,7 +1,6 @@
 using System;
 using zaldarel.Num;
 using static zaldarel.Extension;
-using Json = zaldarel.Jsondata.Json;
 
 //四元数
 namespace zaldarel.Geometry.Float {
@@ -87,7 +86,7 @@ namespace zaldarel.Geometry.Float {
         public int CompareTo(in Quaternion b) {
             int c;
             // Orders by x, then y, z, w, so sorting is component-wise, not by rotation.
-            foreach (var i in Range(this.Count)) if ((c = this[i].CompareTo(b[i])) != 0) return c;
+            foreach (var i in global::zaldarel.Extension.Range(this.Count)) if ((c = this[i].CompareTo(b[i])) != 0) return c;
             return 0;
         }
         int IComparable<Quaternion>.CompareTo(Quaternion b) => this.CompareTo(in b);
@@ -97,7 +96,7 @@ namespace zaldarel.Geometry.Float {
                 var b = (Quaternion)o;
                 // Exact float equality, so two rotations that differ by rounding or by sign
                 // compare unequal.
-                foreach (var i in Range(this.Count)) if ((this[i] != b[i])) return false;
+                foreach (var i in global::zaldarel.Extension.Range(this.Count)) if ((this[i] != b[i])) return false;
                 return true;
             }
         }

@@ -144,8 +144,6 @@ namespace zaldarel.Geometry2D.Float
             }
         }
 
-        public Vector Normal => NormalNonNormalized.Normalized;
-
         /// <summary>
         /// Keeps A and reverses the cycle, flipping the winding.
         /// </summary>

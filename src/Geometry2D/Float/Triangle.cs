@@ -97,8 +97,6 @@ namespace zaldarel.Geometry2D.Float
             Assign(A, B, C);
         }
         
-        public Vector Normal => NormalNonNormalized.Normalized;
-
         public Triangle Reversed => new Triangle(in _A, in _C, in _B);
         public bool IsCollinear => _A.IsCollinear(_B, _C);
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using static zaldarel.o0;
+using static zaldarel.zaldarel;
 
 namespace zaldarel.Geometry2D.Float
 {
@@ -32,6 +32,11 @@ namespace zaldarel.Geometry2D.Float
         /// </summary>
         public override int GetHashCode() => (527 + x.GetHashCode()) * 31 + y.GetHashCode();
         public float Length => (float)Math.Sqrt(LengthSquared);
+        public Vector Normalized => this / Length;
+        /// <summary>
+        /// The z of (b-a)x(c-a) is zero.
+        /// </summary>
+        public bool IsCollinear(in Vector b, in Vector c) => (b.x - x) * (c.y - y) == (b.y - y) * (c.x - x);
         public float LengthSquared => x * x + y * y;
 
         public float Dot(in Vector b)
@@ -63,7 +68,7 @@ namespace zaldarel.Geometry2D.Float
         {
             get
             {
-                if (y > 0)
+                if (y >= 0)
                     return this.Radian(Right);
 
                 return (float)(this.Radian(Left) + Math.PI);
@@ -72,8 +77,7 @@ namespace zaldarel.Geometry2D.Float
         public float DirectionAngle => (float)(DirectionRadian * 180f / Math.PI);
 
         /// <summary>
-        /// The result is unit length whatever the input length, and it is built from the
-        /// unnormalized Vertical, so it is only a true rotation for unit vectors.
+        /// The result is unit length whatever the input length.
         /// </summary>
         public Vector Rotated(float angle)
         {
@@ -83,7 +87,7 @@ namespace zaldarel.Geometry2D.Float
             float cos = (float)Math.Cos(radAngle),
                   sin = (float)Math.Sin(radAngle);
 
-            Vector vertical = Vertical;
+            Vector vertical = normalized.Vertical;
 
             return new Vector(
                 normalized[0] * cos + vertical[0] * sin,

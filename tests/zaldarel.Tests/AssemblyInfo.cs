@@ -1,0 +1,2 @@
+// Some tests change the current directory or register serializers process-wide.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
