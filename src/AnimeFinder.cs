@@ -205,7 +205,7 @@ namespace zaldarel
 							}
 						((ICustomSerializeAsStringDictionary)Serialize.ByDictionary).Deserialize(type, ref o, p);
 					}
-					if (Serialize.ByFunc.IsSerializableAsSingleValue(type))
+					else if (Serialize.ByFunc.IsSerializableAsSingleValue(type))
 					{
 						var itemType = Serialize.ByFunc.SerializeInfoSingleValue(type);
 						object dat = null;
@@ -266,10 +266,11 @@ namespace zaldarel
 
 		public static void FromByte(this IEnumerable<byte> b, Type type, ref object o)
 		{
+			if (b == null) { o = null; return; }
 			if (type == b.GetType()) { o = b; return; }
 
 			int ByteCount = b.Count();
-			if (b == null || ByteCount == 0) { o = null; return; }
+			if (ByteCount == 0) { o = null; return; }
 			if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>)) type = type.GenericTypeArguments[0];
 			Type EnumType = Reflection.EnumerateItemType(type);
 			if (EnumType == typeof(byte))

@@ -507,6 +507,8 @@ namespace zaldarel {
 								} break;
 					default:
 						if ((s = S.StringFromJsonObject(ref seek)).Length == 0) { o = TypeReal.Default(); return; }
+						// A bare null is no string.
+						if (type == typeof(string) && s.ToLower() == "null") { o = null; return; }
 						break;
 					case '[':
 					case '(':

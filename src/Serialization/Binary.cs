@@ -188,9 +188,9 @@ namespace zaldarel.Serialization
             {
                 if (Serializer.Nullable && ReadNull(stream)) return;
                 int count;
-                // The count is read only when CountByInstance is set; otherwise it comes from the
-                // fixed Count.
-                if (Serializer.CountByInstance != null) count = ReadCount(stream);
+                // Without a fixed Count the count was written by the serializer, so it is read
+                // back here.
+                if (Serializer.Count == null) count = ReadCount(stream);
                 else count = Serializer.Count();
 
                 if (Serializer.DeserializeTypeRequireInitialized == null)

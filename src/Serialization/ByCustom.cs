@@ -56,7 +56,7 @@ namespace zaldarel.Serialization
                 {
                     get
                     {
-                        yield return typeof(TElement);
+                        while (true) yield return typeof(TElement);
                     }
                 }
 
@@ -100,7 +100,7 @@ namespace zaldarel.Serialization
                 {
                     get
                     {
-                        yield return (typeof(TKey), typeof(TValue));
+                        while (true) yield return (typeof(TKey), typeof(TValue));
                     }
                 }
 
@@ -141,7 +141,7 @@ namespace zaldarel.Serialization
                 {
                     get
                     {
-                        yield return typeof(TValue);
+                        while (true) yield return typeof(TValue);
                     }
                 }
 

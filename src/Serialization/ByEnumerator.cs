@@ -123,7 +123,7 @@ namespace zaldarel.Serialization
                         yield return (i, ElementType);
                 }
 
-                IEnumerable<Type> IAsArray.DeserializeType { get { yield return ElementType; } }
+                IEnumerable<Type> IAsArray.DeserializeType { get { while (true) yield return ElementType; } }
 
                 Func<IEnumerable<(Type, bool)>> IAsArray.DeserializeTypeRequireInitialized => null;
 
@@ -198,7 +198,7 @@ namespace zaldarel.Serialization
                 {
                     get
                     {
-                        yield return (Key.Type, Value.Type);
+                        while (true) yield return (Key.Type, Value.Type);
                     }
                 }
 
@@ -248,7 +248,7 @@ namespace zaldarel.Serialization
                 {
                     get
                     {
-                        yield return Value.Type;
+                        while (true) yield return Value.Type;
                     }
                 }
 

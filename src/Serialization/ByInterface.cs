@@ -189,7 +189,7 @@ namespace zaldarel.Serialization
 
                 IEnumerable<Type> IAsArray.DeserializeType
                 {
-                    get { yield return typeof(T); }
+                    get { while (true) yield return typeof(T); }
                 }
 
                 Func<IEnumerable<(Type, bool)>> IAsArray.DeserializeTypeRequireInitialized => null;
@@ -228,7 +228,7 @@ namespace zaldarel.Serialization
                 {
                     get
                     {
-                        yield return (typeof(TKey), typeof(TValue));
+                        while (true) yield return (typeof(TKey), typeof(TValue));
                     }
                 }
 
@@ -271,7 +271,7 @@ namespace zaldarel.Serialization
                 {
                     get
                     {
-                        yield return typeof(TValue);
+                        while (true) yield return typeof(TValue);
                     }
                 }
 

@@ -607,12 +607,14 @@ namespace zaldarel.Serialization
             return c.Recorded;
         }
         /// <summary>
-        /// A token reading null in any case becomes a C# null; only length-4 strings are compared.
+        /// A bare token reading null in any case becomes a C# null; a quoted "null" stays a string.
         /// </summary>
         public static string ReadString(Stream.IStringReader c)
         {
+            Reader.SkipSpace(c);
+            var quoted = c.Current == '"';
             var s = ReadStringWithoutCheckingNull(c);
-            return s.Length == 4 && s.ToLower() == "null" ? null : s;
+            return !quoted && s.Length == 4 && s.ToLower() == "null" ? null : s;
         }
 
         /// <summary>
@@ -1154,8 +1156,10 @@ namespace zaldarel.Serialization
                                     (
                                     Serialize: (o, stream, indent) =>
                                     {
-                                        // The char is escaped but written without quotes.
+                                        // The char is quoted and escaped, as a string of length 1.
+                                        stream.Write('\"');
                                         new Writer.JsonToStream(stream).Write(((char)o));
+                                        stream.Write('\"');
                                     },
 
                                     DeserializeNew: (stream) => { var s = ReadString(stream); if (s == null) return null; if (s.Length != 1) throw new Exception("Json Derializer Char: Json Length Not 1"); return s[0]; }
@@ -1257,7 +1261,7 @@ namespace zaldarel.Serialization
                                     JsonSerializer = Add(type,
                                         new Json
                                         (
-                                        Serialize: (o, stream, indent) => new Writer.JsonToStream(stream).Write(((byte[])o).ToBase64()),
+                                        Serialize: (o, stream, indent) => { if (!WriteNull(stream, o)) new Writer.JsonToStream(stream).Write(((byte[])o).ToBase64()); },
                                         DeserializeNew: (stream) => ReadString(stream).FromBase64()
                                         )
                                     );
