@@ -1240,9 +1240,11 @@ namespace zaldarel
         {
             if (Min > Max)
                 return r.NextLong(Max, Min);
-            double d = r.NextDouble();
-            long value = Min + (long)((Max - Min) * d);
-            return value;
+            // The span is taken as unsigned, so it cannot overflow.
+            ulong span = unchecked((ulong)(Max - Min));
+            ulong offset = (ulong)(span * r.NextDouble());
+            if (offset >= span && span > 0) offset = span - 1;
+            return unchecked(Min + (long)offset);
         }
         /// <summary>
         /// Both sequences are counted before they are compared, so lazy sources are enumerated

@@ -46,13 +46,15 @@ namespace zaldarel
             {
                 Dictionary<State, float> produce;
                 // Stepping B is always allowed; stepping A only within the band and while A is
-                // above 0.
+                // above 0; stepping both keeps A - B, so it stays in the band.
                 var succ = new State(state.A, state.B - 1);
                 produce = new Dictionary<State, float> { { succ, this.DistanceFunc(succ) } };
                 if (state.A != 0)
                 {
                     var succA = new State(state.A - 1, state.B);
                     if (StateOutOfBoundary(succA)) produce.Add(succA, DistanceFunc(succA));
+                    var succAB = new State(state.A - 1, state.B - 1);
+                    produce.Add(succAB, DistanceFunc(succAB));
                 }
                 return produce;
             }

@@ -9,11 +9,12 @@ namespace zaldarel
         public VarianceMaintainer() => Variance = Num<T>.Zero;
         public override T Add(T Value)
         {
+            var oldMean = Mean;
             base.Add(Value);
-            // The delta uses the already updated mean. Variance is then the running mean of these
-            // squared deviations over Count.
-            var delta = Num.Extension.Minus(Value, Mean);
-            return Add(ref Variance, Num.Extension.Multiply(delta, delta), Count);
+            // Welford: (x - old mean)(x - new mean); Variance is the running mean of these over
+            // Count.
+            var delta = Num.Extension.Multiply(Num.Extension.Minus(Value, oldMean), Num.Extension.Minus(Value, Mean));
+            return Add(ref Variance, delta, Count);
         }
         /// <summary>
         /// Removal is not supported and always throws.

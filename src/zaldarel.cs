@@ -27,9 +27,8 @@ namespace zaldarel
             while (big != small)
             {
                 int center = (big + small) >> 1;
-                // Only -1, 0 and 1 are handled as below; any other result from CompareTo counts as
-                // a match and returns.
-                switch (Sorted.ElementAt(center).CompareTo(Item))
+                // Only the sign of CompareTo counts; some types return the difference.
+                switch (Math.Sign(Sorted.ElementAt(center).CompareTo(Item)))
                 {
                     case -1:
                         small = center + 1;
@@ -92,42 +91,42 @@ namespace zaldarel
         {
             int min = 0;
             for (int i = 1; i < Ts.Length; i++)
-                min = Ts[min].CompareTo(Ts[i]) == 1 ? i : min;
+                min = Ts[min].CompareTo(Ts[i]) > 0 ? i : min;
             return min;
         }
         public static int MinIndex<T>(this IEnumerable<T> Ts) where T : IComparable<T>
         {
             int min = 0;
             for (int i = 1; i < Ts.Count(); i++)
-                min = Ts.ElementAt(min).CompareTo(Ts.ElementAt(i)) == 1 ? i : min;
+                min = Ts.ElementAt(min).CompareTo(Ts.ElementAt(i)) > 0 ? i : min;
             return min;
         }
         public static int MinIndex<T>(this IEnumerable<T> Ts, Comparison<T> comparison)
         {
             int min = 0;
             for (int i = 1; i < Ts.Count(); i++)
-                min = comparison(Ts.ElementAt(min), Ts.ElementAt(i)) == 1 ? i : min;
+                min = comparison(Ts.ElementAt(min), Ts.ElementAt(i)) > 0 ? i : min;
             return min;                                    
         }
         public static int MaxIndex<T>(params T[] Ts) where T : IComparable<T>
         {
             int max = 0;
             for (int i = 1; i < Ts.Length; i++)
-                max = Ts[max].CompareTo(Ts[i]) == -1 ? i : max;
+                max = Ts[max].CompareTo(Ts[i]) < 0 ? i : max;
             return max;
         }
         public static int MaxIndex<T>(this IEnumerable<T> Ts) where T : IComparable<T>
         {
             int max = 0;
             for (int i = 1; i < Ts.Count(); i++)
-                max = Ts.ElementAt(max).CompareTo(Ts.ElementAt(i)) == -1 ? i : max;
+                max = Ts.ElementAt(max).CompareTo(Ts.ElementAt(i)) < 0 ? i : max;
             return max;
         }
         public static int MaxIndex<T>(this IEnumerable<T> Ts, Comparison<T> comparison)
         {
             int max = 0;
             for (int i = 1; i < Ts.Count(); i++)
-                max = comparison(Ts.ElementAt(max), Ts.ElementAt(i)) == -1 ? i : max;
+                max = comparison(Ts.ElementAt(max), Ts.ElementAt(i)) < 0 ? i : max;
             return max;
         }
         /// <summary>
@@ -212,42 +211,24 @@ namespace zaldarel
         }
         public static SortedList<int> MaxIndex<T>(this IEnumerable<T> Ts, int count = 1) where T: IComparable<T>
         {
-            // Holds the kept indexes in index order, not by the value they point to.
+            // The indexes of the count largest values, returned in index order.
             SortedList<int> Indexes = new SortedList<int>();
-            for (int i = 0; i < Ts.Count(); i++)
-            {
-                if (Indexes.Count == 0)
-                    Indexes.Add(i);
-                else if (Ts.ElementAt(i).CompareTo(Ts.ElementAt(Indexes.First())) > 0)
-                {
-                    Indexes.Add(i);
-                    if (Indexes.Count > count)
-                        Indexes.RemoveAt(0);
-                }
-            }
+            foreach (var i in Ts.Select((v, i) => (v, i)).OrderByDescending(t => t.v, Comparer<T>.Create((a, b) => a.CompareTo(b))).Take(count))
+                Indexes.Add(i.i);
             return Indexes;
         }
         public static SortedList<int> MinIndex<T>(this IEnumerable<T> Ts, int count = 1) where T : IComparable<T>
         {
+            // The indexes of the count smallest values, returned in index order.
             SortedList<int> Indexes = new SortedList<int>();
-            for (int i = 0; i < Ts.Count(); i++)
-            {
-                if (Indexes.Count == 0)
-                    Indexes.Add(i);
-                else if (Ts.ElementAt(i).CompareTo(Ts.ElementAt(Indexes.Last())) < 0)
-                {
-                    Indexes.Add(i);
-                    if (Indexes.Count > count)
-                        Indexes.RemoveAt(Indexes.Count - 1);
-                }
-            }
+            foreach (var i in Ts.Select((v, i) => (v, i)).OrderBy(t => t.v, Comparer<T>.Create((a, b) => a.CompareTo(b))).Take(count))
+                Indexes.Add(i.i);
             return Indexes;
         }
         public static string ProcessWorkingDirectory()
         {
             var path = Process.GetCurrentProcess().MainModule.FileName;
-            // Cuts at the last backslash, so this assumes a Windows style path.
-            return path.Sub(0, path.LastIndexOf('\\'));
+            return System.IO.Path.GetDirectoryName(path);
         }
         public static IPAddress LocalHost()
         {
@@ -403,10 +384,10 @@ namespace zaldarel
         }
         public new void Insert(int index, T item)
         {
-            IsSorted = false;
+            IsSorted = true;
             base.Insert(index, item);
         }
-        public new T this[int index] { get=> base[index]; set { IsSorted = false;base[index] = value; } }
+        public new T this[int index] { get=> base[index]; set { IsSorted = true;base[index] = value; } }
     }
     public class SortedQueue<T> : Queue<T> where T:IComparable<T>
     {

@@ -165,6 +165,7 @@ namespace zaldarel.AI
         public class AStar<State> : PathFinding<State>
         {
             public State GoalState { get;protected set; } = default;
+            bool Found;
             Dictionary<State, (State,float)> pathTree = null;//0:from State,1:cost
 
             public AStar(Problem<State> problem) : base(problem)
@@ -192,6 +193,7 @@ namespace zaldarel.AI
                 pathTree.Add(state, (default,0));
                 // GoalState is reset so a failed search never reports the goal of an earlier run.
                 GoalState = default;
+                Found = false;
 
                 while (!queue.IsEmpty() && pathTree.Count <= StateCheckLimit)
                 {
@@ -202,6 +204,7 @@ namespace zaldarel.AI
                     if (problem.IsGoalState(node))
                     {
                         GoalState = node;
+                        Found = true;
                         return;
                     }
 
@@ -234,13 +237,12 @@ namespace zaldarel.AI
             }
 
             /// <summary>
-            /// Returns null when no goal was reached, using GoalState's default value as the
-            /// not-found signal.
+            /// Returns null when no goal was reached.
             /// </summary>
             public List<State> FindPath()
             {
                 Search();
-                if (GoalState.IsDefault())
+                if (!Found)
                     return null;
 
                 return GeneratePathFromPathTree(pathTree, problem.GetStartState(), GoalState);
@@ -272,6 +274,7 @@ namespace zaldarel.AI
         public class AStarBase64<State> : PathFinding<State>
         {
             public State GoalState { get; protected set; } = default;
+            bool Found;
             Dictionary<string, (State,float)> pathTree = null;//0:from State 1:cost
 
             public AStarBase64(Problem<State> problem) : base(problem)
@@ -291,6 +294,7 @@ namespace zaldarel.AI
                 pathTree = new Dictionary<string, (State,float)>();
                 pathTree.Add(state.ToByte().ToBase64(), (default,0));
                 GoalState = default;
+                Found = false;
 
                 while (!queue.IsEmpty() && pathTree.Count <= StateCheckLimit)
                 {
@@ -300,6 +304,7 @@ namespace zaldarel.AI
                     if (problem.IsGoalState(node))
                     {
                         GoalState = node;
+                        Found = true;
                         return;
                     }
 
@@ -329,7 +334,7 @@ namespace zaldarel.AI
             public List<State> FindPath()
             {
                 Search();
-                if (GoalState.IsDefault())
+                if (!Found)
                     return null;
 
                 return GeneratePathFromPathTree(pathTree, problem.GetStartState(), GoalState);
