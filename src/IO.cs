@@ -226,7 +226,7 @@ namespace zaldarel
                 return "\"\"";
 
             StringBuilder sb = new StringBuilder();
-            bool b = s.Contains(',') || s.Contains("\r\n") || s.Contains("\"");
+            bool b = s.Contains(',') || s.Contains('\n') || s.Contains('\r') || s.Contains("\"");
             if (b)
             {
                 //如果带有双引号，它会先进性非转义<双引号转为两个双引号>
@@ -263,12 +263,7 @@ namespace zaldarel
                 foreach (var fieldInfo in fieldInfos)
                 {
                     var value = fieldInfo.GetValue(vp);
-                    if (value == null || value.GetType() == typeof(String))
-                    {
-                        csv += ToCSV(value?.ToString()) + ",";
-                    }
-                    else
-                        csv += value + ",";
+                    csv += ToCSV(value?.ToString()) + ",";
                 }
                 csv += "\n";
             }
@@ -357,7 +352,7 @@ namespace zaldarel
             if (System.IO.File.Exists(FromPath))
             {
                 var m = PathToParentDirectory(ToPath);
-                if (!System.IO.Directory.Exists(m))
+                if (m != "" && !System.IO.Directory.Exists(m))
                     System.IO.Directory.CreateDirectory(m);
                 System.IO.File.Copy(FromPath, ToPath, overwrite);
             }
@@ -543,7 +538,7 @@ namespace zaldarel
                                 SetPackCount(message.ClientID, message.ID, -1);
                             }
                         }
-                        task.Wait(TimeoutCheckIntervalMilesecond);
+                        System.Threading.Thread.Sleep(TimeoutCheckIntervalMilesecond);
                     }
                 });
             }
@@ -897,7 +892,7 @@ namespace zaldarel
                 foreach (var pack in packs)
                 {
                     OnSend(Rsaaes.Encode(ClientID, pack.MessageID.ToByte().Combine(pack.ID.ToByte()).Combine(pack.Data)));
-                    SQLReceivePack.Update(new ReceivePack(pack.MessageID, pack.ID, null, NewTimestamp)).Execute();
+                    SQLSendPack.Update().Set("Timestamp", NewTimestamp).Where(SQL.Param("MessageID").Equal(pack.MessageID).And.Param("ID").Equal(pack.ID)).Execute();
                     LastTrySendTimestamp = NewTimestamp;
                     return;
                 }
@@ -985,10 +980,10 @@ namespace zaldarel
                             {
                                 TrySend();
                             }
-                            task.Wait((int)MessageSendIntervalMileseconds);
+                            System.Threading.Thread.Sleep((int)MessageSendIntervalMileseconds);
                         }
                         else
-                            task.Wait((int)(MessageSendIntervalMileseconds - elapsed));
+                            System.Threading.Thread.Sleep((int)(MessageSendIntervalMileseconds - elapsed));
                     }
                 });
             }
@@ -1072,7 +1067,8 @@ namespace zaldarel
                             if (PackCount(messageID) != 0)
                             {
                                 packID = -packID;
-                                SQLReceivePack.Delete.Insert(new ReceivePack(messageID, 0, data.ToArray(), long.MaxValue)).Execute();
+                                SQLReceivePack.Delete.Where(SQL.Param("MessageID").Equal(messageID)).Execute();
+                                SQLReceivePack.Insert(new ReceivePack(messageID, 0, data.ToArray(), long.MaxValue)).Execute();
                                 for (int i = 1; i < packID; i++)
                                     SQLReceivePack.Insert(new ReceivePack(messageID, i, new byte[0], 0)).Execute();
                                 SQLSendPack.Update().Set("Timestamp", long.MaxValue).Where(SQL.Param("MessageID").Equal(messageID)).Execute();

@@ -151,9 +151,7 @@ namespace zaldarel {
 							i.Data
 						)
 					) );
-					SQLReceivePack
-						.Update( new ReceivePack( i.MessageID, i.ID, null, NewTimestamp ) )
-						.Execute();
+					SQLSendPack.Update().Set( "Timestamp", NewTimestamp ).Where( SQL.Param( "MessageID" ).Equal( i.MessageID ).And.Param( "ID" ).Equal( i.ID ) ).Execute();
 					LastTrySendTimestamp = NewTimestamp;
 					return;
 				}
@@ -256,9 +254,9 @@ namespace zaldarel {
 							lock ( this ) {
 								TrySend();
 							}
-							task.Wait( ( int ) MessageSendIntervalMileseconds );
+							System.Threading.Thread.Sleep( ( int ) MessageSendIntervalMileseconds );
 						} else
-							task.Wait( (int)(MessageSendIntervalMileseconds - chk) );
+							System.Threading.Thread.Sleep( (int)(MessageSendIntervalMileseconds - chk) );
 					}
 				} );
 			}
@@ -343,8 +341,8 @@ namespace zaldarel {
 							if ( packCount < -1L ) {//start
 								if ( PackCount( id ) != 0 ) {
 									packCount = -packCount;
+									SQLReceivePack.Delete.Where( SQL.Param( "MessageID" ).Equal( id ) ).Execute();
 									SQLReceivePack
-										.Delete
 										.Insert( new ReceivePack( id, 0, data.ToArray(), long.MaxValue ) )
 										.Execute();
 									for ( var i = 1; i < packCount; i++ )

@@ -156,7 +156,7 @@ namespace zaldarel {
 								SetPackCount( i.ClientID, i.ID, -1 );
 							}
 						}
-						task.Wait( TimeoutCheckIntervalMilesecond );
+						System.Threading.Thread.Sleep( TimeoutCheckIntervalMilesecond );
 					}
 				} );
 			}

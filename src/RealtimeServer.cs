@@ -47,7 +47,7 @@ namespace zaldarel
                             var time = NewTimestamp - ClientTimeoutMilesecond;
                             foreach (var item in Client.ToArray()) if (item.Value < time) { Client.Remove(item.Key); this.OnClose?.Invoke(item.Key); }
                         }
-                     task.Wait(TimeoutCheckIntervalMilesecond);
+                     System.Threading.Thread.Sleep(TimeoutCheckIntervalMilesecond);
                  } });
             }
 

@@ -27,12 +27,12 @@ namespace zaldarel
                 {
                     try
                     {
-                        if (Socket.Available <= 0) { task.Wait(100); continue; }
+                        if (Socket.Available <= 0) { System.Threading.Thread.Sleep(100); continue; }
 
                         if (bodyLength < 0)
                         {
                             var makeData = new byte[Math.Min(Socket.Available, headLength - data.Count)];
-                            Socket.GetStream().Read(makeData, 0, makeData.Length);
+                            Socket.GetStream().ReadExactly(makeData, 0, makeData.Length);
 
                             data.AddRange(makeData);
                             if (data.Count == headLength)
@@ -50,7 +50,7 @@ namespace zaldarel
                         else
                         {
                             var makeData = new byte[Math.Min(Socket.Available, bodyLength - data.Count)];
-                            Socket.GetStream().Read(makeData, 0, makeData.Length);
+                            Socket.GetStream().ReadExactly(makeData, 0, makeData.Length);
 
                             data.AddRange(makeData);
                             if (data.Count == bodyLength)
@@ -101,7 +101,8 @@ namespace zaldarel
 
         public virtual bool Write(byte[] msg)
         {
-            try { Socket.GetStream().Write(msg, 0, msg.Length); return true; }
+            // One frame at a time, so frames written from several tasks do not interleave.
+            try { lock (this) Socket.GetStream().Write(msg, 0, msg.Length); return true; }
             catch (Exception e) { Debug.WriteLine(e); return false; }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
@@ -11,12 +12,20 @@ namespace zaldarel
             if (action == null) return;
 
             AsyncCallback callBack = null;
+            // Once the client is disposed the callback stops quietly; an exception from action
+            // is logged and receiving goes on.
             callBack = ar =>
             {
                 IPEndPoint ipEndPoint = null;
-                var result = EndReceive(ar, ref ipEndPoint);
-                action(ipEndPoint.Address, result);
-                BeginReceive(callBack, null);
+                try
+                {
+                    var result = EndReceive(ar, ref ipEndPoint);
+                    action(ipEndPoint.Address, result);
+                }
+                catch (ObjectDisposedException) { return; }
+                catch (Exception e) { Debug.WriteLine(e); }
+                try { BeginReceive(callBack, null); }
+                catch (ObjectDisposedException) { }
             };
             BeginReceive(callBack, null);
         }

@@ -45,6 +45,9 @@ namespace zaldarel
 
         protected async void AddReceiveLoop(Action<byte[]> onReceive, int bufferSize)
         {
+            // The loop goes on after the constructor returns, so the owner holds the object
+            // before the first message arrives.
+            await Task.Yield();
             while (Socket.State == System.Net.WebSockets.WebSocketState.Open && !CancellationToken.IsCancellationRequested)
             {
                 try
@@ -69,7 +72,9 @@ namespace zaldarel
         {
             try
             {
-                Socket.SendAsync(new ArraySegment<byte>(msg), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken);
+                // One send at a time, as binary data, and only true once it was sent.
+                lock (this)
+                    Socket.SendAsync(new ArraySegment<byte>(msg), System.Net.WebSockets.WebSocketMessageType.Binary, true, CancellationToken).GetAwaiter().GetResult();
                 return true;
             }
             catch (Exception e) { Debug.WriteLine(e); return false; }
@@ -168,7 +173,7 @@ namespace zaldarel
                                 connections.Remove(item);
                             }
                     }
-                    task.Wait(Interval);
+                    System.Threading.Thread.Sleep(Interval);
                     lock (connections)
                     {
                         foreach (var item in connections.Keys.ToArray()) try

@@ -73,7 +73,7 @@ namespace zaldarel
                             
                         }
                         
-                        task.Wait(checkInterval);
+                        System.Threading.Thread.Sleep(checkInterval);
                         
                         lock(this)
                         {
@@ -135,11 +135,15 @@ namespace zaldarel
                 LastTrySendTimestamp = NewTimestamp;
             }
 
+            /// <summary>
+            /// Data goes out as an RSA block plus an AES tail, as the server decodes it; while no
+            /// ID has arrived nothing is sent, so the caller keeps the data.
+            /// </summary>
             protected bool SendNoStore(IEnumerable<byte> Data)
             {
-                var key = ClientID.ToByte();
-                var aes = new AESDynamic(key, key);
-                if(Maintainer.Write(aes.Encode(Data).ToArray()))
+                if (ClientID <= 0)
+                    return false;
+                if(Maintainer.Write(Rsaaes.Encode(ClientID, Data).ToArray()))
                     return true;
                 
                 return false;
@@ -232,9 +236,9 @@ namespace zaldarel
                                     SendBuffer();
                             }
                             
-                            task.Wait((int)MessageSendIntervalMileseconds);
+                            System.Threading.Thread.Sleep((int)MessageSendIntervalMileseconds);
                         }
-                        else task.Wait((int)(MessageSendIntervalMileseconds-t));
+                        else System.Threading.Thread.Sleep((int)(MessageSendIntervalMileseconds-t));
                     }
                 });
             }
@@ -408,7 +412,7 @@ namespace zaldarel
                                     this.OnClose?.Invoke(keyValue.Key);
                                 }
                         }
-                        task.Wait(TimeoutCheckIntervalMilesecond);
+                        System.Threading.Thread.Sleep(TimeoutCheckIntervalMilesecond);
                     }
                 });
             }
