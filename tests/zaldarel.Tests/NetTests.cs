@@ -82,7 +82,7 @@ public class NetTests
             var got = new ConcurrentQueue<string>();
             IO.BreakPointClient client = null;
             var conn = new TCPFixedMessageSize(ep, null, m => client.Receive(m), null);
-            client = new IO.BreakPointClient(OnSend: b => conn.Write(b.ToArray()), OnReceive: d => got.Enqueue(S(d)));
+            client = new IO.BreakPointClient(OnSend: b => conn.Write(b.ToArray()), OnReceive: d => got.Enqueue(S(d)), MessageSendIntervalMileseconds: 1000);
             client.Send(U("hello"));
             Assert.True(Wait(() => got.Count == 1));
             Assert.Equal("echo:hello", got.Single());
@@ -105,7 +105,9 @@ public class NetTests
             var clientGot = new ConcurrentQueue<string>();
             zaldarel.Socket.Client client = null;
             var maint = new zaldarel.Socket.Maintainer(() => new TCPFixedMessageSize(ep, null, m => client.Receive(m), null));
-            client = new zaldarel.Socket.Client(maint, OnReceive: d => clientGot.Enqueue(S(d)));
+            // A retry interval above the round trip: a late reply to an earlier ID request would
+            // be read with the newer key.
+            client = new zaldarel.Socket.Client(maint, OnReceive: d => clientGot.Enqueue(S(d)), MessageSendIntervalMileseconds: 1000);
             client.Send(U("early"));
             Assert.True(Wait(() => serverGot.Any(g => g.Item1 == "early")));
             var id = opened.Single();
