@@ -608,17 +608,19 @@ namespace zaldarel.Geometry
             var result = UpdateVertexStatus(cur, list, out var prev, out var next);
             if (result >= 0) return result;
             (IPolygon<T> hole, VertexRef v, T d)? best = null;
+            bool blocked = false;
             foreach (var kv in holes)
-            {
-                if (pair.ContainsKey(kv.Key)) continue;
                 foreach (var h in kv.Value)
                     if (h.vertex.IsInTriangle(prev.vertex, cur.vertex, next.vertex, _NormalNonNormalized) >= 0)
                     {
+                        // A hole already paired, but not yet spliced, still blocks the ear.
+                        blocked = true;
+                        if (pair.ContainsKey(kv.Key)) continue;
                         var d = (h.vertex - cur.vertex).LengthSquared;
                         if (best == null || d.CompareTo(best.Value.d) < 0) best = (kv.Key, h, d);
                     }
-            }
-            if (best == null) return 1;
+            if (!blocked) return 1;
+            if (best == null) return 0;
             pair[best.Value.hole] = (cur, best.Value.v);
             return 0;
         }
