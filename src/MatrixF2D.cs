@@ -149,52 +149,21 @@ namespace zaldarel {
                 return result;
             }
         }
+        /// <summary>
+        /// The same element layout as zaldarel.Matrix, whose pivoted elimination gives det and
+        /// Inverse.
+        /// </summary>
+        Matrix AsMatrix => new Matrix(new Geometry2D.Vector<int>(Width, Height), (float[])Element.Clone(), true);
         public float det {
             get {
                 if (Width != Height) throw new System.Exception("zaldarel FMatrix 非实对称矩阵");
-                float result = 0;
-                // Sums the wrapped diagonals and subtracts the wrapped anti-diagonals, relying on
-                // the indexer wrapping i + j and i - j; for a 2x2 [[a,b],[c,d]] this gives (a d +
-                // b c) - (a d + c b) twice over per diagonal set.
-                for (int i = 0; i < Width; i++) {
-                    float lion = 1;
-                    for (int j = 0; j < Width; j++)
-                        lion *= this[i + j, j];
-                    result += lion;
-                }
-                for (int i = 0; i < Width; i++) {
-                    float lion = 1;
-                    for (int j = 0; j < Width; j++)
-                        lion *= this[i - j, j];
-                    result -= lion;
-                }
-                return result;
+                return AsMatrix.det;
             }
         }
         public MatrixF2D Inverse {
             get {
                 if (Width != Height) throw new System.Exception("zaldarel FMatrix 非实对称矩阵");
-                int Row = Width;
-                MatrixF2D LUM = new MatrixF2D(this);
-                // In-place Gauss-Jordan elimination on a copy without pivoting; a zero on the
-                // diagonal at step k divides by zero and fills the result with infinities or NaN.
-                for (int k = 0; k < Row; k++) {
-                    for (int i = 0; i < Row; i++)
-                        if (i != k)
-                            LUM.Element[i * Row + k] = -LUM.Element[i * Row + k] / LUM.Element[k * Row + k];
-                    // The pivot is replaced by its reciprocal only after the column k entries have
-                    // been scaled by the old pivot, so this order must be kept.
-                    LUM.Element[k * Row + k] = 1 / LUM.Element[k * Row + k];
-                    for (int i = 0; i < Row; i++)
-                        if (i != k)
-                            for (int j = 0; j < Row; j++)
-                                if (j != k)
-                                    LUM.Element[i * Row + j] += LUM.Element[k * Row + j] * LUM.Element[i * Row + k];
-                    for (int j = 0; j < Row; j++)
-                        if (j != k)
-                            LUM.Element[k * Row + j] *= LUM.Element[k * Row + k];
-                }
-                return LUM;
+                return new MatrixF2D(Width, AsMatrix.Inverse.Element);
             }
         }
         public override string ToString() {

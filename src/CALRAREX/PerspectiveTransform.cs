@@ -216,8 +216,13 @@ namespace CALRAREX
             // 计算矩阵的逆
             for (int i = 0; i < n; i++)
             {
-                // Gauss-Jordan elimination without row swaps. Every diagonal element must stay
-                // non-zero as rows are eliminated, or the division yields infinities or NaN.
+                // Gauss-Jordan elimination; the row with the largest entry in column i is swapped
+                // up as the pivot.
+                int p = i;
+                for (int j = i + 1; j < n; j++)
+                    if (Math.Abs(mat[j, i]) > Math.Abs(mat[p, i])) p = j;
+                for (int k = 0; k < 2 * n; k++)
+                    (mat[i, k], mat[p, k]) = (mat[p, k], mat[i, k]);
                 double pivot = mat[i, i];
                 for (int j = 0; j < 2 * n; j++)
                     mat[i, j] /= pivot;

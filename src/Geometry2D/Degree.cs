@@ -29,7 +29,7 @@ namespace zaldarel.Geometry2D
 		public float Slope
 		{
 			get => (float)System.Math.Tan(Radian);
-			set => Value = (float)System.Math.Atan(value) / DegreeToRadianRate;
+			set => SetDegree((float)System.Math.Atan(value) / DegreeToRadianRate);
 		}
 		/// <summary>
 		/// Wraps into [0, 360); -90 becomes 270, 720 becomes 0.

@@ -32,6 +32,17 @@ namespace CALRAREX.MarchingCube
             ClacValues(calcFunc);
         }
 
+        /// <summary>
+        /// Corners[i] = position + size * offset_i, in the corner order of MCTable.
+        /// </summary>
+        void Initialize(in Vector<T> position, in Vector<T> size)
+        {
+            Corners = new Vector<T>[8];
+            var zero = zaldarel.Num.Num<T>.Zero;
+            var offsets = new[] { (zero, zero, size.z), (size.x, zero, size.z), (size.x, zero, zero), (zero, zero, zero), (zero, size.y, size.z), (size.x, size.y, size.z), (size.x, size.y, zero), (zero, size.y, zero) };
+            for (int i = 0; i < 8; i++) Corners[i] = position + (Vector<T>)offsets[i];
+        }
+
         public void ClacValues(Func<Vector<T>, T> calcFunc)
         {
             for (int i = 0; i < 8; i++)

@@ -177,6 +177,31 @@ namespace CALRAREX.MarchingCube
                 return new Mesh<float>(mcTriangles);
             }
             /// <summary>
+            /// Sets the corners in world space from position, reads their values and builds the
+            /// meshes in object space; null for a cell of one type unless ifBuildFullCube.
+            /// </summary>
+            public Dictionary<int, Mesh<float>> Build(in Vector<float> position, Func<Vector<float>, (float, int)> getMCValue, bool ifBuildFullCube)
+            {
+                Position = position;
+                for (int i = 0; i < 8; i++) CornersWS[i] = position + mc_terrain.CornersOS[i];
+                GetMCValues(getMCValue);
+                if (Types.Count == 1 && !ifBuildFullCube) return null;
+                return Build();
+            }
+
+            /// <summary>
+            /// The point on edge in object space: the zero crossing t = v0 / (v0 - v1) when exactly
+            /// one end is air (value below 0), else the midpoint.
+            /// </summary>
+            private Vector<float> Interp(sbyte edge, int mcIndex)
+            {
+                int c0 = MCTable.EdgeCorners[edge, 0], c1 = MCTable.EdgeCorners[edge, 1];
+                float v0 = Values[c0], v1 = Values[c1];
+                var t = (v0 < 0) != (v1 < 0) ? v0 / (v0 - v1) : 0.5f;
+                return mc_terrain.CornersOS[c0] + (mc_terrain.CornersOS[c1] - mc_terrain.CornersOS[c0]) * t;
+            }
+
+            /// <summary>
             /// 获取中点
             /// </summary>
             private Vector<float> GetMiddlePoint(sbyte edge, int mcIndex)

@@ -118,9 +118,8 @@ namespace zaldarel.Geometry2D.Float
             float c = (p.x - C.x) * (D.y - C.y)
                     - (p.y - C.y) * (D.x - C.x);
 
-            // Only a very small positive a is treated as degenerate; a negative a still takes the
-            // quadratic branch.
-            if (a < float.Epsilon)
+            // A very small a, of either sign, is treated as degenerate.
+            if (Math.Abs(a) < float.Epsilon)
             {
                 B = -c / b;
             }
