@@ -1027,6 +1027,46 @@ namespace zaldarel
             return Range(Voxel, Min, Max);
         }
         /// <summary>
+        /// The key of the chunk holding (x, y, z): floor(position / ChunkSize) per axis.
+        /// </summary>
+        internal static Vector3D ChunkKey(int x, int y, int z, int ChunkSize) => new Vector3D(Num.Extension.Divide(x, ChunkSize), Num.Extension.Divide(y, ChunkSize), Num.Extension.Divide(z, ChunkSize));
+        /// <summary>
+        /// Of the given chunk keys, those whose chunks meet the box Min (inclusive) to Max
+        /// (exclusive).
+        /// </summary>
+        internal static Vector3D[] ChunksMeeting(IEnumerable<Vector3D> keys, int ChunkSize, Vector3D Min, Vector3D Max)
+        {
+            var kMin = ChunkKey(Min.x, Min.y, Min.z, ChunkSize);
+            var kMax = ChunkKey(Max.x - 1, Max.y - 1, Max.z - 1, ChunkSize);
+            return keys.Where(k => k.x >= kMin.x && k.y >= kMin.y && k.z >= kMin.z && k.x <= kMax.x && k.y <= kMax.y && k.z <= kMax.z).ToArray();
+        }
+        /// <summary>
+        /// pos in the chunk's own coordinates, clamped to 0..ChunkSize per axis.
+        /// </summary>
+        internal static Vector3D InChunk(Vector3D chunk, Vector3D pos, int ChunkSize)
+        {
+            var l = pos - chunk * ChunkSize;
+            return new Vector3D(Math.Clamp(l.x, 0, ChunkSize), Math.Clamp(l.y, 0, ChunkSize), Math.Clamp(l.z, 0, ChunkSize));
+        }
+        /// <summary>
+        /// Pastes Operator into Voxel with its origin at Pos, walking its cells 0..Size-1; default
+        /// cells clear the target only with EmptyAsRemove, and positions that inside rejects are
+        /// skipped.
+        /// </summary>
+        internal static void Paste<T>(this IMatrix3DInf<T> Voxel, IMatrix3D<T> Operator, Vector3D Pos, bool EmptyAsRemove, Func<int, int, int, bool> inside = null)
+        {
+            var s = Operator.Size;
+            for (int z = 0; z < s.z; z++)
+                for (int y = 0; y < s.y; y++)
+                    for (int x = 0; x < s.x; x++)
+                    {
+                        var v = Operator[x, y, z];
+                        if (v.IsDefault() && !EmptyAsRemove) continue;
+                        if (inside != null && !inside(Pos.x + x, Pos.y + y, Pos.z + z)) continue;
+                        Voxel[Pos.x + x, Pos.y + y, Pos.z + z] = v;
+                    }
+        }
+        /// <summary>
         /// Pastes Operator into the sampled grid with its origin at pos; default cells clear the
         /// target only with emptyAsRemove. With removeSample, samples no cell references any more
         /// are removed, as Set(T, ...) does.

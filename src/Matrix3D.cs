@@ -108,19 +108,7 @@ namespace zaldarel
         /// Pastes Operator with its origin at Pos. Default cells clear the target only with
         /// EmptyAsRemove; positions outside the grid wrap with Tiling and are skipped without.
         /// </summary>
-        public void Set(IMatrix3D<T> Operator, in Vector<int> Pos, bool EmptyAsRemove = true)
-        {
-            var s = Operator.Size;
-            for (int z = 0; z < s.z; z++)
-                for (int y = 0; y < s.y; y++)
-                    for (int x = 0; x < s.x; x++)
-                    {
-                        var v = Operator[x, y, z];
-                        if (v.IsDefault() && !EmptyAsRemove) continue;
-                        if (!Tiling && !IndexValid(Pos.x + x, Pos.y + y, Pos.z + z)) continue;
-                        this[Pos.x + x, Pos.y + y, Pos.z + z] = v;
-                    }
-        }
+        public void Set(IMatrix3D<T> Operator, in Vector<int> Pos, bool EmptyAsRemove = true) => this.Paste(Operator, Pos, EmptyAsRemove, (x, y, z) => Tiling || IndexValid(x, y, z));
         public IEnumerator<(Vector<int> pos, T value)> GetEnumerator() => Extension.Range<T>(this).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
         public IEnumerable<(Vector<int> pos, T value)> Range(in Vector<int> Min, in Vector<int> Max) => Extension.Range(this, Min, Max);

@@ -70,7 +70,7 @@ namespace zaldarel {
                         yield return (item.Key * ChunkSize + j.pos, PSample[j.value - 1]);
         }
         void IMatrix3DInf<T>.Set(IMatrix3D<T> Operator, in Vector<int> Pos, bool EmptyAsRemove) => Set(Operator, Pos, EmptyAsRemove);
-        Vector<int> ChunkKey(int x, int y, int z) => new Vector<int>(x.Divide(ChunkSize), y.Divide(ChunkSize), z.Divide(ChunkSize));
+        Vector<int> ChunkKey(int x, int y, int z) => Extension.ChunkKey(x, y, z, ChunkSize);
         int Id(int x, int y, int z) {
             var key = ChunkKey(x, y, z);
             return Chunk.TryGetValue(key, out var c) ? c[x - key.x * ChunkSize, y - key.y * ChunkSize, z - key.z * ChunkSize] : 0;
@@ -94,18 +94,11 @@ namespace zaldarel {
         /// <summary>
         /// Keys of the existing chunks that meet the box Min (inclusive) to Max (exclusive).
         /// </summary>
-        public IEnumerable<Vector<int>> BaseChunks(Vector<int> Min, Vector<int> Max) {
-            var kMin = ChunkKey(Min.x, Min.y, Min.z);
-            var kMax = ChunkKey(Max.x - 1, Max.y - 1, Max.z - 1);
-            return Chunk.Keys.Where(k => k.x >= kMin.x && k.y >= kMin.y && k.z >= kMin.z && k.x <= kMax.x && k.y <= kMax.y && k.z <= kMax.z).ToArray();
-        }
+        public IEnumerable<Vector<int>> BaseChunks(Vector<int> Min, Vector<int> Max) => Extension.ChunksMeeting(Chunk.Keys, ChunkSize, Min, Max);
         /// <summary>
         /// pos in the chunk's own coordinates, clamped to 0..ChunkSize per axis.
         /// </summary>
-        public Vector<int> BaseBlock(Vector<int> chunk, Vector<int> pos) {
-            var l = pos - chunk * ChunkSize;
-            return new Vector<int>(Math.Clamp(l.x, 0, ChunkSize), Math.Clamp(l.y, 0, ChunkSize), Math.Clamp(l.z, 0, ChunkSize));
-        }
+        public Vector<int> BaseBlock(Vector<int> chunk, Vector<int> pos) => Extension.InChunk(chunk, pos, ChunkSize);
         /// <summary>
         /// Points every listed cell at item's sample; with removeSample, the palette ids no cell
         /// references any more are removed from the palette and returned.
@@ -125,14 +118,6 @@ namespace zaldarel {
             PSample.Remove(re);
             return re;
         }
-        public void Set(IMatrix3D<T> Operator, in Vector<int> Pos, bool EmptyAsRemove = true) {
-            var s = Operator.Size;
-            for (int z = 0; z < s.z; z++)
-                for (int y = 0; y < s.y; y++)
-                    for (int x = 0; x < s.x; x++) {
-                        var v = Operator[x, y, z];
-                        if (!v.IsDefault() || EmptyAsRemove) this[Pos.x + x, Pos.y + y, Pos.z + z] = v;
-                    }
-        }
+        public void Set(IMatrix3D<T> Operator, in Vector<int> Pos, bool EmptyAsRemove = true) => this.Paste(Operator, Pos, EmptyAsRemove);
     }
 }
