@@ -749,8 +749,8 @@ namespace zaldarel
                 public CommandExecuteNonQuery(Command CommandSlice) : base(CommandSlice) { }
 
                 /// <summary>
-                /// The primary key columns come first, then every other column except an
-                /// AutoIncrement one that is still 0, so the database can assign it.
+                /// The primary key columns come first, then every other column; an AutoIncrement
+                /// member that is still 0, key or not, is left out so the database can assign it.
                 /// </summary>
                 public CommandExecuteNonQuery InsertIfNotExist(T values)
                 {
