@@ -37,7 +37,6 @@ namespace zaldarel
                 if (PrivateKeyBinary != null) Key.ImportPkcs8PrivateKey(PrivateKeyBinary.ToArray(), out _);
             }
             public byte[] PublicKeyBinary => Key.ExportRSAPublicKey();
-            public byte[] PrivateKeyBinary => Key.ExportPkcs8PrivateKey();
             public IEnumerable<byte> Decode(IEnumerable<byte> ciphertext) => Key.Decrypt(ciphertext.ToArray(), Padding);
         }
 
