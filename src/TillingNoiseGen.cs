@@ -76,17 +76,16 @@ namespace zaldarel
             }
         }
         /// <summary>
-        /// name is a cache file under the current directory: an existing file is loaded; else a
+        /// name is a cache file under the current directory: an existing file of this size is loaded; else a
         /// size^3 texture of colours (x, y, z = r, g, b in 0..255) is generated from the noise the
         /// caller just seeded, tiling over size cells, then saved under name and returned.
         /// octaves, persistence and frequencyFactor shape the fractal noise; contrast scales it.
         /// </summary>
         public static StaticVoxelSampled<Vector<int>> GenTexture3DLDR(string name, int size, int octaves, float persistence, int frequencyFactor, float contrast)
         {
-            byte[] data;
-            if (System.IO.File.Exists(name))
-                data = System.IO.File.ReadAllBytes(name);
-            else
+            byte[] data = System.IO.File.Exists(name) ? System.IO.File.ReadAllBytes(name) : null;
+            // A cache file made at another size is generated and saved again.
+            if (data?.Length != size * size * size * 3)
             {
                 data = new byte[size * size * size * 3];
                 const int basePeriod = 4;

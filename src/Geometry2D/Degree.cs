@@ -34,8 +34,8 @@ namespace zaldarel.Geometry2D
 		/// <summary>
 		/// Wraps into [0, 360); -90 becomes 270, 720 becomes 0.
 		/// </summary>
-		public Degree(float Degree) => Value = Degree < 0 ? Degree % 360 + 360 : Degree % 360;
-		void SetDegree(float Degree) => Value = Degree < 0 ? Degree % 360 + 360 : Degree % 360;
+		public Degree(float Degree) => Value = (Degree % 360 + 360) % 360;
+		void SetDegree(float Degree) => Value = (Degree % 360 + 360) % 360;
 		#endregion
 
 		#region Linear

@@ -127,6 +127,7 @@ public class Geometry2DTests
         var d = new Degree(-90);
         Assert.Equal((270f, 0.75f), (d.Value, d.By1));
         Assert.Equal(4.712389, d.Radian, 5);
+        Assert.Equal((0f, 0f, 0f), (new Degree(-360).Value, new Degree(-720).By1, new Degree(0) { Radian = -2 * MathF.PI }.Value));
         Assert.Equal(20, new Degree(350).Angle(10).Value, 4);
         Assert.Equal(0, new Degree(350).RotateTowards(10, 0.5f).Value, 4);
         Assert.Equal(1, new Degree(45).Slope, 5);
@@ -338,8 +339,10 @@ public class Geometry2DTests
             var inner = Enumerable.Range(0, 7).Max(a => Step(a, a + 1));
             Assert.True(Step(7, 0) <= 2 * inner);
 
-            // The cache is named by seed alone; these calls ask for size 64.
-            Directory.Delete("tex3D", true);
+            // A cache file of another size is made again at the size asked for.
+            Assert.Equal(new V3(16, 16, 16), TillingNoiseGen.GenOrLoadTex3D(3, 16).Size);
+            var small = TillingNoiseGen.GenOrLoadTex3D(3, 8);
+            Assert.Equal(cells, Enumerable.Range(0, 512).Select(i => small[i % 8, i / 8 % 8, i / 64]));
             var n0 = TillingNoiseGen.GenNumber;
             TillingNoiseGen.OrderedGet();
             Assert.Equal(n0 + 1, TillingNoiseGen.GenNumber);
