@@ -44,7 +44,8 @@ namespace zaldarel
 		}
 		private static void ToByte(this object o, Type type, List<byte> B, out uint count)
 		{
-			if (type == typeof(object) || type == typeof(Serialize.Object)) type = o.GetType();
+			// A value of an object slot is written as FromByte reads it back: with its own head.
+			if (type == typeof(object) || type == typeof(Serialize.Object)) { count = uint.MaxValue; ToByteWithHead(o, o.GetType(), B); return; }
 			if (type == typeof(Type) || type == typeof(Type).GetType())
 			{
 				var b1 = System.Text.Encoding.UTF8.GetBytes(((Type)o).FullName);

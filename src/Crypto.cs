@@ -46,7 +46,6 @@ namespace zaldarel
             protected readonly Aes Aes = System.Security.Cryptography.Aes.Create();
             protected byte[] IV;
             protected AES() { }
-            public AES(byte[] Key, byte[] IV) { Aes.Key = Key; this.IV = IV; }
             public IEnumerable<byte> Encode(IEnumerable<byte> plaintext) => plaintext == null ? null : Aes.EncryptCfb(plaintext.ToArray(), IV, PaddingMode.None, 8);
             public IEnumerable<byte> Decode(IEnumerable<byte> ciphertext) => ciphertext == null ? null : Aes.DecryptCfb(ciphertext.ToArray(), IV, PaddingMode.None, 8);
         }

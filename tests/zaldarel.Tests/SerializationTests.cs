@@ -26,12 +26,15 @@ public class Bag { public List<int> Items; }
 public class DictObj : ISerializeAsDictionary
 {
     public int A;
-    public IEnumerable<(string, object)> Serialize { get { yield return ("A", A); } }
+    public string S;
+    public IEnumerable<(string, object)> Serialize { get { yield return ("A", A); if (S != null) yield return ("S", S); } }
     [Deserialize]
     static object FromPairs(IEnumerable<(string k, object v)> e)
     {
         var d = new DictObj();
-        foreach (var (k, v) in e) if (k == "A") d.A = v is Serialize.IObject o ? o.To<int>() : Convert.ToInt32(v);
+        foreach (var (k, v) in e)
+            if (k == "A") d.A = v is Serialize.IObject o ? o.To<int>() : Convert.ToInt32(v);
+            else if (k == "S") d.S = v is Serialize.IObject o ? o.To<string>() : (string)v;
         return d;
     }
 }
@@ -179,6 +182,7 @@ public class SerializationTests
         var b = new DictObj { A = 3 }.ToByte();
         Assert.Equal("01-01-00-00-00-01-41-01-00-00-00-04-00-00-00-03", Hex(b));
         Assert.Equal(3, b.FromByte<DictObj>().A);
+        Assert.Equal((3, "hi"), new DictObj { A = 3, S = "hi" }.ToByte().FromByte<DictObj>() is var r ? (r.A, r.S) : default);
         Assert.Equal("{\"A\":3}", Json.ToJson(new DictObj { A = 3 }));
         Assert.Equal(3, Json.FromJson<DictObj>("{\"A\":3}").A);
     }

@@ -103,7 +103,7 @@ public class UtilTests
     public void GenericArithmetic()
     {
         Assert.Equal((5, 2, -4, -5, 4), (2.Plus(3), (-7).Mod(3), 7.Divide(-2), 5.Negative(), (-4).Abs()));
-        Assert.Equal(7, new[] { 1.5, 2.5, 3.0 }.Sum());
+        Assert.Equal(7, zaldarel.Num.Extension.Sum(new[] { 1.5, 2.5, 3.0 }));
         Assert.Equal(2.5, new[] { 1.0, 2.0, 3.0, 4.0 }.Mean());
         Assert.Equal(1.25, new[] { 1.0, 2.0, 3.0, 4.0 }.Variance());
         Assert.Equal(1, new[] { 1, 2 }.Mean());
