@@ -34,10 +34,12 @@ namespace zaldarel.Geometry
 
         /// <summary>
         /// The point A + (B-A)t where the segment meets the plane, with t = n.(Origin-A) / n.(B-A);
-        /// null when the segment is parallel to the plane or t is outside [0, 1].
+        /// null when the segment is parallel to the plane or t is outside [0, 1]. A is the smaller
+        /// end, so the point is the same whichever way the segment is walked.
         /// </summary>
         public Vector<T>? IntersectPoint(in Vector<T> A, in Vector<T> B)
         {
+            if (A.CompareTo(B) > 0) return IntersectPoint(B, A);
             var d = Direction.Dot(B - A);
             if (d.CompareTo(Num<T>.Zero) == 0) return null;
             var t = Direction.Dot(Origin - A).Divide(d);

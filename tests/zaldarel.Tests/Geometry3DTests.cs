@@ -157,9 +157,16 @@ public class Geometry3DTests
         Check(P + D, 1.0625, 30, 17);
         Check(P - D, 0.0625, 12, 9);
         Check(Extension.Union(new M(null, null), A), 8, 12, 8);
-        var f = Mesh<float>.Cuboid(0, 0, 0, 2, 2, 2) + Mesh<float>.Cuboid(1, 1, 1, 2, 2, 2);
-        Assert.Equal(15, f.Volume, 4);
-        Assert.Equal(36, f.Triangle.Length);
+        // Boxes [0,4]x[0,2]x[0,2] and [3,5]x[1,4]x[-1,3] split their faces' diagonals at thirds.
+        var G = M.Cuboid(2, 1, 1, 4, 2, 2);
+        var H = M.Cuboid(4, 2.5, 1, 2, 3, 4);
+        foreach (var (m, v) in new[] { (G + H, 38.0), (Extension.Intersect(G, H), 2), (G - H, 14), (H - G, 22) })
+        {
+            Assert.Equal(v, m.Volume, 4);
+            Assert.True(m.IsComplete);
+        }
+        var f = Mesh<float>.Cuboid(2, 1, 1, 4, 2, 2) + Mesh<float>.Cuboid(4, 2.5f, 1, 2, 3, 4);
+        Assert.Equal(38, f.Volume, 4);
         Assert.True(f.IsComplete);
         // Degenerate triangles of a flattened box are left out, not returned as null.
         var flat = Extension.Union(M.Cuboid(2, 2, 2) * new V(1, 1, 0), new M(null, null));
