@@ -587,6 +587,9 @@ namespace zaldarel
                         long count = 0;
                         if (pack.MessageID < 0 || (count = PackCount(pack.ClientID, pack.MessageID)) < 0)
                         {
+                            // A pull asks for its reply pack; a repeated request pack gets the first, which holds the count.
+                            if (pack.MessageID > 0)
+                                pack.ID = 0;
                             pack.MessageID = Math.Abs(pack.MessageID);
                             return aes.Encode(SQLPack.Select.Where(SQL.Equal(new Pack(pack.ClientID, pack.MessageID, 0, null), null).And.Param("ID").Equal(pack.ID)).ExecuteScalar<byte[]>("Data", null)
                                 ?? SQLPack.Select.Where(SQL.Equal(new Pack(pack.ClientID, pack.MessageID, 0, null), null).And.Param("ID").Equal(0)).ExecuteScalar<byte[]>("Data", null));
@@ -950,6 +953,7 @@ namespace zaldarel
                 SendStoredMessages();
             }
             protected long LastTrySendTimestamp = 0;
+            protected long LastMessageTimestamp = 0;
             public BreakPointClient(Action<IEnumerable<byte>> OnSend = null, Action<IEnumerable<byte>> OnReceive = null, Crypto.RSAPublic RSA = null, Crypto.AES DefaultAES = null, long DefaultPackMaxSize = 1048576, long MessageSendIntervalMileseconds = 100, long MessageTimeoutMileseconds = 60000, SQL SQL = null, Random Random = null, Func<IEnumerable<byte>> AcceptClientData = null)
             {
                 Rsaaes = new RSAAES(RSA, DefaultAES);
@@ -992,7 +996,9 @@ namespace zaldarel
                 lock (this)
                 {
                     var id = NewMessageID;
-                    SQLMessage.Insert(new Message(id, 0, NewTimestamp)).Execute();
+                    // Messages sent in one millisecond still go out in the order they were sent.
+                    LastMessageTimestamp = Math.Max(NewTimestamp, LastMessageTimestamp + 1);
+                    SQLMessage.Insert(new Message(id, 0, LastMessageTimestamp)).Execute();
                     StoreSendPack(id, Data);
                     TrySendStoredMessages();
                 }

@@ -114,6 +114,7 @@ namespace zaldarel
 
             protected long LastTrySendTimestamp = 0;
             protected long MessageSendIntervalMileseconds;
+            protected long MessageTimeoutMileseconds;
             
             protected long NewTimestamp => DateTime.UtcNow.ToTimestampMilliseconds();
 
@@ -130,9 +131,10 @@ namespace zaldarel
             protected void SendRequestClientID()
             {
                 long ClientID = -NextIDValue() - 1;
-                Maintainer.Write((Rsaaes.Encode(ClientID, AcceptClientData())).ToArray());
+                var written = Maintainer.Write((Rsaaes.Encode(ClientID, AcceptClientData())).ToArray());
                 this.ClientID = ClientID;
-                LastTrySendTimestamp = NewTimestamp;
+                // A written request waits for its reply; one that could not be written goes again.
+                LastTrySendTimestamp = written ? NewTimestamp : 0;
             }
 
             /// <summary>
@@ -185,7 +187,8 @@ namespace zaldarel
                 RSAPublic RSA = null, 
                 AES DefaultAES =  null, 
                 Random Random = null,
-                bool MessageBuffer = true
+                bool MessageBuffer = true,
+                long MessageTimeoutMileseconds = 60000
             )
             {
                 this.Maintainer = Maintainer;
@@ -198,6 +201,7 @@ namespace zaldarel
                 this.Disposed = false;
                 
                 this.MessageSendIntervalMileseconds = MessageSendIntervalMileseconds;
+                this.MessageTimeoutMileseconds = MessageTimeoutMileseconds;
                 
                 this.MessageBuffer = MessageBuffer;
                 
@@ -219,16 +223,13 @@ namespace zaldarel
                                 // ask b's public key
                                 if(Rsaaes.RSA == null)
                                 {
-                                    if(NewTimestamp - LastTrySendTimestamp > MessageSendIntervalMileseconds)
-                                    {
-                                        Maintainer.Write((Rsaaes.Encode()).ToArray());
-                                        LastTrySendTimestamp = NewTimestamp;
-                                    }
+                                    if(NewTimestamp - LastTrySendTimestamp > MessageTimeoutMileseconds)
+                                        LastTrySendTimestamp = Maintainer.Write((Rsaaes.Encode()).ToArray()) ? NewTimestamp : 0;
                                 }
                                 // ask for id
                                 else if(ClientID <= 0)
                                 {
-                                    if(NewTimestamp - LastTrySendTimestamp > MessageSendIntervalMileseconds)
+                                    if(NewTimestamp - LastTrySendTimestamp > MessageTimeoutMileseconds)
                                         SendRequestClientID();
                                 }
                                 // send buffer

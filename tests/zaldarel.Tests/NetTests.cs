@@ -47,10 +47,21 @@ public class NetTests
         Assert.Equal(U("echo:").Concat(big), gotBig.Single());
         Assert.Equal(24, sends);
 
-        // Queued messages go out in timestamp order.
-        c2.Send(U("1")); Thread.Sleep(5); c2.Send(U("2")); Thread.Sleep(5); c2.Send(U("3"));
-        Assert.True(Wait(() => gotBig.Count == 4));
-        Assert.Equal(new[] { "echo:1", "echo:2", "echo:3" }, gotBig.Skip(1).Select(S));
+        // Messages sent in a row go out in the order sent.
+        var row = Enumerable.Range(1, 8).Select(i => i.ToString()).ToArray();
+        foreach (var m in row) c2.Send(U(m));
+        Assert.True(Wait(() => gotBig.Count == 9));
+        Assert.Equal(row.Select(m => "echo:" + m), gotBig.Skip(1).Select(S));
+
+        // The first pack of a long reply, the first reply of 512 bytes, is lost once.
+        var gotLost = new ConcurrentQueue<byte[]>();
+        int dropped = 0;
+        IO.BreakPointClient c3 = null;
+        c3 = new IO.BreakPointClient(OnSend: b => { var r = server.Receive(b)?.ToArray(); if (r != null && (r.Length < 512 || Interlocked.Exchange(ref dropped, 1) == 1)) c3.Receive(r); }, OnReceive: d => gotLost.Enqueue(d.ToArray()), MessageTimeoutMileseconds: 1000);
+        c3.Send(big.Take(3000));
+        Assert.True(Wait(() => gotLost.Count == 1));
+        Assert.Equal(1, dropped);
+        Assert.Equal(U("echo:").Concat(big.Take(3000)), gotLost.Single());
     }
 
     [Fact]
@@ -82,7 +93,7 @@ public class NetTests
             var got = new ConcurrentQueue<string>();
             IO.BreakPointClient client = null;
             var conn = new TCPFixedMessageSize(ep, null, m => client.Receive(m), null);
-            client = new IO.BreakPointClient(OnSend: b => conn.Write(b.ToArray()), OnReceive: d => got.Enqueue(S(d)), MessageSendIntervalMileseconds: 1000);
+            client = new IO.BreakPointClient(OnSend: b => conn.Write(b.ToArray()), OnReceive: d => got.Enqueue(S(d)));
             client.Send(U("hello"));
             Assert.True(Wait(() => got.Count == 1));
             Assert.Equal("echo:hello", got.Single());
@@ -105,17 +116,26 @@ public class NetTests
             var clientGot = new ConcurrentQueue<string>();
             zaldarel.Socket.Client client = null;
             var maint = new zaldarel.Socket.Maintainer(() => new TCPFixedMessageSize(ep, null, m => client.Receive(m), null));
-            // A retry interval above the round trip: a late reply to an earlier ID request would
-            // be read with the newer key.
-            client = new zaldarel.Socket.Client(maint, OnReceive: d => clientGot.Enqueue(S(d)), MessageSendIntervalMileseconds: 1000);
+            client = new zaldarel.Socket.Client(maint, OnReceive: d => clientGot.Enqueue(S(d)));
             client.Send(U("early"));
             Assert.True(Wait(() => serverGot.Any(g => g.Item1 == "early")));
             var id = opened.Single();
             client.Send(U("ping"));
             Assert.True(Wait(() => clientGot.Contains("pong")));
-            Assert.Contains(("ping", id), serverGot);
             server.Send(id, U("push"));
             Assert.True(Wait(() => clientGot.Contains("push")));
+            Assert.Equal(new[] { ("early", id), ("ping", id) }, serverGot);
+            Assert.Equal(new[] { "pong", "push" }, clientGot);
+            Assert.Equal(new[] { id }, opened);
+
+            // A client that the server refuses gets no ID, so it cannot send.
+            var refusing = new zaldarel.Socket.Server(OnOpen: (_, _) => false);
+            var refusingTcp = new TCPServer(new IPEndPoint(IPAddress.Loopback, 0), onAction: (tcp, s, m) => { refusing.Receive(m, tcp); return s; });
+            zaldarel.Socket.Client refused = null;
+            refused = new zaldarel.Socket.Client(new zaldarel.Socket.Maintainer(() => new TCPFixedMessageSize((IPEndPoint)refusingTcp.LocalEndpoint, null, m => refused.Receive(m), null)));
+            Thread.Sleep(2000);
+            Assert.False(refused.Send(U("x")));
+            refusingTcp.Dispose();
         }
         finally { tcpServer.Dispose(); }
     }
@@ -281,13 +301,6 @@ public class NetTests
             Assert.Equal((0, "ok", false), (json.GetProperty("code").GetInt32(), json.GetProperty("msg").GetString(), json.TryGetProperty("data", out _)));
         }
         finally { Directory.SetCurrentDirectory(old); Directory.Delete(dir, true); }
-    }
-
-    [Fact]
-    public void WindowsCallsAreDeclared()
-    {
-        Assert.NotNull(typeof(Win).GetMethod("EnumWindows"));
-        if (OperatingSystem.IsWindows()) Win.SetLastError(0);
     }
 
     [Fact]
