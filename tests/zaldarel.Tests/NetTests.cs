@@ -53,7 +53,8 @@ public class NetTests
         Assert.True(Wait(() => gotBig.Count == 9));
         Assert.Equal(row.Select(m => "echo:" + m), gotBig.Skip(1).Select(S));
 
-        // The first pack of a long reply, the first reply of 512 bytes, is lost once.
+        // The first pack of a long reply (the first reply of 512 bytes) is lost once; the short
+        // timeout only brings the repeat of the unanswered request pack sooner.
         var gotLost = new ConcurrentQueue<byte[]>();
         int dropped = 0;
         IO.BreakPointClient c3 = null;
