@@ -47,7 +47,7 @@ namespace zaldarel
         }
         public Email SetAttachment(params string[] attachmentPath)
         {
-            Message.Attachments.Clear();
+            DisposeAttachments();
             foreach (var a in attachmentPath)
                 Message.Attachments.Add(new Attachment(new FileStream(a, FileMode.Open, FileAccess.Read), Path.GetFileName(a)));
             return this;
@@ -57,10 +57,17 @@ namespace zaldarel
             Message.Subject = title;
             Message.Body = body;
             Message.IsBodyHtml = isBodyHtml;
-            Message.Attachments.Clear();
+            DisposeAttachments();
             foreach (var a in attachmentPath)
                 Message.Attachments.Add(new Attachment(new FileStream(a, FileMode.Open, FileAccess.Read), Path.GetFileName(a)));
             return this;
+        }
+        // Closes the files of the attachments being replaced.
+        protected void DisposeAttachments()
+        {
+            foreach (var a in Message.Attachments)
+                a.Dispose();
+            Message.Attachments.Clear();
         }
         public bool Send(params string[] recipient)
         {

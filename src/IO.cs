@@ -534,7 +534,7 @@ namespace zaldarel
                             var messages = SQLMessage.Select.Where(SQL.Param("Timestamp").LessThan(timeout).And.Param("PackCount").Equal(long.MaxValue)).Execute("ClientID", "ID");
                             foreach (var message in messages)
                             {
-                                SQLPack.Insert(new Pack(message.ClientID, message.ID, 0, (-message.ID).ToByte().Combine(0L.ToByte()).ToArray())).Execute();
+                                SQLPack.Insert(new Pack(message.ClientID, message.ID, 0, (-message.ID).ToByte().Combine((-1L).ToByte()).ToArray())).Execute();
                                 SetPackCount(message.ClientID, message.ID, -1);
                             }
                         }
@@ -866,7 +866,7 @@ namespace zaldarel
                     SQLSendPack.Insert(new SendPack(MessageID, i, Data.Sub((int)PackSize * i, (int)PackSize * (i + 1)).ToArray(), long.MaxValue)).Execute();
             }
             ///<summary>生成一个范围为1到Int64.MaxValue的随机编号（密码学随机数）</summary>
-            private static long NewRandomID()
+            internal static long NewRandomID()
             {
                 var bytes = new byte[8];
                 long value;
@@ -1084,7 +1084,10 @@ namespace zaldarel
                         }
                         IEnumerable<byte> message = null;
                         if (packID == -1)
-                            message = data;
+                        {
+                            if (PackCount(messageID) != 0)
+                                message = data;
+                        }
                         else if (SQLReceivePack.Select.Where(SQL.Equal(new SendPack(messageID, packID, null, 0), null).And.Param("Timestamp").NotEqual(long.MaxValue)).ExecuteCount() > 0)
                         {
                             SQLReceivePack.Update(new ReceivePack(messageID, packID, data.ToArray(), long.MaxValue)).Execute();

@@ -131,7 +131,7 @@ namespace zaldarel {
 			protected long LastTrySendTimestamp = 0;
 
 			protected void SendRequestClientID() {
-				var buffID = -Random.NextLong( 0, long.MaxValue ) - 1;
+				var buffID = -IO.BreakPointClient.NewRandomID();
 				OnSend( Rsaaes.Encode( buffID, AcceptClientData() ) );
 				SQLClientInfo.Update().Set( "ID", buffID ).Execute();
 				LastTrySendTimestamp = NewTimestamp;
@@ -359,9 +359,10 @@ namespace zaldarel {
 								return;
 							}
 							System.Collections.Generic.IEnumerable<byte> resp = null;
-							if ( packCount == -1 )
-								resp = data;
-							else {
+							if ( packCount == -1 ) {
+								if ( PackCount( id ) != 0 )
+									resp = data;
+							} else {
 								if ( SQLReceivePack.Select.Where( SQL.Equal( new SendPack( id, packCount, null, 0 ) ).And.Param( "Timestamp" ).NotEqual( long.MaxValue ) ).ExecuteCount() > 0 ) {
 									SQLReceivePack
 										.Update( new ReceivePack( id, packCount, data.ToArray(), long.MaxValue ) )

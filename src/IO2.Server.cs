@@ -152,7 +152,7 @@ namespace zaldarel {
 								.Where( SQL.Param( "Timestamp" ).LessThan( ts ).And.Param( "PackCount" ).Equal( long.MaxValue ) )
 								.Execute( "ClientID", "ID" );
 							foreach ( var i in messages ) {
-								SQLPack.Insert( new Pack( i.ClientID, i.ID, 0, ( -i.ID ).ToByte().Combine( ( 0L ).ToByte() ).ToArray() ) ).Execute();
+								SQLPack.Insert( new Pack( i.ClientID, i.ID, 0, ( -i.ID ).ToByte().Combine( ( -1L ).ToByte() ).ToArray() ) ).Execute();
 								SetPackCount( i.ClientID, i.ID, -1 );
 							}
 						}

@@ -56,7 +56,7 @@ namespace zaldarel
                             if (i.Value < baseline)
                                 SQLMessage.Delete.Where(SQL.Param(nameof(Message.ClientID)).Equal(i.Key.ClientID).And.Param(nameof(Message.MessageID)).Equal(i.Key.MessageID)).Execute();
                         }
-                        task.Wait(TimeoutCheckIntervalMilesecond);
+                        System.Threading.Thread.Sleep(TimeoutCheckIntervalMilesecond);
                     }
                 });
             }
@@ -132,10 +132,10 @@ namespace zaldarel
                                 {
                                     //回调已完成
 
-                                    return SQLMessage.Select.Where(
+                                    return aes.Encode(SQLMessage.Select.Where(
                                         SQL.Equal<Message>(new Message(clientMessage.ClientID, -clientMessage.MessageID, 0, null, 0))
-                                        .And.Param(nameof(Message.PackID)).LessThan(0)
-                                        ).Execute().ElementAt(0).Data;
+                                        .And.Param(nameof(Message.PackID)).Equal(0)
+                                        ).Execute().ElementAt(0).Data);
                                 }
                                 var newPack = (long)SQLMessage.Select.Where(SQL.Equal(new Message(clientMessage.ClientID, clientMessage.MessageID, 0, null, 0))).ExecuteCount() + 1;
                                 if (newPack == 1)
@@ -228,9 +228,9 @@ namespace zaldarel
                         if (Ciphertext.Count() == ciphertextLength) ssh = Ciphertext;
                         else ssh = Ciphertext.Sub(0, ciphertextLength);
                         var txt = RSA.Decode(ssh);
-                        var sskey = txt.Sub(0, 4);
+                        var sskey = txt.Sub(0, 8);
                         var aes = new Crypto.AESDynamic(sskey, sskey);
-                        return (new Message(Binary.FromByte<long>(sskey), Binary.FromByte<long>(txt.Sub(4, 8)), Binary.FromByte<long>(txt.Sub(8, 12)), txt.Sub(12, -1).Combine(aes.Decode(Ciphertext.Sub(ciphertextLength, -1))), DateTime.UtcNow.ToTimestampMilliseconds()), aes);
+                        return (new Message(Binary.FromByte<long>(sskey), Binary.FromByte<long>(txt.Sub(8, 16)), Binary.FromByte<long>(txt.Sub(16, 24)), txt.Sub(24, -1).Combine(aes.Decode(Ciphertext.Sub(ciphertextLength, -1))), DateTime.UtcNow.ToTimestampMilliseconds()), aes);
                     }
                     catch (Exception)
                     {
@@ -328,9 +328,11 @@ namespace zaldarel
                 this.Random = Random ?? new Random();
                 this.CipherPackSize = CipherPackSize;
                 AESPlainPackSize = CipherPackSize - CipherPackSize % Crypto.AES.BlockSize;
-                if (CipherPackSize < RSA.CiphertextByteSize)
-                    RSAAESPlainPackSize = RSA.PlaintextByteSize;
-                else RSAAESPlainPackSize = RSA.PlaintextByteSize + CipherPackSize - RSA.CiphertextByteSize - ((CipherPackSize - RSA.CiphertextByteSize) % Crypto.AES.BlockSize);
+                // Without a public key yet, the pack sizes follow the default 1024-bit key.
+                var rsa = RSA ?? new Crypto.RSA(1024, null);
+                if (CipherPackSize < rsa.CiphertextByteSize)
+                    RSAAESPlainPackSize = rsa.PlaintextByteSize;
+                else RSAAESPlainPackSize = rsa.PlaintextByteSize + CipherPackSize - rsa.CiphertextByteSize - ((CipherPackSize - rsa.CiphertextByteSize) % Crypto.AES.BlockSize);
                 AESPlainPackSize -= 8;
                 RSAAESPlainPackSize -= 12;
                 LastTrySendTimestamp = DateTime.UtcNow.ToTimestampMilliseconds();
@@ -340,7 +342,7 @@ namespace zaldarel
                     while (!Disposed)
                     {
                         TrySendStoredPacks();
-                        if (SQLMessage.ExecuteCount == 0) task.Wait(1000);
+                        if (SQLMessage.ExecuteCount == 0) System.Threading.Thread.Sleep(1000);
                     }
                 });
             }
@@ -465,7 +467,7 @@ namespace zaldarel
                                     }
                                 }
                         }
-                        task.Wait(TimeoutCheckIntervalMilesecond);
+                        System.Threading.Thread.Sleep(TimeoutCheckIntervalMilesecond);
                     }
                 });
             }
@@ -637,7 +639,7 @@ namespace zaldarel
             protected void SendRequestClientID()
             {
                 //今后的请求由服务器返回的ClientID值决定。
-                var clientId = -Random.NextLong(0, long.MaxValue) - 1;
+                var clientId = -IO.BreakPointClient.NewRandomID();
                 OnSend(Rsaaes.Encode(clientId, AcceptClientData()));
                 SQLClientInfo.Delete.Insert(new ClientInfo(clientId, 0, 0)).Execute();
                 LastTrySendTimestamp = DateTime.UtcNow.ToTimestampMilliseconds();
@@ -705,9 +707,9 @@ namespace zaldarel
                         if (interval > MessageTimeoutMileseconds)
                         {
                             lock (this) TrySend();
-                            task.Wait((int)MessageTimeoutMileseconds);
+                            System.Threading.Thread.Sleep((int)MessageTimeoutMileseconds);
                         }
-                        else task.Wait((int)interval);
+                        else System.Threading.Thread.Sleep((int)interval);
                     }
                 });
             }
@@ -752,6 +754,7 @@ namespace zaldarel
                         {
                             SQLClientInfo.Delete.Execute();
                             SendRequestClientID();
+                            return;
                         } //把本地的ClientID删掉！
                         try { OnReceive?.Invoke(decoded.Sub(8, -1)); }
                         catch (Exception e) { System.Diagnostics.Debug.WriteLine(e.ToString()); }
@@ -785,7 +788,7 @@ namespace zaldarel
                     var length = RSA.PlaintextByteSize - 8;
                     if (Plaintext == null) return RSA.Encode(ssh);
                     else if (Plaintext.Count() <= length) return RSA.Encode(ssh.Combine(Plaintext));
-                    else return RSA.Encode(ssh.Combine(Plaintext.Sub(0, (int)length)).Combine(aes.Encode(Plaintext.Sub((int)length, -1))));
+                    else return RSA.Encode(ssh.Combine(Plaintext.Sub(0, (int)length))).Combine(aes.Encode(Plaintext.Sub((int)length, -1)));
                 }
                 /// <summary>
                 /// 如果解码失败，则返回null

@@ -71,7 +71,7 @@ namespace zaldarel
 
             protected void SendRequestClientID()
             {
-                long RequestClientID = -(Random.NextLong(0, long.MaxValue) + 1);
+                long RequestClientID = -IO.BreakPointClient.NewRandomID();
                 OnSend(Rsaaes.Encode(RequestClientID, AcceptClientData()));
                 ClientID = RequestClientID;
                 LastTrySendTimestamp = NewTimestamp;

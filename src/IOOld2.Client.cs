@@ -60,7 +60,7 @@ namespace zaldarel
             {
                 long NewID = NewMessageID;
                 SQLMessage.Update().Set(nameof(Message.ID), NewID).Set(nameof(Message.PackCount), 0).Where(SQL.Param("ID").Equal(MessageID)).Execute();
-                SQLReceivePack.Delete.Where(SQL.Param("ID").Equal(MessageID)).Execute();
+                SQLReceivePack.Delete.Where(SQL.Param("MessageID").Equal(MessageID)).Execute();
                 if (SQLSendPack.Select.Where(SQL.Param("MessageID").Equal(MessageID)).Limit(1).Execute(nameof(SendPack.Data)).First().Data.Count() != PackPlaintextSize)
                 {
                     var SendPacks = SQLSendPack.Select.Where(SQL.Param("MessageID").Equal(MessageID)).OrderBy(nameof(SendPack.ID)).Asc.Execute(nameof(SendPack.Data));
@@ -153,11 +153,11 @@ namespace zaldarel
                                 }
                                 else SendStoredMessages();
                             }
-                            Task.Wait((int)MessageSendIntervalMileseconds);
+                            System.Threading.Thread.Sleep((int)MessageSendIntervalMileseconds);
                         }
                         else
                         {
-                            Task.Wait((int)(MessageSendIntervalMileseconds - SleepTime));
+                            System.Threading.Thread.Sleep((int)(MessageSendIntervalMileseconds - SleepTime));
                         }
                     }
                 });
@@ -254,7 +254,7 @@ namespace zaldarel
                             }
 
                             IEnumerable<byte> Result = null;
-                            if (PackID == -1) { Result = DecodeData; }
+                            if (PackID == -1) { if (GetPackCount(MessageID) != 0) Result = DecodeData; }
                             else if (SQLReceivePack.Select.Where(SQL.Equal(new SendPack(MessageID, PackID, null, 0)).And.Param("Timestamp").NotEqual(long.MaxValue)).ExecuteCount() > 0)
                             {
                                 SQLReceivePack.Update(new ReceivePack(MessageID, PackID, DecodeData.ToArray(), long.MaxValue)).Execute();

@@ -181,12 +181,12 @@ namespace zaldarel
                             var TimeoutProcess = SQLMessage.Select.Where(SQL.Param(nameof(Message.Timestamp)).LessThan(MessageProcessTimeoutPoint).And.Param(nameof(Message.PackCount)).Equal(long.MaxValue)).Execute(nameof(Message.ClientID), nameof(Message.ID));
                             foreach (var TimeoutMessage in TimeoutProcess)
                             {
-                                SQLPack.Insert(new Pack(TimeoutMessage.ClientID, TimeoutMessage.ID, 0, (-TimeoutMessage.ID).ToByte().Combine((0L).ToByte()).ToArray())).Execute();
+                                SQLPack.Insert(new Pack(TimeoutMessage.ClientID, TimeoutMessage.ID, 0, (-TimeoutMessage.ID).ToByte().Combine((-1L).ToByte()).ToArray())).Execute();
                                 SetPackCount(TimeoutMessage.ClientID, TimeoutMessage.ID, -1);
                             }
                         }
 
-                        Task.Wait(TimeoutCheckIntervalMilesecond);
+                        System.Threading.Thread.Sleep(TimeoutCheckIntervalMilesecond);
                     }
                 });
             }

@@ -61,7 +61,7 @@ namespace zaldarel
                             }
                         }
                     }
-                    catch (Exception e) { Debug.WriteLine("zaldarel: " + e); break; }
+                    catch (Exception e) { Debug.WriteLine("zaldarel: " + e); this.Dispose(); break; }
                 }
             });
         }
@@ -233,7 +233,7 @@ namespace zaldarel
                                     connections.Remove(item);
                                 }
                         }
-                        task?.Wait(Interval);
+                        System.Threading.Thread.Sleep(Interval);
                         lock (connections)
                         {
                             foreach (var item in connections.Keys.ToArray()) try
@@ -260,7 +260,7 @@ namespace zaldarel
         {
             Stop();
 
-            lock (connections) { foreach (var item in connections) item.Key.Dispose(); connections.Clear(); }
+            lock (connections) { foreach (var item in connections.Keys.ToArray()) item.Dispose(); connections.Clear(); }
         }
 
         public override string ToString()

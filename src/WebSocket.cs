@@ -199,7 +199,7 @@ namespace zaldarel
         {
             HttpListener.Close();
 
-            lock (connections) { foreach (var item in connections) item.Key.Dispose(); connections.Clear(); }
+            lock (connections) { foreach (var item in connections.Keys.ToArray()) item.Dispose(); connections.Clear(); }
         }
 
         public override string ToString()

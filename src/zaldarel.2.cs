@@ -446,7 +446,12 @@ namespace zaldarel
                 lock(this)
                 {
                     if(!SendBuffer(ClientID))
+                    {
+                        // Queued behind what is still waiting, so nothing is lost.
+                        if(MessageBuffer && Clients.ContainsKey(ClientID))
+                            Clients[ClientID].UnSend.Add(Data);
                         return false;
+                    }
 
                     var re = SendNoStore(ClientID, Data);
                     if(!re && MessageBuffer)

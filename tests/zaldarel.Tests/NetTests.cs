@@ -63,6 +63,16 @@ public class NetTests
         Assert.True(Wait(() => gotLost.Count == 1));
         Assert.Equal(1, dropped);
         Assert.Equal(U("echo:").Concat(big.Take(3000)), gotLost.Single());
+
+        // A reply that arrives again after it was handled (past the key and ID replies) is not handed on twice.
+        var gotTwice = new ConcurrentQueue<byte[]>();
+        int replies = 0;
+        IO.BreakPointClient c4 = null;
+        c4 = new IO.BreakPointClient(OnSend: b => { var r = server.Receive(b); if (r != null) { c4.Receive(r); if (Interlocked.Increment(ref replies) > 2) c4.Receive(r); } }, OnReceive: d => gotTwice.Enqueue(d.ToArray()));
+        c4.Send(U("once"));
+        Assert.True(Wait(() => gotTwice.Count == 1));
+        Thread.Sleep(500);
+        Assert.Equal(new[] { "echo:once" }, gotTwice.Select(S));
     }
 
     [Fact]
@@ -81,6 +91,15 @@ public class NetTests
         c2.Send(U("x"));
         Assert.True(Wait(() => got.Count == 1));
         Assert.Empty(got.Single());
+
+        // A handler that outlasts the process timeout gives an empty reply to a message of two packs.
+        var slow = new IO.BreakPointServer(OnReceive: d => { Thread.Sleep(2000); return d; }, PackMaxSize: 512, MessageProcessTimeoutMilesecond: 500, TimeoutCheckIntervalMilesecond: 100);
+        var gotSlow = new ConcurrentQueue<byte[]>();
+        IO.BreakPointClient c3 = null;
+        c3 = new IO.BreakPointClient(OnSend: b => { var r = slow.Receive(b); if (r != null) c3.Receive(r); }, OnReceive: d => gotSlow.Enqueue(d?.ToArray()), MessageTimeoutMileseconds: 1000);
+        c3.Send(new byte[600]);
+        Assert.True(Wait(() => gotSlow.Count == 1));
+        Assert.Empty(gotSlow.Single());
     }
 
     [Fact]
@@ -137,8 +156,33 @@ public class NetTests
             Thread.Sleep(2000);
             Assert.False(refused.Send(U("x")));
             refusingTcp.Dispose();
+
+            // Sends to a client whose connection is down wait in order until it is back.
+            var down = new SwitchSocket();
+            var buffering = new zaldarel.Socket.Server();
+            var h = new zaldarel.Socket.Client.RSAAES();
+            buffering.Receive(h.Encode(), down);
+            h.RSA = new Crypto.RSAPublic(h.Decode(0, down.Got[0]));
+            buffering.Receive(h.Encode(-5, new byte[0]), down);
+            var bid = h.Decode(-5, down.Got[1]).FromByte<long>();
+            down.Up = false;
+            Assert.False(buffering.Send(bid, U("a")));
+            Assert.False(buffering.Send(bid, U("b")));
+            down.Up = true;
+            buffering.Receive(h.Encode(bid, U("back")), down);
+            Assert.Equal(new[] { "a", "b" }, down.Got.Skip(2).Select(g => S(h.Decode(bid, g))));
         }
         finally { tcpServer.Dispose(); }
+    }
+
+    class SwitchSocket : ISocket
+    {
+        public bool Up = true;
+        public List<byte[]> Got = new List<byte[]>();
+        public bool Write(byte[] msg) { if (Up) Got.Add(msg); return Up; }
+        public bool IsOnline() => Up;
+        public void Dispose() { }
+        public long NoMessageInMilliseconds() => 0;
     }
 
     [Fact]
@@ -187,6 +231,15 @@ public class NetTests
         client.Dispose();
         server.Dispose();
         Assert.ThrowsAny<SocketException>(() => new TcpClient().Connect(ep));
+
+        // A message handler that throws closes that connection and says so.
+        int closed = 0;
+        var failing = new TCPServer(new IPEndPoint(IPAddress.Loopback, 0), onAction: (tcp, s, m) => throw new InvalidOperationException(), onDispose: (tcp, s) => Interlocked.Increment(ref closed));
+        var c2 = new TCPFixedMessageSize((IPEndPoint)failing.LocalEndpoint, null, null, null);
+        c2.Write(U("x"));
+        Assert.True(Wait(() => closed == 1));
+        c2.Dispose();
+        failing.Dispose();
     }
 
     [Fact]
@@ -249,6 +302,14 @@ public class NetTests
             foreach (var line in new[] { "From: sender@example.com", "To: rcpt@example.com", "Subject: Subject T", "Content-Transfer-Encoding: base64", "Qm9keSBC" })
                 Assert.Contains(line, text);
             Assert.Single(text.Split("END MESSAGE").Skip(1));
+
+            // Replaced attachments let go of their files.
+            var file = Path.GetTempFileName();
+            mail.SetAttachment(file).SetAttachment(new string[0]);
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+            mail.Set("S", "B", false, file).Set("S", "B", false, new string[0]);
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+            File.Delete(file);
         }
         finally { smtp.Kill(); smtp.WaitForExit(); }
     }
