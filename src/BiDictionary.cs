@@ -43,9 +43,9 @@ namespace zaldarel
             get { return base[key]; }
             set
             {
-                // Checked before any change, so a duplicate value leaves both maps untouched; the
-                // key must already exist or base[key] throws.
-                if (Reversed.ContainsKey(value))
+                // Checked before any change, so a value of another key leaves both maps untouched;
+                // the key must already exist or base[key] throws.
+                if (Reversed.TryGetValue(value, out var owner) && !Comparer.Equals(owner, key))
                     throw new Exception("zaldarel BiDictionary, Duplicate Value");
                 Reversed.Remove(base[key]);
                 Reversed.Add(value, key);
@@ -57,9 +57,9 @@ namespace zaldarel
             get { return Reversed[key]; }
             set
             {
-                // Checked first, so a clash with an existing key changes nothing; the value must
+                // Checked first, so a key of another value changes nothing; the value must
                 // already be mapped or Reversed[key] throws.
-                if (base.ContainsKey(value))
+                if (base.TryGetValue(value, out var owner) && !Reversed.Comparer.Equals(owner, key))
                     throw new Exception("zaldarel BiDictionary, Duplicate Key");
                 base.Remove(Reversed[key]);
                 base.Add(value, key);

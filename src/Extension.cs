@@ -266,9 +266,10 @@ namespace zaldarel
         }
         public static IEnumerable<byte> Range(this byte Start, byte End, byte Step)
         {
+            // Counted in int, so a step past 255 ends the range instead of wrapping.
             if (Step > 0)
-                for (; Start < End; Start += Step)
-                    yield return Start;
+                for (int i = Start; i < End; i += Step)
+                    yield return (byte)i;
             else
                 throw new Exception("zaldarel " + nameof(Range) + ", Step Cannot Be Zero");
         }
@@ -1540,12 +1541,12 @@ namespace zaldarel
             stream.Write(bytes, 0, bytes.Length);
         }
         /// <summary>
-        /// Allocates exactly count bytes and calls Stream.Read once.
+        /// Allocates exactly count bytes and reads until they are filled or the stream ends.
         /// </summary>
         public static byte[] Read(this System.IO.Stream stream, int count)
         {
             byte[] buffer = new byte[count];
-            stream.Read(buffer, 0, count);
+            stream.ReadAtLeast(buffer, count, false);
             return buffer;
         }
         /// <summary>

@@ -570,9 +570,9 @@ namespace zaldarel.AI
                     cStat[state.GeyKey( cp.Item2)] = state[cp.Item1];
 
                     var CpEntirePossibility = cStat.EntirePossibility(strMatcher);
-                    // Only swaps that keep or raise the mean score become successors, each at cost
-                    // 0.
-                    if (EntirePossibility <= CpEntirePossibility)
+                    // Only swaps that raise the mean score become successors, each at cost 0; a
+                    // swap that keeps it would let the search swap back and forth.
+                    if (EntirePossibility < CpEntirePossibility)
                         _successors.Add(cStat, 0);
                 }
 
@@ -581,7 +581,7 @@ namespace zaldarel.AI
             }
 
             /// <summary>
-            /// A state is a goal when no swap keeps or raises its score. Last records the most
+            /// A state is a goal when no swap raises its score. Last records the most
             /// recent state tested.
             /// </summary>
             public bool IsGoalState(StringMatchState state)

@@ -275,8 +275,10 @@ namespace zaldarel.Num
                     ValueEnumerable =>
                         {
                             // Mean scales the sum by 1 / Count through Rate, so integer types
-                            // truncate, e.g. int mean of 1 and 2 is 1. An empty sequence gives 1 /
-                            // 0 = infinity.
+                            // truncate, e.g. int mean of 1 and 2 is 1. Built-in types divide in
+                            // double first, since 1 / Count is inexact (49 ones would give 0).
+                            if( typeof( T ).IsPrimitive )
+                                return Rate( One, global::zaldarel.Extension.To<T, double>( ValueEnumerable.Sum() ) / ValueEnumerable.Count() );
                             return Rate(ValueEnumerable.Sum(),1d/ValueEnumerable.Count());
                         } ))( a );
             DelegateVariance = a => (DelegateVariance = CustomFunc<Func<IEnumerable<T>, T>>( "variance",

@@ -63,6 +63,10 @@ public class UtilTests
         var p = new DynamicProgramming.StringMatchProblem(new List<string> { "fooBar", "baz", "qux" }, new List<string> { "baz", "foo_bar", "quux" }, 0.3f);
         new DynamicProgramming.AStar<DynamicProgramming.StringMatchState>(p).VisitedState(2000);
         Assert.Equal(new[] { ("baz", "baz"), ("fooBar", "foo_bar"), ("qux", "quux") }, p.Last.GetState().OrderBy(i => i.Item1));
+        // With no minimum, pairs scoring zero tie; the search still ends on a pairing.
+        var all = new DynamicProgramming.StringMatchProblem(new List<string> { "ab", "cd", "ef" }, new List<string> { "gh", "ij", "kl" }, 0f);
+        Assert.NotNull(new DynamicProgramming.AStar<DynamicProgramming.StringMatchState>(all).FindPath());
+        Assert.Equal(3, all.Last.GetState().Count());
     }
 
     [Fact]
@@ -107,6 +111,7 @@ public class UtilTests
         Assert.Equal(2.5, new[] { 1.0, 2.0, 3.0, 4.0 }.Mean());
         Assert.Equal(1.25, new[] { 1.0, 2.0, 3.0, 4.0 }.Variance());
         Assert.Equal(1, new[] { 1, 2 }.Mean());
+        Assert.Equal(1, Enumerable.Repeat(1, 49).Mean());
         Assert.Equal(2, zaldarel.Num.Num.Sum((2.0, 0.5), (4.0, 0.25)));
         zaldarel.zaldarel.Init();
         Assert.Equal(new Fraction(5, 6), Num<Fraction>.Plus(new Fraction(1, 2), new Fraction(1, 3)));
@@ -202,12 +207,22 @@ public class UtilTests
         Assert.Equal(System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), zaldarel.zaldarel.ProcessWorkingDirectory());
     }
 
+    // Hands out one byte per read, as a network stream may.
+    class Trickle : System.IO.MemoryStream
+    {
+        public Trickle(byte[] b) : base(b) { }
+        public override int Read(byte[] b, int o, int c) => base.Read(b, o, Math.Min(c, 1));
+        public override int Read(Span<byte> b) => base.Read(b.Slice(0, Math.Min(b.Length, 1)));
+    }
+
     [Fact]
     public void SequenceAndGridHelpers()
     {
         Assert.Equal(new[] { 5, 3, 1 }, 5.Range(0, -2));
         Assert.Equal(new[] { 3, 2, 1 }, 3.Range(0));
         Assert.Equal(new[] { 0, 1, 2 }, 3.Range());
+        Assert.Equal(new byte[] { 250, 252, 254 }, ((byte)250).Range(255, 2).Take(4));
+        Assert.Equal(new byte[] { 1, 2, 3 }, new Trickle(new byte[] { 1, 2, 3, 4 }).Read(3));
         Assert.Equal("bc", "abcdef".Sub(1, 3));
         Assert.Equal(new[] { 2, 3, 4 }, new[] { 1, 2, 3, 4 }.Sub(1));
         Assert.Equal((true, false, true, false), (0.IsDefault(), 1.IsDefault(), ((object)null).IsDefault(), "".IsDefault()));
