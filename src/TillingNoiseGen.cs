@@ -119,14 +119,14 @@ namespace zaldarel
         public static StaticVoxelSampled<Vector<int>> GenOrLoadTex3D(int seed, int size)
         {
             string name = string.Format("tex3D/tex3D_{0}", seed);
-            // Reseeding the shared generator and noise makes the same seed always yield the same
-            // texture. It also resets the sequence that RandomGet draws from. The four draws below
-            // must keep their order, or existing seeds give different textures.
-            rand = new Random(seed + 7);
-            perlin = new PerlinNoise(rand);
+            // A generator seeded here and the noise make the same seed always yield the same
+            // texture, and leave the one RandomGet draws from alone. The four draws below must
+            // keep their order, or existing seeds give different textures.
+            var seeded = new Random(seed + 7);
+            perlin = new PerlinNoise(seeded);
             var result = GenTexture3DLDR(name, size,
-                (int)rand.Next(3, 8), (float)rand.NextDouble() * 0.5f + 0.2f,
-                (int)rand.Next(2, 4), (float)rand.NextDouble() * 0.4f + 0.4f);
+                (int)seeded.Next(3, 8), (float)seeded.NextDouble() * 0.5f + 0.2f,
+                (int)seeded.Next(2, 4), (float)seeded.NextDouble() * 0.4f + 0.4f);
             return result;
         }
     }

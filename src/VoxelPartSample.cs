@@ -1,5 +1,6 @@
 using zaldarel;
 using zaldarel.Geometry;
+using zaldarel.Num;
 using System;
 using System.Collections.Generic;
 
@@ -73,12 +74,12 @@ namespace zaldarel
 			// Block indices use floor division. With BlockSize 8, Min.x = -1 gives (0)/8 - 1 = -1
 			// and -8 gives (-7)/8 - 1 = -1, while plain integer division would give 0. Visiting
 			// order is x, then z, then y innermost.
-			for (Vector<int> blockPos = new Vector<int>() { x = Min.x < 0 ? (Min.x + 1) / BlockSize - 1 : Min.x / BlockSize, y = Min.y < 0 ? (Min.y + 1) / BlockSize - 1 : Min.y / BlockSize, z = Min.z < 0 ? (Min.z + 1) / BlockSize - 1 : Min.z / BlockSize, }; blockPos <= (new Vector<int>() { x = (Max.x + BlockSize - 1) / BlockSize, y = (Max.y + BlockSize - 1) / BlockSize, z = (Max.z + BlockSize - 1) / BlockSize, }); blockPos.x++)
+			for (Vector<int> blockPos = new Vector<int>() { x = Min.x < 0 ? (Min.x + 1) / BlockSize - 1 : Min.x / BlockSize, y = Min.y < 0 ? (Min.y + 1) / BlockSize - 1 : Min.y / BlockSize, z = Min.z < 0 ? (Min.z + 1) / BlockSize - 1 : Min.z / BlockSize, }; blockPos.x <= (Max.x + BlockSize - 1) / BlockSize; blockPos.x++)
 				for (blockPos.z = Min.z < 0 ? (Min.z + 1) / BlockSize - 1 : Min.z / BlockSize; blockPos.z <= (Max.z + BlockSize - 1) / BlockSize; blockPos.z++)
 					for (blockPos.y = Min.y < 0 ? (Min.y + 1) / BlockSize - 1 : Min.y / BlockSize; blockPos.y <= (Max.y + BlockSize - 1) / BlockSize; blockPos.y++)
 						if (Block.TryGetValue(blockPos, out var operatorRow))
-							foreach (var (Position, (Index, Value)) in operatorRow.Range(new Vector<int>() { x = blockPos.x == Min.x / BlockSize ? Min.x % BlockSize : 0, y = blockPos.y == Min.y / BlockSize ? Min.y % BlockSize : 0, z = blockPos.z == Min.z / BlockSize ? Min.z % BlockSize : 0, }, new Vector<int>() { x = blockPos.x == Max.x / BlockSize ? Max.x % BlockSize : BlockSize - 1, y = blockPos.y == Max.y / BlockSize ? Max.y % BlockSize : BlockSize - 1, z = blockPos.z == Max.z / BlockSize ? Max.z % BlockSize : BlockSize - 1, }))
-								if ((!Position.CMP(blockPos * BlockSize, (x, y, z) => x < y)) && (!Position.CMP(blockPos * BlockSize + BlockSize, (x, y, z) => x >= y)))
+							foreach (var (Position, (Index, Value)) in operatorRow.Range(new Vector<int>() { x = blockPos.x == Min.x.Divide(BlockSize) ? Min.x.Mod(BlockSize) : 0, y = blockPos.y == Min.y.Divide(BlockSize) ? Min.y.Mod(BlockSize) : 0, z = blockPos.z == Min.z.Divide(BlockSize) ? Min.z.Mod(BlockSize) : 0, }, new Vector<int>() { x = blockPos.x == Max.x.Divide(BlockSize) ? Max.x.Mod(BlockSize) : BlockSize - 1, y = blockPos.y == Max.y.Divide(BlockSize) ? Max.y.Mod(BlockSize) : BlockSize - 1, z = blockPos.z == Max.z.Divide(BlockSize) ? Max.z.Mod(BlockSize) : BlockSize - 1, }))
+								if ((!(Position + blockPos * BlockSize).CMP(blockPos * BlockSize, (x, y, z) => x < y)) && (!(Position + blockPos * BlockSize).CMP(blockPos * BlockSize + BlockSize, (x, y, z) => x >= y)))
 									yield return (blockPos, (Sample[Index], Value));
 		}
 		public IEnumerable<(Vector<int> BlockPos, (TSample Sample, T) Element)> Range(in Vector<int> Min, in Vector<int> Max) => Range(Min, Max);

@@ -1,5 +1,6 @@
 using zaldarel;
 using zaldarel.Geometry;
+using zaldarel.Num;
 using System;
 using System.Collections.Generic;
 
@@ -48,12 +49,12 @@ namespace zaldarel
 			Max = Vector.Min(Max, ChunkMax * ChunkSize + ChunkSize);
 			// Chunk indices use floor division. With ChunkSize 8, Min.x = -1 gives chunk -1, not
 			// 0. Visiting order is x, then z, then y innermost.
-			for (Vector<int> ChunkPos = new Vector<int>() { x = Min.x < 0 ? (Min.x + 1) / ChunkSize - 1 : Min.x / ChunkSize, y = Min.y < 0 ? (Min.y + 1) / ChunkSize - 1 : Min.y / ChunkSize, z = Min.z < 0 ? (Min.z + 1) / ChunkSize - 1 : Min.z / ChunkSize, }; ChunkPos <= (new Vector<int>() { x = (Max.x + ChunkSize - 1) / ChunkSize, y = (Max.y + ChunkSize - 1) / ChunkSize, z = (Max.z + ChunkSize - 1) / ChunkSize, }); ChunkPos.x++)
+			for (Vector<int> ChunkPos = new Vector<int>() { x = Min.x < 0 ? (Min.x + 1) / ChunkSize - 1 : Min.x / ChunkSize, y = Min.y < 0 ? (Min.y + 1) / ChunkSize - 1 : Min.y / ChunkSize, z = Min.z < 0 ? (Min.z + 1) / ChunkSize - 1 : Min.z / ChunkSize, }; ChunkPos.x <= (Max.x + ChunkSize - 1) / ChunkSize; ChunkPos.x++)
 				for (ChunkPos.z = Min.z < 0 ? (Min.z + 1) / ChunkSize - 1 : Min.z / ChunkSize; ChunkPos.z <= (Max.z + ChunkSize - 1) / ChunkSize; ChunkPos.z++)
 					for (ChunkPos.y = Min.y < 0 ? (Min.y + 1) / ChunkSize - 1 : Min.y / ChunkSize; ChunkPos.y <= (Max.y + ChunkSize - 1) / ChunkSize; ChunkPos.y++)
 						if (Chunk.TryGetValue(ChunkPos, out var operatorRow))
-							foreach (var (Position, Element) in operatorRow.Range(new Vector<int>() { x = ChunkPos.x == Min.x / ChunkSize ? Min.x % ChunkSize : 0, y = ChunkPos.y == Min.y / ChunkSize ? Min.y % ChunkSize : 0, z = ChunkPos.z == Min.z / ChunkSize ? Min.z % ChunkSize : 0, }, new Vector<int>() { x = ChunkPos.x == Max.x / ChunkSize ? Max.x % ChunkSize : ChunkSize - 1, y = ChunkPos.y == Max.y / ChunkSize ? Max.y % ChunkSize : ChunkSize - 1, z = ChunkPos.z == Max.z / ChunkSize ? Max.z % ChunkSize : ChunkSize - 1, }))
-								if ((!Position.CMP(ChunkPos * ChunkSize, (x, y, z) => x < y)) && (!Position.CMP(ChunkPos * ChunkSize + ChunkSize, (x, y, z) => x >= y)))
+							foreach (var (Position, Element) in operatorRow.Range(new Vector<int>() { x = ChunkPos.x == Min.x.Divide(ChunkSize) ? Min.x.Mod(ChunkSize) : 0, y = ChunkPos.y == Min.y.Divide(ChunkSize) ? Min.y.Mod(ChunkSize) : 0, z = ChunkPos.z == Min.z.Divide(ChunkSize) ? Min.z.Mod(ChunkSize) : 0, }, new Vector<int>() { x = ChunkPos.x == Max.x.Divide(ChunkSize) ? Max.x.Mod(ChunkSize) : ChunkSize - 1, y = ChunkPos.y == Max.y.Divide(ChunkSize) ? Max.y.Mod(ChunkSize) : ChunkSize - 1, z = ChunkPos.z == Max.z.Divide(ChunkSize) ? Max.z.Mod(ChunkSize) : ChunkSize - 1, }))
+								if ((!(Position + ChunkPos * ChunkSize).CMP(ChunkPos * ChunkSize, (x, y, z) => x < y)) && (!(Position + ChunkPos * ChunkSize).CMP(ChunkPos * ChunkSize + ChunkSize, (x, y, z) => x >= y)))
 									yield return (ChunkPos, Element);
 		}
 		IEnumerable<(Vector<int> ChunkPos, T Element)> IMatrix3DInf<T>.Range(in Vector<int> Min, in Vector<int> Max) => Range(Min, Max);

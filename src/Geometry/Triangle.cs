@@ -12,11 +12,11 @@ namespace zaldarel.Geometry {
 		/// Setting one corner goes through Assign, so the stored order can shift: after setting A,
 		/// the value read from A may be a different corner.
 		/// </summary>
-		public Vector<T> A { get => _A; set => Assign(in value, in _B, in _C); }
+		public Vector<T> A { get => _A; set => Assign(value, _B, _C); }
 		protected Vector<T> _B;
-		public Vector<T> B { get => _B; set => Assign(in _A, in value, in _C); }
+		public Vector<T> B { get => _B; set => Assign(_A, value, _C); }
 		protected Vector<T> _C;
-		public Vector<T> C { get => _C; set => Assign(in _A, in _B, in value); }
+		public Vector<T> C { get => _C; set => Assign(_A, _B, value); }
 
 		public Line<T> AB { get => new(in _A, in _B); }
 		public Line<T> BC { get => new(in _B, in _C); }
@@ -34,7 +34,7 @@ namespace zaldarel.Geometry {
 		/// Rotation keeps the cycle A→B→C, so orientation and normal are unchanged. The cached hash
 		/// is cleared because the corners may have moved.
 		/// </summary>
-		protected void Assign(in Vector<T> A,in Vector<T> B,in Vector<T> C) {
+		protected void Assign(Vector<T> A,Vector<T> B,Vector<T> C) {
 			switch (zaldarel.MinIndex(new Vector<T>[] { A, B, C })) {
 				case 0:_A=A;_B=B;_C=C;break;
 				case 1:_A=B;_B=C;_C=A;break;
@@ -43,7 +43,7 @@ namespace zaldarel.Geometry {
 			HashCode = null;
 		}
 		public Triangle(in Vector<T> A= default,in Vector<T> B= default,in Vector<T> C= default){
-			Assign(in A,in B,in C);
+			Assign(A,B,C);
 		}
 		/// <summary>
 		/// Swapping B and C flips the winding, and so the normal, while A stays first.
@@ -65,7 +65,7 @@ namespace zaldarel.Geometry {
 			var A = iterator.MoveNext() ? iterator.Current : default;
 			var B = iterator.MoveNext() ? iterator.Current : default;
 			var C = iterator.MoveNext() ? iterator.Current : default;
-			Assign(in A,in B,in C);
+			Assign(A,B,C);
 		}
 
 		Vector<T>[] IPolygon<T>.Vertex => new Vector<T>[] { A, B, C };

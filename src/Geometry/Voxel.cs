@@ -35,16 +35,18 @@ namespace zaldarel.Geometry {
         public IEnumerable<(Vector<int> p, T v)> Range(Vector<int> Min, Vector<int> Max) {
             foreach (var block in Block) {
                 Vector<int> range_min = Min, range_max = Max;
+                bool outside = false;
                 for (int i = 0; i < 3; i++) {
-                    // Uses truncating division, so the block-key match here only lines up for
-                    // non-negative coordinates.
-                    if (block.Key[i] == Min[i] / BlockSize) range_min[i] %= BlockSize;
+                    // Floored division, as in Face, so negative coordinates line up too; blocks
+                    // outside the bounds are skipped.
+                    if (block.Key[i] < Min[i].Divide(BlockSize) || block.Key[i] > Max[i].Divide(BlockSize)) outside = true;
+                    if (block.Key[i] == Min[i].Divide(BlockSize)) range_min[i] = Min[i].Mod(BlockSize);
                     else range_min[i] = 0;
-                    // Max is inclusive; an upper bound that lands exactly on a block start is
-                    // turned into BlockSize - 1 for that block.
-                    if (block.Key[i] == Max[i] / BlockSize) { range_max[i] %= BlockSize; if (range_max[i] == 0 && Max[i] != 0) range_max[i] = BlockSize - 1; }
+                    // Max is inclusive, so an upper bound on a block start takes only that layer.
+                    if (block.Key[i] == Max[i].Divide(BlockSize)) range_max[i] = Max[i].Mod(BlockSize);
                     else range_max[i] = BlockSize - 1;    //前包后闭
                 }
+                if (outside) continue;
                 foreach (var item in block.Value.Range(range_min, range_max))
                     yield return (new Vector<int>(block.Key.x * BlockSize + item.p.x, block.Key.y * BlockSize + item.p.y, block.Key.z * BlockSize + item.p.z), item.v);
             }
@@ -74,8 +76,9 @@ namespace zaldarel.Geometry {
                 // Skips blocks whose key on the chosen axis differs from the face's block, so only
                 // one layer of blocks is walked.
                 if (ContainFace(block.Key) == false) continue;
-                foreach (var item in block.Value.Face(Axis, Position))
-                    yield return item;
+                // The block takes its own layer; its cells are placed back at world positions.
+                foreach (var item in block.Value.Face(Axis, Position.Mod(BlockSize)))
+                    yield return (block.Key * BlockSize + item.Item1, item.Item2);
             }
 
         }

@@ -69,7 +69,7 @@ namespace zaldarel.Geometry2D
 		/// Keeps the smaller point in _A, so the segments A to B and B to A are equal and hash the
 		/// same.
 		/// </summary>
-		protected void Assign(in Vector<T> A, in Vector<T> B)
+		protected void Assign(Vector<T> A, Vector<T> B)
 		{
 			if (A.CompareTo(B) < 0)
 			{

@@ -343,7 +343,7 @@ namespace zaldarel.Geometry2D
 		/// cyclic winding. Equal quads built from different starting vertices then store the same
 		/// fields.
 		/// </summary>
-		protected void Assign(in Vector<T> A, in Vector<T> B, in Vector<T> C, in Vector<T> D)
+		protected void Assign(Vector<T> A, Vector<T> B, Vector<T> C, Vector<T> D)
 		{
 			switch (zaldarel.MinIndex(new[] {A, B, C, D}))
 			{
@@ -490,7 +490,7 @@ namespace zaldarel.Geometry2D
 		/// Same canonical rotation as the quadrilateral: the smallest vertex goes to A with winding
 		/// kept.
 		/// </summary>
-		protected void Assign(in Vector<T> A, in Vector<T> B, in Vector<T> C)
+		protected void Assign(Vector<T> A, Vector<T> B, Vector<T> C)
 		{
 			switch (zaldarel.MinIndex(new[] {A, B, C}))
 			{

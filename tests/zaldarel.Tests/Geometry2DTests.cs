@@ -91,6 +91,13 @@ public class Geometry2DTests
         var u = new F.Triangle(FV(0, 0), FV(0, -1), FV(2, 0));
         Assert.Equal(new F.Line(FV(0, 0), FV(2, 0)), t.Intersect(u));
         Assert.True(t.IsConnected(u));
+        // Setting a corner that becomes the smallest keeps the other corners.
+        var ln = new F.Line(FV(1, 1), FV(2, 2)) { B = FV(0, 0) };
+        Assert.Equal((FV(0, 0), FV(1, 1)), (ln.A, ln.B));
+        var tb = new F.Triangle(FV(0, 0), FV(2, 0), FV(1, 1)) { B = FV(-1, -1) };
+        Assert.Equal((FV(-1, -1), FV(1, 1), FV(0, 0)), (tb.A, tb.B, tb.C));
+        var qc = new F.Quadrilateral(FV(0, 0), FV(2, 0), FV(2, 1), FV(0, 1)) { C = FV(-1, -1) };
+        Assert.Equal((FV(-1, -1), FV(0, 1), FV(0, 0), FV(2, 0)), (qc.A, qc.B, qc.C, qc.D));
         var c = new F.CALRAREXQuadrilateral(FV(0, 0), FV(4, 0), FV(0, 2), FV(4, 2));
         Assert.Equal(FV(0.25f, 0.25f), c.InterpolationFactors(FV(1, 0.5f)));
         Assert.Equal((FV(0, 0), FV(4, 2)), c.AABBRect());
@@ -183,6 +190,14 @@ public class Geometry2DTests
         Assert.Equal(1.5f, m.LinearSample(.25f, .25f), 5);
         Assert.Equal((0f, 3f), (m.NearestSample(.25f, .25f), m.NearestSample(.3f, .3f)));
         Assert.Equal(1, m.LinearSampleRound(.4f, .1f), 5);
+        // A random sample takes one of the four values around the position.
+        var g = M(3, 0, 1, 2, 3, 4, 5, 6, 7, 8);
+        for (float u = 0.05f; u < 0.6f; u += 0.031f)
+            for (float v = 0.05f; v < 0.6f; v += 0.029f)
+            {
+                int x = (int)Math.Floor(u * 3), y = (int)Math.Floor(v * 3);
+                Assert.Contains(g.RandomSample(u, v), new[] { g[x, y], g[x + 1, y], g[x, y + 1], g[x + 1, y + 1] });
+            }
         var n = M(3, 2, 4, 6); n.Normalize();
         Assert.Equal(new[] { 0, 0.5f, 1 }, n.Element);
         var h = M(4, 0, .5f, 1, 1); h.HistogramEqualization();
@@ -350,6 +365,14 @@ public class Geometry2DTests
             Assert.Equal(2, got.Count);
             Assert.All(got, x => Assert.Equal(new V3(64, 64, 64), x.Size));
             Assert.True(TillingNoiseGen.TexPool.Count <= 1);
+            // Generating a texture leaves the draws of later batches alone.
+            var marks = Enumerable.Range(0, 100).Select(_ => new StaticVoxelSampled<V3>(new V3(1, 1, 1), new Matrix3DInf<V3>.DictionarySample())).ToList();
+            for (int i = 0; i < 100; i++) TillingNoiseGen.TexPool[i] = marks[i];
+            TillingNoiseGen.GenOrLoadTex3D(5, 8);
+            var batch = TillingNoiseGen.RandomGet(5, 100, 0).Select(x => marks.FindIndex(m => ReferenceEquals(m, x))).ToList();
+            TillingNoiseGen.GenOrLoadTex3D(5, 8);
+            Assert.NotEqual(batch, TillingNoiseGen.RandomGet(5, 100, 0).Select(x => marks.FindIndex(m => ReferenceEquals(m, x))));
+            TillingNoiseGen.TexPool.Clear();
         }
         finally { Directory.SetCurrentDirectory(old); Directory.Delete(dir, true); }
     }

@@ -118,7 +118,7 @@ namespace CALRAREX.Extension
             uint seed = CALRAREXMath.FastRandom(Math.Sqrt(x_image).GetHashCode(), Math.Sqrt(y_image).GetHashCode());
             uint seed2 = CALRAREXMath.FastRandom(seed);
             // 取值
-            return mat[x + ((int)seed) % 2, y + ((int)seed2) % 2];
+            return mat[x + (int)(seed % 2), y + (int)(seed2 % 2)];
         }
         #endregion
 

@@ -14,8 +14,8 @@ namespace zaldarel.Geometry2D.Float
         /// <summary>
         /// Setting one endpoint may swap the two, so after A = v the value can end up in B.
         /// </summary>
-        public Vector A { get => _A; set => Assign(in value, in _B); }
-        public Vector B { get => _B; set => Assign(in _A, in value); }
+        public Vector A { get => _A; set => Assign(value, _B); }
+        public Vector B { get => _B; set => Assign(_A, value); }
 
         public override int Count => 2;
         public override Vector this[int index]
@@ -51,7 +51,7 @@ namespace zaldarel.Geometry2D.Float
         /// <summary>
         /// Puts the smaller vector in _A; with equal vectors the order is irrelevant.
         /// </summary>
-        protected void Assign(in Vector A, in Vector B)
+        protected void Assign(Vector A, Vector B)
         {
             if (A.CompareTo(B) < 0)
             {
@@ -67,7 +67,7 @@ namespace zaldarel.Geometry2D.Float
         }
 
         public Line(Vector A = default, Vector B = default)
-            => Assign(in A, in B);
+            => Assign(A, B);
 
         public Line(IEnumerable<Vector> enumable)
         {

@@ -12,10 +12,10 @@ namespace zaldarel.Geometry2D.Float
         /// Assign rotates the vertices so the smallest comes first, so a setter can move the value
         /// to another letter.
         /// </summary>
-        public Vector A { get => _A; set => Assign(in value, in _B, in _C, in _D); }
-        public Vector B { get => _B; set => Assign(in _A, in value, in _C, in _D); }
-        public Vector C { get => _C; set => Assign(in _A, in _B, in value, in _D); }
-        public Vector D { get => _D; set => Assign(in _A, in _B, in _C, in value); }
+        public Vector A { get => _A; set => Assign(value, _B, _C, _D); }
+        public Vector B { get => _B; set => Assign(_A, value, _C, _D); }
+        public Vector C { get => _C; set => Assign(_A, _B, value, _D); }
+        public Vector D { get => _D; set => Assign(_A, _B, _C, value); }
 
         public Line AB => new Line(_A, _B);
         public Line BC => new Line(_B, _C);
@@ -75,7 +75,7 @@ namespace zaldarel.Geometry2D.Float
         /// Cyclic rotation keeps winding order, so any starting vertex of the same loop gives an
         /// equal Quadrilateral.
         /// </summary>
-        protected void Assign(in Vector A, in Vector B, in Vector C, in Vector D)
+        protected void Assign(Vector A, Vector B, Vector C, Vector D)
         {
             switch(zaldarel.MinIndex(A, B, C, D))
             {
@@ -108,7 +108,7 @@ namespace zaldarel.Geometry2D.Float
         }
 
         public Quadrilateral(in Vector A, in Vector B, in Vector C, in Vector D)
-            => Assign(in A, in B, in C, in D);
+            => Assign(A, B, C, D);
 
         public Quadrilateral(IEnumerable<Vector> enumable)
         {

@@ -7,9 +7,9 @@ namespace zaldarel.Geometry2D.Float
     {
         protected Vector _A, _B, _C;
 
-        public Vector A { get => _A; set => Assign(in value, in _B, in _C); }
-        public Vector B { get => _B; set => Assign(in _A, in value, in _C); }
-        public Vector C { get => _C; set => Assign(in _A, in _B, in value); }
+        public Vector A { get => _A; set => Assign(value, _B, _C); }
+        public Vector B { get => _B; set => Assign(_A, value, _C); }
+        public Vector C { get => _C; set => Assign(_A, _B, value); }
 
         public Line AB => new Line(_A, _B);
         public Line BC => new Line(_B, _C);
@@ -59,7 +59,7 @@ namespace zaldarel.Geometry2D.Float
         /// Rotates so the minimal vertex is _A, keeping winding, so cyclic variants of one triangle
         /// are equal.
         /// </summary>
-        protected void Assign(in Vector A, in Vector B, in Vector C)
+        protected void Assign(Vector A, Vector B, Vector C)
         {
             switch (zaldarel.MinIndex(A,B,C))
             {
@@ -83,7 +83,7 @@ namespace zaldarel.Geometry2D.Float
         }
 
         public Triangle(in Vector A = default, in Vector B = default, in Vector C = default)
-            => Assign(in A, in B, in C);
+            => Assign(A, B, C);
 
         public Triangle(IEnumerable<Vector> enumable)
         {
