@@ -85,8 +85,9 @@ namespace zaldarel {
 					case "System.Int16": S += ((Int16)o).ToString(); return;
 					case "System.Int32": S += ((Int32)o).ToString(); return;
 					case "System.Int64": S += ((Int64)o).ToString(); return;
-					case "System.Single": S += ((Single)o).ToString(); return;
-					case "System.Double": S += ((Double)o).ToString(); return;
+					// Numbers always take a dot, whatever the culture.
+					case "System.Single": S += ((Single)o).ToString(System.Globalization.CultureInfo.InvariantCulture); return;
+					case "System.Double": S += ((Double)o).ToString(System.Globalization.CultureInfo.InvariantCulture); return;
 
 					// Byte arrays are written as a base64 string rather than a numeric array.
 					case "System.Byte[]": S += "\"" + ((byte[])o).ToBase64() + "\""; return;
@@ -183,7 +184,8 @@ namespace zaldarel {
 								// with ", " between items.
 								if (indent != 0) {
 									foreach (var item in Collection) {
-										Type ItemType = item.GetType();
+										// A null item is written as null and needs no layout.
+										Type ItemType = item?.GetType() ?? typeof(object);
 										if (Type.GetTypeCode(ItemType) == TypeCode.Object && ItemType != typeof(object)) {
 											int ii = 0;
 											foreach (var item2 in Collection) if (++ii > 1) { b = true; break; }
@@ -272,6 +274,7 @@ namespace zaldarel {
 							case 'n': r += '\n'; break;
 							case 'f': r += '\f'; break;
 							case 'b': r += '\b'; break;
+							case 'u': r += (char)Convert.ToInt32(s.Substring(seek + 1, 4), 16); seek += 4; break;
 							default: r += s[seek]; break;
 						}
 						break;
@@ -685,7 +688,7 @@ namespace zaldarel {
 							o = TypeReal.Default(); return;
 						case TypeCode.Single:
 						case TypeCode.Double:
-							try { o = Convert.ChangeType(s, type); }
+							try { o = Convert.ChangeType(s, type, System.Globalization.CultureInfo.InvariantCulture); }
 							catch (Exception) { o = TypeReal.Default(); } return;
 						case TypeCode.Byte:
 							// "true" gives 1 for every integer type, while "false" falls to the

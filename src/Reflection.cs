@@ -127,8 +127,10 @@ namespace zaldarel
         {
             // A type that is not IEnumerable gives null.
             if (!typeof(System.Collections.IEnumerable).IsAssignableFrom(type)) return null;
-            // A non-generic IEnumerable has no IEnumerable`1 interface, so GetInterface returns
-            // null. The resulting exception is caught, and object is returned.
+            // IEnumerable<T> itself lists no IEnumerable`1 interface, so it gives its own T. A
+            // non-generic IEnumerable has none either, so GetInterface returns null; the resulting
+            // exception is caught, and object is returned.
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IEnumerable<>)) return type.GetGenericArguments()[0];
             try { return type.GetInterface("System.Collections.Generic.IEnumerable`1").GetGenericArguments()[0]; }
             catch (Exception) { return typeof(object); }
         }

@@ -1290,14 +1290,17 @@ namespace zaldarel
                         }
                         catch (System.Exception e)
                         {
-                            // Any other failure while reading stops the loop and is written to a
-                            // log file, and the rows read so far are still returned.
+                            // Any other failure while reading is written to a log file and passed
+                            // on, so the rows read so far are never taken for the whole result.
                             IO.FileWriteJson("log.txt", e.ToString());
+                            throw;
                         }
-
-                        reader.Close();
-                        reader.Dispose();
-                        command.Dispose();
+                        finally
+                        {
+                            reader.Close();
+                            reader.Dispose();
+                            command.Dispose();
+                        }
                         return result;
                     }
                 }

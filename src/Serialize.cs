@@ -119,7 +119,7 @@ namespace zaldarel {
 			}
 			
 			IEnumerable<(string k, object v, Type type)> ICustomSerializeAsStringDictionary.Serialize(object o, Type type) {
-				foreach (var (k, v) in (o as ISerializeAsDictionary).Serialize) yield return (k, v, v.GetType());
+				foreach (var (k, v) in (o as ISerializeAsDictionary).Serialize) yield return (k, v, v?.GetType() ?? typeof(object));
 			}
 			
 			IEnumerable<Type> ICustomSerializeAsStringDictionary.DeserializeType(Type type) {

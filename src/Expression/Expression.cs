@@ -19,10 +19,9 @@ namespace zaldarel.Expression
         /// <returns></returns>
         static bool FillGenericArguments(Type[] types, HashSet<int> UnknowGenericArguments, Type genericType, Type targetType)
         {
-            // A bare generic parameter still unresolved takes the concrete target type at its
-            // position; a parameter already filled is left as it is.
+            // A bare generic parameter still unresolved takes the target type at its position,
+            // a constructed generic type too; a parameter already filled is left as it is.
             if (!genericType.IsGenericType
-                && !targetType.IsGenericType
                 && genericType.IsGenericParameter
                 && UnknowGenericArguments.Contains(genericType.GenericParameterPosition))
             {
@@ -312,6 +311,8 @@ namespace zaldarel.Expression
 
                 //实例化这样的方法
                 memberInfo = memberInfo.MakeGenericMethod(passGenericArgs);
+                // The closed method's parameters carry the inferred types.
+                parameterInfos = memberInfo.GetParameters();
             }
 
             

@@ -33,8 +33,9 @@ namespace zaldarel.Serialization
                     return (0, new Serializer(type, itemType));
 
                 var classLevel = 0;
-                // IEnumerable<T> itself cannot be mapped onto itself, so it keeps level 0.
-                if (!type.IsGenericType || type.GetGenericTypeDefinition() != typeof(IEnumerable<>))
+                // An interface such as IEnumerable<T> or IList<T> has no interface map, so it keeps
+                // level 0.
+                if (!type.IsInterface)
                 {
                     // The interface map tells which class in the hierarchy declares the
                     // GetEnumerator implementation.

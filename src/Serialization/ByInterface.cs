@@ -206,9 +206,8 @@ namespace zaldarel.Serialization
                 }
                 IEnumerable<(object, Type, object, Type)> SerializeExceptNull(object o)
                 {
-                    // Each item is unboxed as (object, object); the serialize method must yield
-                    // tuples of exactly that type, or the cast fails.
-                    foreach ((object, object) i in o as System.Collections.IEnumerable)
+                    // Each item is unboxed as the (TKey, TValue) the serialize method yields.
+                    foreach ((TKey, TValue) i in o as System.Collections.IEnumerable)
                         yield return (i.Item1, typeof(TKey), i.Item2, typeof(TValue));
                 }
 
@@ -235,10 +234,9 @@ namespace zaldarel.Serialization
                 Func<IEnumerable<(Type, bool, Type, bool)>> IAsDictionary.DeserializeTypeRequireInitialized => null;
 
                 /// <summary>
-                /// Each pair arrives as a boxed (object, object) and is cast to (TKey, TValue)
-                /// inside IEnumerableObjectToT.
+                /// Each pair arrives as an (object, object) whose halves are cast to TKey and TValue.
                 /// </summary>
-                Func<IEnumerable<(object, object)>, object> IAsDictionary.DeserializeNew => ArrayDeserializer;
+                Func<IEnumerable<(object, object)>, object> IAsDictionary.DeserializeNew => i => ArrayDeserializer(i?.Select(p => ((TKey)p.Item1, (TValue)p.Item2)));
 
                 DAsDictionaryDeserializeExist IAsDictionary.DeserializeExist => null;
             }
@@ -251,7 +249,7 @@ namespace zaldarel.Serialization
 
                 IEnumerable<(string, object, Type)> SerializeExceptNull(object o)
                 {
-                    foreach ((string, object) i in o as System.Collections.IEnumerable)
+                    foreach ((string, TValue) i in o as System.Collections.IEnumerable)
                         yield return (i.Item1, i.Item2, typeof(TValue));
                 }
 
@@ -277,7 +275,7 @@ namespace zaldarel.Serialization
 
                 Func<IEnumerable<(Type, bool)>> IAsStringDictionary.DeserializeTypeRequireInitialized => null;
 
-                Func<IEnumerable<(string, object)>, object> IAsStringDictionary.DeserializeNew => ArrayDeserializer;
+                Func<IEnumerable<(string, object)>, object> IAsStringDictionary.DeserializeNew => i => ArrayDeserializer(i?.Select(p => (p.Item1, (TValue)p.Item2)));
 
                 DAsStringDictionaryDeserializeExist IAsStringDictionary.DeserializeExist =>null;
             }

@@ -88,7 +88,7 @@ namespace zaldarel.Serialization
                             if (property.GetCustomAttribute<global::zaldarel.Serialize>(false) != null)
                             {
                                 DirectMember = true;
-                                if (!set.Contains(property.GetMethod.GetRuntimeBaseDefinition()))
+                                if (!set.Contains((property.GetMethod ?? property.SetMethod).GetRuntimeBaseDefinition()))
                                 {
                                     if (!property.CanRead)
                                         throw new Exception($"zaldarel TryAddSerializeInfo: {property.To<PropertyInfo, string>()} Do Not Have Getter");

@@ -794,6 +794,11 @@ namespace zaldarel.Serialization
             /// gives n. It stops after the closing quote, leaving the reader past it, or at end of
             /// input.
             /// </summary>
+            /// <summary>
+            /// The character that an escape letter stands for, as JsonToStream writes them; any
+            /// other character stands for itself.
+            /// </summary>
+            static char Unescape(char c) => c switch { 'n' => '\n', 't' => '\t', 'r' => '\r', 'f' => '\f', 'b' => '\b', _ => c };
             public static IEnumerable<char> EnumerateCharFromJsonString(Stream.IStringReader c)
             {
                 while (c.MoveNext())
@@ -801,7 +806,7 @@ namespace zaldarel.Serialization
                     {
                         case '\\':
                             if (c.MoveNext() == false) yield break;
-                            yield return c.Current;
+                            yield return Unescape(c.Current);
                             break;
                         case '\"':
                             if (c.MoveNext()) { }
@@ -1028,7 +1033,7 @@ namespace zaldarel.Serialization
                     {
                         case '\\':
                             if (c.MoveNext() == false) return new string(R.ToArray());
-                            R.Add(c.Current);
+                            R.Add(Unescape(c.Current));
                             break;
                         case '\"':
                             if (c.MoveNext()) { }
@@ -1272,7 +1277,7 @@ namespace zaldarel.Serialization
                                     // yields an Object wrapper holding the raw text until a type
                                     // is requested.
                                     JsonSerializer = Add(type,
-                                        new Json((o, stream, indent) => Json.Serializer[o.GetType()].SerializeFunc(o, stream, indent),
+                                        new Json((o, stream, indent) => { if (o == null) stream.Write("null"); else Json.Serializer[o.GetType()].SerializeFunc(o, stream, indent); },
                                         (stream) => new Object(stream))
                                     );
                                 }

@@ -39,6 +39,14 @@ public class DictObj : ISerializeAsDictionary
     }
 }
 public class Cell { public int X; public int Y { get; set; } }
+public class Scores : ISerializeAsDictionary<int>
+{
+    public Dictionary<string, int> D = new Dictionary<string, int>();
+    public Scores() { }
+    Scores(IEnumerable<(string, int)> e) { foreach (var (k, v) in e) D[k] = v; }
+    public IEnumerable<(string, int)> Serialize => D.Select(p => (p.Key, p.Value));
+}
+public class Holder { public object O; }
 
 public class SerializationTests
 {
@@ -91,6 +99,12 @@ public class SerializationTests
         Assert.Equal(new[] { 'a', ',', 'b' }, new[] { 'a', ',', 'b' }.ToJsonStream().FromJsonStream<char[]>());
         Assert.Equal("null", "null".ToJsonStream().FromJsonStream<string>());
         Assert.Equal("null", ((byte[])null).ToJsonStream(typeof(byte[])));
+        Assert.Equal("a\nb\tc\r", "a\nb\tc\r".ToJsonStream().FromJsonStream<string>());
+        Assert.Equal("{\"O\":null}", new Holder().ToJsonStream());
+        Assert.Equal("[1,2]", new List<int> { 1, 2 }.ToJsonStream(typeof(IList<int>)));
+        var s = new Scores { D = { { "a", 1 }, { "b", 2 } } };
+        Assert.Equal(s.D, s.ToJsonStream().FromJsonStream<Scores>().D);
+        Assert.Equal(s.D, s.ToByteStream().FromByteStream<Scores>().D);
     }
 
     [Fact]
@@ -150,6 +164,15 @@ public class SerializationTests
         Assert.Equal("[1,\"x\"]", Json.ToJson((1, "x")));
         Assert.Equal(6, Json.FromJson<int[]>("[1, 2,3]").Sum());
         Assert.Null(Json.FromJson<Person>("{\"Name\":null}").Name);
+        Assert.Equal("Ab", Json.FromJson<string>("\"\\u0041b\""));
+        Assert.Equal("[\r\n\tnull,\r\n\t{\r\n\t\t\"X\": 0,\r\n\t\t\"Y\": 0\r\n\t}\r\n]", Json.ToJson(new List<Pt?> { null, new Pt() }, true));
+        // Numbers keep the dot under a culture whose decimal separator is a comma.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        var comma = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        System.Globalization.CultureInfo.CurrentCulture = comma;
+        try { Assert.Equal(("[1.5]", 2.25), (Json.ToJson(new[] { 1.5 }), Json.FromJson<double>("2.25"))); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
@@ -213,6 +236,7 @@ public class SerializationTests
         Assert.Equal(typeof(int), typeof(List<int>).EnumerateItemType());
         Assert.Null(typeof(int).EnumerateItemType());
         Assert.Equal(typeof(object), typeof(ArrayList).EnumerateItemType());
+        Assert.Equal(typeof(int), typeof(IEnumerable<int>).EnumerateItemType());
         var ageProp = typeof(Person).GetProperty("Age");
         var pp = new Person();
         Reflection.MakeSetter(ageProp)(pp, 44);
@@ -247,5 +271,10 @@ public class SerializationTests
         Assert.Equal(new DateTime(2020, 1, 2), zaldarel.Expression.Expression.MakeDelagate<Func<int, int, int, DateTime>>(ctor)(2020, 1, 2));
         Assert.Null(zaldarel.Expression.Expression.MakeDelagate<Func<int, int, DateTime>>(ctor));
         Assert.Equal(3.5m, zaldarel.Expression.Expression.MakeDelagate<Func<decimal, decimal, decimal>>(MemberTypes.Method, true, "op_Addition", null, true)(1.5m, 2m));
+        // Open generic methods are closed by inference, also on constructed types.
+        var first = typeof(Enumerable).GetMethods().First(m => m.Name == "First" && m.GetParameters().Length == 1);
+        Assert.Equal(4, zaldarel.Expression.Expression.MakeDelagate<Func<IEnumerable<int>, int>>(first)(new[] { 4, 5 }));
+        var inner = new List<int> { 6 };
+        Assert.Same(inner, zaldarel.Expression.Expression.MakeDelagate<Func<IEnumerable<List<int>>, List<int>>>(first)(new[] { inner }));
     }
 }

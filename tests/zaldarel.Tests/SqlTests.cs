@@ -59,6 +59,9 @@ public class SqlTests : IDisposable
         Assert.Equal("(5,Solo,9)", Rows(t.Select.Execute()));
         t.InsertIfNotExist(new Person(0, "Eve", 20)).Execute();
         Assert.Equal("(5,Solo,9),(6,Eve,20)", Rows(t.Select.OrderBy("ID").Asc.Execute()));
+        // A row that cannot be read fails the select instead of cutting it short.
+        db.ExecuteScalar("insert into Person(Name, Age) values ('Old', 'many')");
+        Assert.ThrowsAny<Exception>(() => t.Select.OrderBy("ID").Asc.Execute());
     }
 
     [Fact]
