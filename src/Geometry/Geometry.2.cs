@@ -289,10 +289,13 @@ namespace zaldarel.Geometry
 
                     if (needToRemoveHoles)
                     {
-                        foreach (MultiHolePolygon hole in polygon.Hole)
+                        // Holes adopted by this polygon, at any depth, are dropped from the shared
+                        // pools so a later polygon or the root cannot claim them again.
+                        var adopted = polygon.Hole.Cast<MultiHolePolygon>().ToList();
+                        for (int k = 0; k < adopted.Count; k++)
                         {
-                            // Holes adopted by this polygon are dropped from the shared pools so a
-                            // later polygon or the root cannot claim them again.
+                            var hole = adopted[k];
+                            adopted.AddRange(hole.Hole.Cast<MultiHolePolygon>());
                             if (holeList.Contains(hole)) holeList.Remove(hole);
                             if (topFather.Hole.Contains(hole)) topFather.Hole.Remove(hole);
                         }

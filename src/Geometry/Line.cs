@@ -69,7 +69,7 @@ namespace zaldarel.Geometry
         }
         public Line(IEnumerable<Vector<T>> enumable)
         {
-            var e = enumable.GetEnumerator();
+            using var e = enumable.GetEnumerator();
             // Missing elements default, so a sequence of zero or one element still gives a line.
             var A = e.MoveNext() ? e.Current : default;
             var B = e.MoveNext() ? e.Current : default;

@@ -235,9 +235,9 @@ namespace zaldarel.Geometry
 				for (var i = 0; i < forward.Count; i++)
 				{
 					var (polygon, index) = forward[i];
-					// The vertex after the edge start and the next corner form a triangle whose
-					// plane is used for the side test when sorting around a shared edge.
-					@return.Add(new(polygon, polygon[(index + 1) % polygon.Count], new Triangle<T>(polygon[index], polygon[(index + 1) % polygon.Count], polygon[(index + 2) % polygon.Count]), index));
+					// The corner after the edge, off the shared line, and the triangle it forms with
+					// the edge give the side test when sorting around a shared edge.
+					@return.Add(new(polygon, polygon[(index + 2) % polygon.Count], new Triangle<T>(polygon[index], polygon[(index + 1) % polygon.Count], polygon[(index + 2) % polygon.Count]), index));
 				}
 				return @return;
 			});
@@ -542,14 +542,14 @@ namespace zaldarel.Geometry
 				}
 				var compareHash = new Func<IPolygon<T>, Dictionary<IPolygon<T>, int>, Dictionary<IPolygon<T>, int>, (IPolygon<T>, int)>((polygon, valuePairs, valuePairs2) =>
 				{
-					// Two polygons share an edge when they contain both end vertices at
-					// consecutive positions, in either order.
+					// Two polygons share an edge when the other one contains both end vertices at
+					// consecutive positions of its own, in either order.
 					foreach (var (p, index) in valuePairs)
-						if (valuePairs2.TryGetValue(p, out var index2))
+						if (p != polygon && valuePairs2.TryGetValue(p, out var index2))
 						{
-							if ((index + 1) % polygon.Count == index2)
+							if ((index + 1) % p.Count == index2)
 								return (p, index2);
-							if ((index2 + 1) % polygon.Count == index)
+							if ((index2 + 1) % p.Count == index)
 								return (p, index);
 						}
 					return (null, default);
@@ -607,6 +607,8 @@ namespace zaldarel.Geometry
 					polygonSet.Remove(polygons[0]);
 					polygons.RemoveAt(0);
 					var (connected, notConnected) = combine(polygon);
+					// The seed belongs to its own group.
+					connected.Insert(0, polygon);
 					// combine positive ones
 					// get max area one and put hole there
 					IPolygon<T> maxPolygon;
@@ -625,12 +627,14 @@ namespace zaldarel.Geometry
 						for (int i = 1; i < polys.Count; i++)
 							maxPolygon.Hole.Add(polys[i].polygon);
 					}
-					// Follows already-claimed neighbours until none remain, and adds what they
-					// connect as holes.
+					// Follows already-claimed neighbours, each once, until none remain, and adds
+					// what they connect as holes.
+					var followed = new HashSet<IPolygon<T>> { polygon };
 					while (notConnected.Count != 0)
 					{
 						polygon = notConnected[0];
 						notConnected.RemoveAt(0);
+						if (!followed.Add(polygon)) continue;
 						var (Connected, NotConnected) = combine(polygon);
 						notConnected.AddRange(NotConnected);
 						maxPolygon.Hole.AddRange(Connected);

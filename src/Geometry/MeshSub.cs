@@ -70,10 +70,10 @@ namespace zaldarel.Geometry
             SubTriangleIndex = new int[value.Count() - 1];
             foreach (int i in SubTriangleIndex.Index())
             {
-                triangleCount += (value != null ? value.ElementAt(i).Count() : 0);
+                triangleCount += value.ElementAt(i)?.Count() ?? 0;
                 SubTriangleIndex[i] = triangleCount;
             }
-            triangleCount += (value != null ? value.ElementAt(SubTriangleIndex.Length).Count() : 0);
+            triangleCount += value.ElementAt(SubTriangleIndex.Length)?.Count() ?? 0;
 
             // The first pass only sizes the array and the offsets; the second pass fills indices
             // in the same order.

@@ -141,19 +141,19 @@ namespace zaldarel.Geometry {
 			float[] array;
 			if (d>0.999) {
 				array=new[] {
-					(float)Math.Asin(d).ToDegree(),
+					(float)Math.Asin(Math.Clamp(d, -1, 1)).ToDegree(),
 					(float)Math.Atan2(2f*(x*y-w*z),1f-2f*(z*z+y*y)).ToDegree(),
 					0f
 				};
 			} else if (d<-0.999) {
 				array=new[] {
-					(float)Math.Asin(d).ToDegree(),
+					(float)Math.Asin(Math.Clamp(d, -1, 1)).ToDegree(),
 					(float)Math.Atan2(2f*(w*z-x*y),1f-2f*(z*z+y*y)).ToDegree(),
 					0f
 				};
 			} else {
 				array=new[] {
-					(float)Math.Asin(d).ToDegree(),
+					(float)Math.Asin(Math.Clamp(d, -1, 1)).ToDegree(),
 					(float)Math.Atan2(2f*(w*y+x*z),1f-2f*(x*x+y*y)).ToDegree(),
 					(float)Math.Atan2(2f*(w*z+x*y),1f-2f*(x*x+z*z)).ToDegree()
 				};
@@ -204,14 +204,14 @@ namespace zaldarel.Geometry {
 		public static QuaternionFloatOld SLerp(in  QuaternionFloatOld a, in QuaternionFloatOld b, float t) {
 			float num = a.Dot(b);
 			if (num>0f) {
-				float num2 = (float)Math.Acos(num);
+				float num2 = (float)Math.Acos(Math.Min(num, 1));
 				float num3 = (float)Math.Sin(num2);
 				if (num3==0f) return a;
 				float num4 = (float)Math.Sin(num2*(1f-t))/num3;
 				t = (float)Math.Sin(num2*t)/num3;
 				return new(num4*a.x+t*b.x,num4*a.y+t*b.y,num4*a.z+t*b.z,num4*a.w+t*b.w,false);
 			} else {
-				float num5 = (float)Math.Acos(-num);
+				float num5 = (float)Math.Acos(Math.Min(-num, 1));
 				float num6 = (float)Math.Sin(num5);
 				if (num6==0f) return a;
 				float num7 = (float)Math.Sin(num5*(1f-t))/num6;

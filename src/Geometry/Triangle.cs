@@ -61,7 +61,7 @@ namespace zaldarel.Geometry {
 		/// degenerate triangle and never throws.
 		/// </summary>
 		public Triangle(IEnumerable<Vector<T>> enumable) {
-			IEnumerator<Vector<T>> iterator = enumable.GetEnumerator();
+			using IEnumerator<Vector<T>> iterator = enumable.GetEnumerator();
 			var A = iterator.MoveNext() ? iterator.Current : default;
 			var B = iterator.MoveNext() ? iterator.Current : default;
 			var C = iterator.MoveNext() ? iterator.Current : default;

@@ -95,7 +95,7 @@ namespace zaldarel.Geometry2D
 		/// </summary>
 		public Line(IEnumerable<Vector<T>> enumable)
 		{
-			var enumerator = enumable.GetEnumerator();
+			using var enumerator = enumable.GetEnumerator();
 			var A = enumerator.MoveNext() ? enumerator.Current : default;
 			var B = enumerator.MoveNext() ? enumerator.Current : default;
 			this.Assign(A, B);

@@ -29,7 +29,7 @@ namespace zaldarel.Geometry2D
 		/// </summary>
 		public Vector(IEnumerable<T> enumable)
 		{
-			var En = enumable.GetEnumerator();
+			using var En = enumable.GetEnumerator();
 			x = En.MoveNext() ? En.Current : default;
 			y = En.MoveNext() ? En.Current : default;
 		}
@@ -384,7 +384,7 @@ namespace zaldarel.Geometry2D
 		/// </summary>
 		public Quadrilateral(IEnumerable<Vector<T>> enumable)
 		{
-			var En = enumable.GetEnumerator();
+			using var En = enumable.GetEnumerator();
 			var A = En.MoveNext() ? En.Current : default;
 			var B = En.MoveNext() ? En.Current : default;
 			var C = En.MoveNext() ? En.Current : default;
@@ -518,7 +518,7 @@ namespace zaldarel.Geometry2D
 
 		public Triangle(IEnumerable<Vector<T>> enumable)
 		{
-			var En = enumable.GetEnumerator();
+			using var En = enumable.GetEnumerator();
 			var A = En.MoveNext() ? En.Current : default;
 			var B = En.MoveNext() ? En.Current : default;
 			var C = En.MoveNext() ? En.Current : default;

@@ -52,6 +52,11 @@ public class Geometry3DTests
         NearQ(q, (Quaternion)new zaldarel.Geometry.Double.Quaternion(0, 0, 1, 1));
         NearQ(q, Quaternion.FormQuaternion(Vector<float>.Right, Vector<float>.Forward, Vector<float>.Up, Vector<float>.Forward));
         NearQ(q, zaldarel.Geometry.Double.Quaternion.FormQuaternion(V.Right, V.Forward, V.Up, V.Forward));
+        // A length drifted just past one after chained products gives no NaN.
+        var s = Math.Sqrt(0.5) * (1 + 1e-12);
+        var drifted = new zaldarel.Geometry.Double.Quaternion(s, 0, 0, s, true);
+        Assert.Equal(90, drifted.EulerAngles[0], 6);
+        Assert.False(double.IsNaN(zaldarel.Geometry.Double.Quaternion.SLerp(drifted, drifted, 0.3).x));
         for (byte i = 0; i < 24; i++)
         {
             var r = (Rotation90)i;
@@ -72,6 +77,8 @@ public class Geometry3DTests
         var l = new Line<double>(new V(2, 0, 0), new V(1, 0, 0));
         Assert.Equal((new V(1, 0, 0), new V(2, 0, 0)), (l.A, l.B));
         Assert.True(l == new Line<double>(new V(1, 0, 0), new V(2, 0, 0)));
+        var moved = new Triangle<double>(new V(1, 0, 0), new V(0, 0, 0), new V(0, 1, 0)) { C = new V(-1, 0, 0) };
+        Assert.Equal((new V(-1, 0, 0), new V(0, 0, 0), new V(0, 1, 0)), (moved.A, moved.B, moved.C));
         var flat = new Triangle<double>(new V(0, 0, 0), new V(1, 0, 0), new V(0, 1, 0));
         var seg = new Line<double>(new V(0.2, 0.2, -1), new V(0.2, 0.2, 1));
         Near(new V(0.2, 0.2, 0), seg.IntersectPoint(flat).Value);
@@ -133,6 +140,41 @@ public class Geometry3DTests
         Assert.Equal(new[] { 12, 12 }, sub.SubTriangle.Select(i => i.Length));
         Assert.Equal(16, sub.Vertex.Length);
         Assert.Equal(16, sub.Volume, 6);
+        Assert.Equal(new[] { 12, 0 }, new MeshSub<double>(new[] { M.Cuboid(2, 2, 2).Triangle.AsEnumerable(), null }).SubTriangle.Select(i => i.Length));
+    }
+
+    // A prism on the z axis between two angles, its faces turned outward.
+    static List<IPolygon<double>> Wedge(double from, double to)
+    {
+        V o0 = new V(0, 0, 0), o1 = new V(0, 0, 1), p0 = new V(Math.Cos(from), Math.Sin(from), 0), q0 = new V(Math.Cos(to), Math.Sin(to), 0);
+        V p1 = p0 + new V(0, 0, 1), q1 = q0 + new V(0, 0, 1), centre = (p0 + q0) * (1.0 / 3) + new V(0, 0, 0.5);
+        return new[] { new[] { o0, p0, q0 }, new[] { o1, p1, q1 }, new[] { o0, p0, p1, o1 }, new[] { o0, q0, q1, o1 }, new[] { p0, q0, q1, p1 } }
+            .Select(f => (f[1] - f[0]).Cross(f[2] - f[0]).Dot(f.Aggregate((a, b) => a + b) * (1.0 / f.Length) - centre) > 0 ? f : f.Reverse().ToArray())
+            .Select(f => (IPolygon<double>)new Polygon<double>(f, null)).ToList();
+    }
+
+    [Fact]
+    public void PolygonsAroundASharedEdge()
+    {
+        // Three solids meet on one edge: each face is paired with a face of its own solid.
+        var wedges = new[] { Wedge(0, 1), Wedge(2.1, 3.1), Wedge(4.2, 5.2) };
+        var rnd = new Random(1);
+        for (int t = 0; t < 5; t++)
+            foreach (var kv in M.GetConnectedPolygon(wedges.SelectMany(w => w).OrderBy(_ => rnd.Next()).ToList()))
+                Assert.Same(wedges.First(w => w.Contains(kv.Key.a)), wedges.First(w => w.Contains(kv.Value.ThisPolygon)));
+
+        // Polygons in one plane that share edges gather into groups.
+        IPolygon<double> Sq(double x) => new Polygon<double>(new[] { new V(x, 0, 0), new V(x + 1, 0, 0), new V(x + 1, 1, 0), new V(x, 1, 0) }, null);
+        var groups = M.ConstructingSolidGeometry.CombineInSamePlane(new List<IPolygon<double>> { Sq(0), new Polygon<double>(new[] { new V(1, 0, 0), new V(2, 0, 0), new V(1, 1, 0) }, null) });
+        Assert.Equal((1, 1), (groups.Count, groups[0].Hole.Count));
+        List<IPolygon<double>> row = null;
+        Assert.True(System.Threading.Tasks.Task.Run(() => row = M.ConstructingSolidGeometry.CombineInSamePlane(new List<IPolygon<double>> { Sq(0), Sq(1), Sq(2) })).Wait(10000));
+        Assert.Equal(2, row.Count);
+
+        // An island inside a hole comes out once.
+        List<V> Square(double a, double b) => new List<V> { new V(a, a, 0), new V(b, a, 0), new V(b, b, 0), new V(a, b, 0) };
+        var pieces = Polygon<double>.MultiHolePolygon.GetPolygonsWithExtractedHoles(new List<Polygon<double>.MultiHolePolygon> { new(Square(0, 10), true) }, new List<Polygon<double>.MultiHolePolygon> { new(Square(2, 8)), new(Square(4, 6)) }, true, new V(0, 0, 1));
+        Assert.Equal(new[] { (4, 1), (4, 0) }, pieces.Select(i => (i.Count, i.Hole.Count)).OrderByDescending(i => i.Item2));
     }
 
     [Fact]

@@ -180,22 +180,23 @@ namespace zaldarel.Geometry.Double
 			get
 			{
 				// Near plus or minus one the pitch hits gimbal lock, so the third angle is fixed
-				// at zero and the second takes up the whole turn.
+				// at zero and the second takes up the whole turn. Rounding can push t just past
+				// one, so Asin gets it clamped.
 				double t = 2.0 * (w * x - y * z);
 				double[] EulerAngle;
 				if (t > 0.999)
 				{
-					EulerAngle = new double[] { Extension.ToDegree(Math.Asin(t)), Extension.ToDegree(Math.Atan2(2.0 * (x * y - w * z), 1.0 - 2.0 * (z * z + y * y))), 0 };
+					EulerAngle = new double[] { Extension.ToDegree(Math.Asin(Math.Clamp(t, -1, 1))), Extension.ToDegree(Math.Atan2(2.0 * (x * y - w * z), 1.0 - 2.0 * (z * z + y * y))), 0 };
 				}
 				else if (t < -0.999)
 				{
-					EulerAngle = new double[] { Extension.ToDegree(Math.Asin(t)), Extension.ToDegree(Math.Atan2(2.0 * (w * z - x * y), 1.0 - 2.0 * (z * z + y * y))), 0 };
+					EulerAngle = new double[] { Extension.ToDegree(Math.Asin(Math.Clamp(t, -1, 1))), Extension.ToDegree(Math.Atan2(2.0 * (w * z - x * y), 1.0 - 2.0 * (z * z + y * y))), 0 };
 				}
 				else
 				{
 					EulerAngle = new double[]
 					{
-						Extension.ToDegree(Math.Asin(t)),
+						Extension.ToDegree(Math.Asin(Math.Clamp(t, -1, 1))),
 						Extension.ToDegree(Math.Atan2(2.0 * (w * y + x * z), 1.0 - 2.0 * (x * x + y * y))),
 						Extension.ToDegree(Math.Atan2(2.0 * (w * z + x * y), 1.0 - 2.0 * (x * x + z * z)))
 					};
@@ -334,10 +335,10 @@ namespace zaldarel.Geometry.Double
 			var dot = a.Dot(b);
 			if (dot > 0.0)
 			{
-				double theta0 = Math.Acos(dot);
+				double theta0 = Math.Acos(Math.Min(dot, 1));
 				double sinTheta0 = Math.Sin(theta0);
 				// With a zero sine the inputs point the same way and a is returned rather than
-				// dividing by zero.
+				// dividing by zero; a dot rounded past one is clamped first.
 				if (sinTheta0 == 0.0) return a;
 				double s1 = Math.Sin(theta0 * (1.0 - t)) / sinTheta0;
 				t = Math.Sin(theta0 * t) / sinTheta0;
@@ -351,7 +352,7 @@ namespace zaldarel.Geometry.Double
 			}
 			else
 			{
-				double theta0 = Math.Acos(-dot);
+				double theta0 = Math.Acos(Math.Min(-dot, 1));
 				double sinTheta0 = Math.Sin(theta0);
 				if (sinTheta0 == 0.0) return a;
 				double s1 = Math.Sin(theta0 * (1.0 - t)) / sinTheta0;

@@ -115,15 +115,15 @@ namespace zaldarel.Geometry.Float {
                 // The 0.999 threshold is about 87.4 degrees; past it the general formulas lose
                 // precision.
                 if (sine > 0.999) {
-                    euler = new float[] {(float)Extension.ToDegree(Math.Asin(sine)),
+                    euler = new float[] {(float)Extension.ToDegree(Math.Asin(Math.Clamp(sine, -1, 1))),
                                                           (float)Extension.ToDegree(Math.Atan2(2 * (x * y - w * z), 1 - 2 * (z * z + y * y))),
                                                           0 };
                 } else if (sine < -0.999) {
-                    euler = new float[] {(float)Extension.ToDegree(Math.Asin(sine)),
+                    euler = new float[] {(float)Extension.ToDegree(Math.Asin(Math.Clamp(sine, -1, 1))),
                                                           (float)Extension.ToDegree(Math.Atan2(2 * (w * z - x * y), 1 - 2 * (z * z + y * y))),
                                                           0};
                 } else {
-                    euler = new[] {(float)Extension.ToDegree(Math.Asin(sine)),
+                    euler = new[] {(float)Extension.ToDegree(Math.Asin(Math.Clamp(sine, -1, 1))),
                                                           (float)Extension.ToDegree(Math.Atan2(2 * (w * y + x * z), 1 - 2 * (x * x + y * y))),
                                                           (float)Extension.ToDegree(Math.Atan2(2 * (w * z + x * y), 1- 2 * (x * x + z * z)))};
                 }
@@ -205,7 +205,7 @@ namespace zaldarel.Geometry.Float {
         public static Quaternion SLerp(in Quaternion a, in Quaternion b, float t) {
             var dot = a.Dot(in b);
             if (dot > 0) {
-                var invert = (float)Math.Acos(dot);
+                var invert = (float)Math.Acos(Math.Min(dot, 1));
                 var sinInvert = (float)Math.Sin(invert);
                 // Equal inputs give sinInvert 0, and a is returned to avoid dividing by zero.
                 if (sinInvert == 0) return a;
@@ -218,7 +218,7 @@ namespace zaldarel.Geometry.Float {
             } else {// 求反到最短弧
                 // Working with -b keeps the arc under 180 degrees; b's weight is subtracted to
                 // match.
-                var invert = (float)Math.Acos(-dot);
+                var invert = (float)Math.Acos(Math.Min(-dot, 1));
                 var sinInvert = (float)Math.Sin(invert);
                 if (sinInvert == 0) return a;
                 var ka = (float)Math.Sin(invert * (1 - t)) / sinInvert;

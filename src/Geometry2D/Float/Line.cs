@@ -71,7 +71,7 @@ namespace zaldarel.Geometry2D.Float
 
         public Line(IEnumerable<Vector> enumable)
         {
-            System.Collections.Generic.IEnumerator<Vector>
+            using System.Collections.Generic.IEnumerator<Vector>
                 itr = enumable.GetEnumerator();
             // Missing items become the zero vector.
             var A = itr.MoveNext() ? itr.Current : default;

@@ -112,7 +112,7 @@ namespace zaldarel.Geometry2D.Float
 
         public Quadrilateral(IEnumerable<Vector> enumable)
         {
-            IEnumerator<Vector>
+            using IEnumerator<Vector>
                 itr = enumable.GetEnumerator();
 
             var A = itr.MoveNext() ? itr.Current : default;

@@ -87,7 +87,7 @@ namespace zaldarel.Geometry2D.Float
 
         public Triangle(IEnumerable<Vector> enumable)
         {
-            IEnumerator<Vector>
+            using IEnumerator<Vector>
                 itr = enumable.GetEnumerator();
 
             var A = itr.MoveNext() ? itr.Current : default;
