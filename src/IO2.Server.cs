@@ -173,7 +173,7 @@ namespace zaldarel {
 							return null;
 						long clientID;
 						lock ( this ) {
-							do { clientID = Random.NextLong( 0, long.MaxValue ) + 1; } while ( SQLClient.Select.ExecuteContain( new Client( clientID, 0 ) ) );
+							do { clientID = IO.BreakPointClient.NewRandomID(); } while ( SQLClient.Select.ExecuteContain( new Client( clientID, 0 ) ) );
 							SQLClient.Insert( new Client( clientID, NewTimestamp ) ).Execute();
 						}
 						return aes.Encode( clientID.ToByte().Combine( MessageMaxCount.ToByte() ).Combine( PackMaxCount.ToByte() ).Combine( PackMaxSize.ToByte() ) );

@@ -112,7 +112,7 @@ namespace zaldarel
                         long id;
                         lock (this)
                         {
-                            do { id = Random.NextLong(0, long.MaxValue) + 1;
+                            do { id = IO.BreakPointClient.NewRandomID();
                             } while (SQLMessage.Select.Where(SQL.Equal(new Message(id, 0, 0, null, 0))).ExecuteCount() != 0);
                             SQLMessage.Insert(new Message(id, 0, 0, null, DateTime.UtcNow.ToTimestampMilliseconds())).Execute();
                         }
@@ -504,7 +504,7 @@ namespace zaldarel
                         long clientId;
                         lock (this)
                         {
-                            do { clientId = Random.NextLong(0, long.MaxValue) + 1; }
+                            do { clientId = IO.BreakPointClient.NewRandomID(); }
                             while (SQLClient.Select.ExecuteContain(new Client(clientId, 0)));
                             SQLClient.Insert(new Client(clientId, DateTime.UtcNow.ToTimestampMilliseconds())).Execute();
                         }

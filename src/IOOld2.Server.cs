@@ -212,7 +212,7 @@ namespace zaldarel
                         long ClientID;
                         lock (this)
                         {
-                            do ClientID = Random.NextLong(0, long.MaxValue) + 1;
+                            do ClientID = IO.BreakPointClient.NewRandomID();
                             while (SQLClient.Select.ExecuteContain(new Client(ClientID, 0)));
                             SQLClient.Insert(new Client(ClientID, NewTimestamp)).Execute();
                         }
