@@ -18,19 +18,19 @@ namespace zaldarel.Geometry {
 				this.z=z;
 				this.w=w;
 			} else {
-				float num = x*x+y*y+z*z+w*w;
+				float length = x*x+y*y+z*z+w*w;
 				// An exact unit length skips the square root and the division.
-				if (num==1f) {
+				if (length==1f) {
 					this.x=x;
 					this.y=y;
 					this.z=z;
 					this.w=w;
 				} else {
-					num=(float)Math.Sqrt(num);
-					this.x=x/num;
-					this.y=y/num;
-					this.z=z/num;
-					this.w=w/num;
+					length=(float)Math.Sqrt(length);
+					this.x=x/length;
+					this.y=y/length;
+					this.z=z/length;
+					this.w=w/length;
 				}
 			}
 		}
@@ -84,8 +84,8 @@ namespace zaldarel.Geometry {
 		/// Ordering is lexicographic on x, y, z, w, and q and -q compare as different.
 		/// </summary>
 		public int CompareTo(in Quaternion b) {
-			int num;
-			foreach (int i in global::zaldarel.Extension.Range(Count)) if ((num=this[i].CompareTo(b[i]))!=0) return num;
+			int comparison;
+			foreach (int i in global::zaldarel.Extension.Range(Count)) if ((comparison=this[i].CompareTo(b[i]))!=0) return comparison;
 			return 0;
 		}
 		int IComparable<Quaternion>.CompareTo(Quaternion b) => CompareTo(in b);
@@ -142,23 +142,23 @@ namespace zaldarel.Geometry {
 		/// and sines is already unit length.
 		/// </summary>
 		public static Quaternion Euler(in Vector<float> v) {
-			float num = v.x.ToRadian();
-			float num2 = v.y.ToRadian();
-			float num3 = v.z.ToRadian();
-			float num4 = (float)Math.Cos(num/2f);
-			float num5 = (float)Math.Cos(num2/2f);
-			float num6 = (float)Math.Cos(num3/2f);
-			float num7 = (float)Math.Sin(num/2f);
-			float num8 = (float)Math.Sin(num2/2f);
-			float num9 = (float)Math.Sin(num3/2f);
-			return new Quaternion(num7*num5*num6+num4*num8*num9,num4*num8*num6-num7*num5*num9,num4*num5*num9-num7*num8*num6,num4*num5*num6+num7*num8*num9,true);
+			float heading = v.x.ToRadian();
+			float attitude = v.y.ToRadian();
+			float bank = v.z.ToRadian();
+			float c1 = (float)Math.Cos(heading/2f);
+			float c2 = (float)Math.Cos(attitude/2f);
+			float c3 = (float)Math.Cos(bank/2f);
+			float s1 = (float)Math.Sin(heading/2f);
+			float s2 = (float)Math.Sin(attitude/2f);
+			float s3 = (float)Math.Sin(bank/2f);
+			return new Quaternion(s1*c2*c3+c1*s2*s3,c1*s2*c3-s1*c2*s3,c1*c2*s3-s1*s2*c3,c1*c2*c3+s1*s2*s3,true);
 		}
 
 		public static float Angle(in Quaternion a, in Quaternion b) {
-			float num = a.Dot(b);
+			float dot = a.Dot(b);
 			// The absolute value treats q and -q as the same rotation. The clamp keeps Acos in
 			// domain when rounding pushes |dot| just above 1. Example: dot 0.7071 gives 90°.
-			return 2f*(float)Math.Acos((double)Math.Min(Math.Abs(num),1f)).ToDegree();
+			return 2f*(float)Math.Acos(Math.Min(Math.Abs(dot),1f)).ToDegree();
 		}
 
 		/// <summary>
@@ -170,8 +170,8 @@ namespace zaldarel.Geometry {
 			float length = axis.Length;
 			if (length==0f)
 				throw new Exception("Axis Zero");
-			float num = (float)Math.Sin(angle/2f)/length;
-			return new Quaternion(num*axis.x,num*axis.y,num*axis.z,(float)Math.Cos(angle/2f),true);
+			float n = (float)Math.Sin(angle/2f)/length;
+			return new Quaternion(n*axis.x,n*axis.y,n*axis.z,(float)Math.Cos(angle/2f),true);
 		}
 
 		/// <summary>
@@ -179,8 +179,8 @@ namespace zaldarel.Geometry {
 		/// the constructor then renormalises.
 		/// </summary>
 		public static Quaternion Lerp(in Quaternion a, in Quaternion b, float t) {
-			float num = a.Dot(b);
-			return num>0f
+			float dot = a.Dot(b);
+			return dot>0f
 				? new Quaternion(a.x+t*(b.x-a.x),a.y+t*(b.y-a.y),a.z+t*(b.z-a.z),a.w+t*(b.w-a.w))
 				: new Quaternion(a.x-t*(b.x+a.x),a.y-t*(b.y+a.y),a.z-t*(b.z+a.z),a.w-t*(b.w+a.w));
 		}
@@ -191,27 +191,27 @@ namespace zaldarel.Geometry {
 		/// division by zero.
 		/// </summary>
 		public static Quaternion SLerp(in  Quaternion a, in Quaternion b, float t) {
-			float num = a.Dot(b);
-			if (num>0f) {
-				float num2 = (float)Math.Acos(Math.Min(num, 1));
-				float num3 = (float)Math.Sin(num2);
-				if (num3==0f) return a;
-				float num4 = (float)Math.Sin(num2*(1f-t))/num3;
-				t = (float)Math.Sin(num2*t)/num3;
-				return new Quaternion(num4*a.x+t*b.x,num4*a.y+t*b.y,num4*a.z+t*b.z,num4*a.w+t*b.w,true);
+			float dot = a.Dot(b);
+			if (dot>0f) {
+				float invert = (float)Math.Acos(Math.Min(dot, 1));
+				float sinInvert = (float)Math.Sin(invert);
+				if (sinInvert==0f) return a;
+				float ka = (float)Math.Sin(invert*(1f-t))/sinInvert;
+				t = (float)Math.Sin(invert*t)/sinInvert;
+				return new Quaternion(ka*a.x+t*b.x,ka*a.y+t*b.y,ka*a.z+t*b.z,ka*a.w+t*b.w,true);
 			} else {
-				float num5 = (float)Math.Acos(Math.Min(-num, 1));
-				float num6 = (float)Math.Sin(num5);
-				if (num6==0f) return a;
-				float num7 = (float)Math.Sin(num5*(1f-t))/num6;
-				t = (float)Math.Sin(num5*t)/num6;
-				return new Quaternion(num7*a.x-t*b.x,num7*a.y-t*b.y,num7*a.z-t*b.z,num7*a.w-t*b.w,true);
+				float invert = (float)Math.Acos(Math.Min(-dot, 1));
+				float sinInvert = (float)Math.Sin(invert);
+				if (sinInvert==0f) return a;
+				float ka = (float)Math.Sin(invert*(1f-t))/sinInvert;
+				t = (float)Math.Sin(invert*t)/sinInvert;
+				return new Quaternion(ka*a.x-t*b.x,ka*a.y-t*b.y,ka*a.z-t*b.z,ka*a.w-t*b.w,true);
 			}
 		}
 		public float Angle(in Quaternion b) {
-			float num = Dot(b);
+			float dot = Dot(b);
 			// The same calculation as the static Angle, but done in double.
-			return (float)(2.0*Math.Acos(Math.Min(Math.Abs(num),1.0))).ToDegree();
+			return (float)(2.0*Math.Acos(Math.Min(Math.Abs(dot),1.0))).ToDegree();
 		}
 		public static implicit operator Double.Quaternion(in Quaternion a) => new(a.x, a.y, a.z, a.w, false);
 		public static Quaternion Identity { get; } = new(0f, 0f, 0f, 1f, true);

@@ -109,8 +109,8 @@ namespace zaldarel.Geometry {
 			Num.Extension.Negative(a.w),false);
 
 		public int CompareTo(in QuaternionFloatOld b) {
-			int num;
-			foreach (int i in global::zaldarel.Extension.Range(Count)) if ((num=this[i].CompareTo(b[i]))!=0) return num;
+			int comparison;
+			foreach (int i in global::zaldarel.Extension.Range(Count)) if ((comparison=this[i].CompareTo(b[i]))!=0) return comparison;
 			return 0;
 		}
 		int IComparable<QuaternionFloatOld>.CompareTo(QuaternionFloatOld b) => CompareTo(in b);
@@ -164,17 +164,17 @@ namespace zaldarel.Geometry {
 			return array;
 		}
 		public static QuaternionFloatOld Euler(in Vector<float> v) {
-			float num = v.x.ToRadian();
-			float num2 = v.y.ToRadian();
-			float num3 = v.z.ToRadian();
-			float num4 = (float)Math.Cos(num/2f);
-			float num5 = (float)Math.Cos(num2/2f);
-			float num6 = (float)Math.Cos(num3/2f);
-			float num7 = (float)Math.Sin(num/2f);
-			float num8 = (float)Math.Sin(num2/2f);
-			float num9 = (float)Math.Sin(num3/2f);
+			float heading = v.x.ToRadian();
+			float attitude = v.y.ToRadian();
+			float bank = v.z.ToRadian();
+			float c1 = (float)Math.Cos(heading/2f);
+			float c2 = (float)Math.Cos(attitude/2f);
+			float c3 = (float)Math.Cos(bank/2f);
+			float s1 = (float)Math.Sin(heading/2f);
+			float s2 = (float)Math.Sin(attitude/2f);
+			float s3 = (float)Math.Sin(bank/2f);
 			// The half-angle products are unit by construction, so normalising is skipped.
-			return new QuaternionFloatOld(num7*num5*num6+num4*num8*num9,num4*num8*num6-num7*num5*num9,num4*num5*num9-num7*num8*num6,num4*num5*num6+num7*num8*num9,false);
+			return new QuaternionFloatOld(s1*c2*c3+c1*s2*s3,c1*s2*c3-s1*c2*s3,c1*c2*s3-s1*s2*c3,c1*c2*c3+s1*s2*s3,false);
 		}
 
 		public static QuaternionFloatOld AngleAxis(float angle, in Vector<float> axis) {
@@ -182,8 +182,8 @@ namespace zaldarel.Geometry {
 			float length = axis.Length;
 			if (length==0f)
 				throw new Exception("Axis Zero");
-			float num = (float)Math.Sin(angle/2f)/length;
-			return new QuaternionFloatOld(num*axis.x,num*axis.y,num*axis.z,(float)Math.Cos(angle/2f),false);
+			float n = (float)Math.Sin(angle/2f)/length;
+			return new QuaternionFloatOld(n*axis.x,n*axis.y,n*axis.z,(float)Math.Cos(angle/2f),false);
 		}
 
 		/// <summary>
@@ -191,8 +191,8 @@ namespace zaldarel.Geometry {
 		/// to zero.
 		/// </summary>
 		public static QuaternionFloatOld Lerp(in QuaternionFloatOld a, in QuaternionFloatOld b, float t) {
-			float num = a.Dot(b);
-			return num>0f
+			float dot = a.Dot(b);
+			return dot>0f
 				? new(a.x+t*(b.x-a.x),a.y+t*(b.y-a.y),a.z+t*(b.z-a.z),a.w+t*(b.w-a.w),true)
 				: new(a.x-t*(b.x+a.x),a.y-t*(b.y+a.y),a.z-t*(b.z+a.z),a.w-t*(b.w+a.w),true);
 		}
@@ -202,21 +202,21 @@ namespace zaldarel.Geometry {
 		/// Near-identical inputs, where sin is 0, return a.
 		/// </summary>
 		public static QuaternionFloatOld SLerp(in  QuaternionFloatOld a, in QuaternionFloatOld b, float t) {
-			float num = a.Dot(b);
-			if (num>0f) {
-				float num2 = (float)Math.Acos(Math.Min(num, 1));
-				float num3 = (float)Math.Sin(num2);
-				if (num3==0f) return a;
-				float num4 = (float)Math.Sin(num2*(1f-t))/num3;
-				t = (float)Math.Sin(num2*t)/num3;
-				return new(num4*a.x+t*b.x,num4*a.y+t*b.y,num4*a.z+t*b.z,num4*a.w+t*b.w,false);
+			float dot = a.Dot(b);
+			if (dot>0f) {
+				float invert = (float)Math.Acos(Math.Min(dot, 1));
+				float sinInvert = (float)Math.Sin(invert);
+				if (sinInvert==0f) return a;
+				float ka = (float)Math.Sin(invert*(1f-t))/sinInvert;
+				t = (float)Math.Sin(invert*t)/sinInvert;
+				return new(ka*a.x+t*b.x,ka*a.y+t*b.y,ka*a.z+t*b.z,ka*a.w+t*b.w,false);
 			} else {
-				float num5 = (float)Math.Acos(Math.Min(-num, 1));
-				float num6 = (float)Math.Sin(num5);
-				if (num6==0f) return a;
-				float num7 = (float)Math.Sin(num5*(1f-t))/num6;
-				t = (float)Math.Sin(num5*t)/num6;
-				return new(num7*a.x-t*b.x,num7*a.y-t*b.y,num7*a.z-t*b.z,num7*a.w-t*b.w, false);
+				float invert = (float)Math.Acos(Math.Min(-dot, 1));
+				float sinInvert = (float)Math.Sin(invert);
+				if (sinInvert==0f) return a;
+				float ka = (float)Math.Sin(invert*(1f-t))/sinInvert;
+				t = (float)Math.Sin(invert*t)/sinInvert;
+				return new(ka*a.x-t*b.x,ka*a.y-t*b.y,ka*a.z-t*b.z,ka*a.w-t*b.w, false);
 			}
 		}
 
