@@ -12,11 +12,11 @@ namespace zaldarel.Geometry
 	{
 		public partial class Combine
 		{
-			internal sealed partial class ly
+			internal sealed partial class SharedEdgeFinder
 			{
-				public static readonly Mesh<T>.Combine.ly Instance = new Mesh<T>.Combine.ly();
+				public static readonly Mesh<T>.Combine.SharedEdgeFinder Instance = new Mesh<T>.Combine.SharedEdgeFinder();
 
-				public ly()
+				public SharedEdgeFinder()
 				{
 				}
 
