@@ -39,8 +39,7 @@ namespace zaldarel
                 Client = new Dictionary<long, long>();
                 Disposed = false;
 
-                Task task = null;
-                task = Task.Run(() => { while (!Disposed)
+                Task.Run(() => { while (!Disposed)
                  {
                         lock (this)
                         {

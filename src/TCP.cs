@@ -20,8 +20,7 @@ namespace zaldarel
             Socket.ReceiveBufferSize = ReceiveBufferSize;
             var bodyLength = -1;
             var data = new List<byte>();
-            Task task = null;
-            task = Task.Run(() =>
+            Task.Run(() =>
             {
                 while (IsOnline())
                 {
@@ -218,8 +217,7 @@ namespace zaldarel
 
         protected void AddDisconnectedCheck(Func<TCP, object, object> onCheck, int Interval, int allowNoMessageInMilliseconds)
         {
-            Task task = null;
-            task = Task.Run(() =>
+            Task.Run(() =>
             {
                 while (Active) try
                     {

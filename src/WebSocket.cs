@@ -158,8 +158,7 @@ namespace zaldarel
 
         protected void AddDisconnectedCheck(Func<WebSocket, object, object> onCheck, int Interval, int allowNoMessageInMilliseconds)
         {
-            Task task = null;
-            task = Task.Run(() =>
+            Task.Run(() =>
             {
                 while (HttpListener.IsListening)
                 {

@@ -47,9 +47,7 @@ namespace zaldarel
                     socket = new DefaultSocket();
                 }
                 
-                Async task=null;
-                
-                task = Async.Run(() =>
+                Async.Run(() =>
                 {
                     while(true)
                     {
@@ -209,9 +207,7 @@ namespace zaldarel
                 
                 ClientID = 0;
                 
-                Async task = null;
-                
-                task = Async.Run(() =>
+                Async.Run(() =>
                 {
                     while(!Disposed)
                     {
@@ -397,9 +393,7 @@ namespace zaldarel
                 
                 Disposed = false;
                 
-                Async task = null;
-                
-                task = Async.Run(() =>
+                Async.Run(() =>
                 {
                     while(!Disposed)
                     {
