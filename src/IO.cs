@@ -505,8 +505,7 @@ namespace zaldarel
                 SQLPack = SQLMessage.SQL.GetTable<Pack>();
                 this.Random = Random ?? new Random();
                 Disposed = false;
-                Task task = null;
-                task = Task.Run(() =>
+                Task.Run(() =>
                 {
                     while (!Disposed)
                     {
@@ -972,8 +971,7 @@ namespace zaldarel
                 if (DefaultPackMaxSize < rsa.CiphertextByteSize)
                     DefaultPackMaxSize = rsa.CiphertextByteSize;
                 SQLClientInfo.Insert(new ClientInfo(0, 0, 0, rsa.PlaintextByteSize + DefaultPackMaxSize - rsa.CiphertextByteSize - (DefaultPackMaxSize - rsa.CiphertextByteSize) % Crypto.AES.BlockSize - 24)).Execute();
-                Task task = null;
-                task = Task.Run(() =>
+                Task.Run(() =>
                 {
                     while (!Disposed)
                     {

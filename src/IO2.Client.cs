@@ -246,8 +246,7 @@ namespace zaldarel {
 				SQLClientInfo
 					.Insert( new ClientInfo( 0, 0, 0, ( c.PlaintextByteSize + DefaultPackMaxSize - c.CiphertextByteSize - ( DefaultPackMaxSize - c.CiphertextByteSize ) % Crypto.AES.BlockSize - 24 ) ) )
 					.Execute();
-				System.Threading.Tasks.Task task = null;
-				task = System.Threading.Tasks.Task.Run( () => {
+				System.Threading.Tasks.Task.Run( () => {
 				while ( !Disposed ) {
 					var chk = ( NewTimestamp - LastTrySendTimestamp );
 						if ( chk >= MessageSendIntervalMileseconds ) {

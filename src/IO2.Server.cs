@@ -115,8 +115,7 @@ namespace zaldarel {
 				this.Random = Random ?? new Random();
 
 				Disposed = false;
-				System.Threading.Tasks.Task task = null;
-				task = System.Threading.Tasks.Task.Run( () => {
+				System.Threading.Tasks.Task.Run( () => {
 					while ( !Disposed ) {
 						lock ( this ) {
 							var ts = NewTimestamp - ClientTimeoutMilesecond;

@@ -35,8 +35,7 @@ namespace zaldarel
                 AESPlainPackSize = CipherPackSize - CipherPackSize % Crypto.AES.BlockSize;
                 AESPlainPackSize -= 8;
                 Disposed = false;
-                System.Threading.Tasks.Task task = null;
-                task = System.Threading.Tasks.Task.Run(() =>
+                System.Threading.Tasks.Task.Run(() =>
                 {
                     while (!Disposed)
                     {
@@ -336,8 +335,7 @@ namespace zaldarel
                 AESPlainPackSize -= 8;
                 RSAAESPlainPackSize -= 12;
                 LastTrySendTimestamp = DateTime.UtcNow.ToTimestampMilliseconds();
-                System.Threading.Tasks.Task task = null;
-                task = System.Threading.Tasks.Task.Run(() =>
+                System.Threading.Tasks.Task.Run(() =>
                 {
                     while (!Disposed)
                     {
@@ -447,8 +445,7 @@ namespace zaldarel
                 SQLClient = SQLMessage.SQL.GetTable<Client>();
                 this.Random = Random ?? new Random();
                 Disposed = false;
-                System.Threading.Tasks.Task task = null;
-                task = System.Threading.Tasks.Task.Run(() =>
+                System.Threading.Tasks.Task.Run(() =>
                 {
                     while (!Disposed)
                     {
@@ -698,8 +695,7 @@ namespace zaldarel
                 this.Random = Random ?? new Random();
                 this.AcceptClientData = AcceptClientData ?? (() => new byte[0]);
                 Disposed = false;
-                System.Threading.Tasks.Task task = null;
-                task = System.Threading.Tasks.Task.Run(() =>
+                System.Threading.Tasks.Task.Run(() =>
                 {
                     while (!Disposed)
                     {
