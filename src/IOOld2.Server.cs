@@ -313,12 +313,12 @@ namespace zaldarel
                             // Test Again
                             if (PackCount(Pack.ClientID, Pack.MessageID) != long.MaxValue) return null;
 
-                            long ResponsePackNC = Response.Count() / AESPlainPackSize + (Response.Count() % AESPlainPackSize == 0 ? 0 : 1);
-                            if (ResponsePackNC == 0) ResponsePackNC = 1;
-                            for (long RPIdx = 1; RPIdx < ResponsePackNC; RPIdx++) SQLPack.Insert(new Pack(Pack.ClientID, Pack.MessageID, RPIdx, (-Pack.MessageID).ToByte().Combine(RPIdx.ToByte()).Combine(Response.Sub((int)(AESPlainPackSize * RPIdx), (int)(AESPlainPackSize * (RPIdx + 1)))).ToArray())).Execute();
-                            var ResponseData = (-Pack.MessageID).ToByte().Combine((-ResponsePackNC).ToByte()).Combine(Response.Sub(0, (int)AESPlainPackSize));
+                            long ResponsePackCount = Response.Count() / AESPlainPackSize + (Response.Count() % AESPlainPackSize == 0 ? 0 : 1);
+                            if (ResponsePackCount == 0) ResponsePackCount = 1;
+                            for (long PackIndex = 1; PackIndex < ResponsePackCount; PackIndex++) SQLPack.Insert(new Pack(Pack.ClientID, Pack.MessageID, PackIndex, (-Pack.MessageID).ToByte().Combine(PackIndex.ToByte()).Combine(Response.Sub((int)(AESPlainPackSize * PackIndex), (int)(AESPlainPackSize * (PackIndex + 1)))).ToArray())).Execute();
+                            var ResponseData = (-Pack.MessageID).ToByte().Combine((-ResponsePackCount).ToByte()).Combine(Response.Sub(0, (int)AESPlainPackSize));
                             SQLPack.Insert(new Pack(Pack.ClientID, Pack.MessageID, 0, ResponseData.ToArray())).Execute();
-                            SetPackCount(Pack.ClientID, Pack.MessageID, -ResponsePackNC);
+                            SetPackCount(Pack.ClientID, Pack.MessageID, -ResponsePackCount);
                             return AES.Encode(ResponseData);
                         }
                     }
