@@ -147,8 +147,8 @@ namespace zaldarel {
 									throw new Exception("zaldarel ToJson:Please specify item type:" + type);
 								}
 
-								FieldInfo KeyFeild = EnumerableItemType.GetField("key", BindingFlags.NonPublic | BindingFlags.Instance);
-								FieldInfo ValueFeild = EnumerableItemType.GetField("value", BindingFlags.NonPublic | BindingFlags.Instance);
+								FieldInfo KeyField = EnumerableItemType.GetField("key", BindingFlags.NonPublic | BindingFlags.Instance);
+								FieldInfo ValueField = EnumerableItemType.GetField("value", BindingFlags.NonPublic | BindingFlags.Instance);
 
 								bool b = false;
 								// Multi-line layout is used only when indenting and there are at
@@ -165,13 +165,13 @@ namespace zaldarel {
 								foreach (var item in Collection) {
 									if (first) first = false; else S += "," + (b ? IndentToJson(indent) : "");
 									string k = "";
-									KeyFeild.GetValue(item).ToJson(Reflection.DeclaringType(KeyFeild), ref k, b ? indent + 1 : indent);
+									KeyField.GetValue(item).ToJson(Reflection.DeclaringType(KeyField), ref k, b ? indent + 1 : indent);
 									// Object keys must be JSON strings, so a non-string key such
 									// as 5 is wrapped to "5"; keys that already render as a quoted
 									// string are kept.
 									if (k.Length == 0 || k[0] != '"') k = k.StringToJson();
 									S += k + (b ? ": " : ":");
-									ValueFeild.GetValue(item).ToJson(Reflection.DeclaringType(ValueFeild), ref S, b ? indent + 1 : indent);
+									ValueField.GetValue(item).ToJson(Reflection.DeclaringType(ValueField), ref S, b ? indent + 1 : indent);
 								}
 
 								S += (b ? IndentToJson(indent - 1) : "") + "}";
@@ -630,14 +630,14 @@ namespace zaldarel {
 									throw new Exception("zaldarel ToJson:Please specify item type:" + type);
 								}
 
-								FieldInfo KeyFeild = EnumerableItemType.GetField("key", BindingFlags.NonPublic | BindingFlags.Instance);
-								FieldInfo ValueFeild = EnumerableItemType.GetField("value", BindingFlags.NonPublic | BindingFlags.Instance);
+								FieldInfo KeyField = EnumerableItemType.GetField("key", BindingFlags.NonPublic | BindingFlags.Instance);
+								FieldInfo ValueField = EnumerableItemType.GetField("value", BindingFlags.NonPublic | BindingFlags.Instance);
 								object Key = null;
 								S.DictionaryFromJsonCollection(ref seek,
-									() => Reflection.DeclaringType(KeyFeild),
+									() => Reflection.DeclaringType(KeyField),
 									null,
 									io => Key = io,
-									() => Reflection.DeclaringType(ValueFeild),
+									() => Reflection.DeclaringType(ValueField),
 									null,
 									io => {
 										object a = FormatterServices.GetUninitializedObject(EnumerableItemType);

@@ -16,9 +16,9 @@ namespace zaldarel {
 		
 		public interface IObject
 		{
-			object To(Type tyoe);
+			object To(Type type);
 			T To<T>();
-			void To(Type tyoe, ref object o);
+			void To(Type type, ref object o);
 		}
 		
 		public struct Object : IObject
@@ -31,9 +31,9 @@ namespace zaldarel {
 				this.Data = Data;
 			}
 			
-			object IObject.To(Type tyoe) => throw new NotSupportedException();
+			object IObject.To(Type type) => throw new NotSupportedException();
 			
-			void IObject.To(Type tyoe, ref object o) => throw new NotSupportedException();
+			void IObject.To(Type type, ref object o) => throw new NotSupportedException();
 			
 			public T To<T>() {
 				// An unknown SerializeType returns default instead of throwing.
@@ -266,9 +266,9 @@ namespace zaldarel {
 				
 				if (OnSerialize == null) OnSerialize = Extension.ToFunc(Type, SerializeInfos);
 				if (OnDeserialize == null) {
-					var DerializeTo = Extension.ToFunc(SerializeInfos, Type);
+					var DeserializeTo = Extension.ToFunc(SerializeInfos, Type);
 					// The default ignores the existing object and returns a new converted value.
-					OnDeserialize = (_, value) => DerializeTo(value);
+					OnDeserialize = (_, value) => DeserializeTo(value);
 				}
 				
 				OnSerializeSingleValue.Add(Type, OnSerialize);
@@ -301,11 +301,11 @@ namespace zaldarel {
 			
 			public MemberWithMemberInfo(MemberInfo Info, string Name = null) {
 				this.Info = Info;
-				var Info2 = new Member(Info, Name);
-				Type = Info2.Type;
-				this.Name = Info2.Name;
-				Getter = Info2.Getter;
-				Setter = Info2.Setter;
+				var member = new Member(Info, Name);
+				Type = member.Type;
+				this.Name = member.Name;
+				Getter = member.Getter;
+				Setter = member.Setter;
 			}
 			
 			public object Get(in object o) => Getter(o); //using same way to create getter&setter

@@ -71,8 +71,8 @@ namespace zaldarel.Emit
             if( returnTypeLink[ 0 ] != null && returnTypeLink[ 0 ] != memberInfo.FieldType ) return null;
 
             // The last argument true skips visibility checks, so private fields can be accessed.
-            var dynamicMothed = new DynamicMethod( "DynamicMethod", returnTypeLink[ 1 ], callParamTypeLink[ 0 ], true );
-            var iLGenerator = dynamicMothed.GetILGenerator();
+            var dynamicMethod = new DynamicMethod( "DynamicMethod", returnTypeLink[ 1 ], callParamTypeLink[ 0 ], true );
+            var iLGenerator = dynamicMethod.GetILGenerator();
             for( int i = 0; i < callParamTypeLink[ 0 ].Length; i++ ) 
             {
                 iLGenerator.Emit( OpCodes.Ldarg, i );
@@ -87,7 +87,7 @@ namespace zaldarel.Emit
                 else iLGenerator.Emit( OpCodes.Ldfld, memberInfo);
                 iLGenerator.ConvertObject( returnTypeLink );
                 iLGenerator.Emit( OpCodes.Ret );
-                return dynamicMothed.CreateDelegate( typeof( TDelagate ) ) as TDelagate;
+                return dynamicMethod.CreateDelegate( typeof( TDelagate ) ) as TDelagate;
             }
             else if( callParamTypeLink[ 0 ].Length == ( memberInfo.IsStatic ? 1 : 2 ) )
             {
@@ -103,7 +103,7 @@ namespace zaldarel.Emit
                 if( returnTypeLink[ 0 ] != null )
                     iLGenerator.Emit( OpCodes.Ldarg, callParamTypeLink[ 0 ].Length-1);
                 iLGenerator.Emit( OpCodes.Ret );
-                return dynamicMothed.CreateDelegate( typeof( TDelagate ) ) as TDelagate;
+                return dynamicMethod.CreateDelegate( typeof( TDelagate ) ) as TDelagate;
             }
             else return null;
         }

@@ -283,7 +283,7 @@ namespace zaldarel.Expression
                                    ? param.ParameterType.GetElementType()
                                    : param.ParameterType;
 
-                        var bRS = false;
+                        var finished = false;
                         foreach (var outType in inTypes)
                             if (FillGenericArguments(passGenericArgs, UnknowGenericArguments, type, outType))
                             {
@@ -291,12 +291,12 @@ namespace zaldarel.Expression
                                 // after.
                                 inTypes.Remove(outType);
                                 if (UnknowGenericArguments.Count == 0 || inTypes.Count == 0)
-                                    bRS = true;
+                                    finished = true;
                                 break;//重新循环
                             }
 
                         //继续跳出参数
-                        if (bRS)
+                        if (finished)
                             break;
                     }
                 }

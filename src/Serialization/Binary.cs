@@ -237,9 +237,9 @@ namespace zaldarel.Serialization
         {
             public byte[] Data;
             public Object(System.IO.Stream Stream) => Data = ReadCountedBytes(Stream);
-            public object To(System.Type tyoe) => Data.FromByteStream(tyoe);
+            public object To(System.Type type) => Data.FromByteStream(type);
             public T To<T>() => (T)To(typeof(T));
-            public void To(System.Type tyoe, ref object o) => Data.FromByteStream(tyoe, ref o);
+            public void To(System.Type type, ref object o) => Data.FromByteStream(type, ref o);
         }
         public class CSerializer
         {
