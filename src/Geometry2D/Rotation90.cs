@@ -53,8 +53,8 @@ namespace zaldarel.Geometry2D
 		public static byte Count => 4;
 		#endregion
 		#region operator*
-		static Dictionary<(Rotation90 rotaion, Direction90 from), Direction90> _Rotate;
-		static Dictionary<(Rotation90 rotaion, Direction90 from), Direction90> Rotate
+		static Dictionary<(Rotation90 rotation, Direction90 from), Direction90> _Rotate;
+		static Dictionary<(Rotation90 rotation, Direction90 from), Direction90> Rotate
 		{
 			get
 			{
@@ -62,7 +62,7 @@ namespace zaldarel.Geometry2D
 				// follows that method (positive is clockwise).
 				if (_Rotate == null)
 				{
-					_Rotate = new Dictionary<(Rotation90 rotaion, Direction90 from), Direction90>();
+					_Rotate = new Dictionary<(Rotation90 rotation, Direction90 from), Direction90>();
 					foreach (var i in Count.Range())
 					{
 						Rotation90 rot = (Rotation90)i;

@@ -34,9 +34,9 @@ namespace CALRAREX.Extension
             float value01 = mat[x, y + 1];
             float value11 = mat[x + 1, y + 1];
             // 最終的快速計算法
-            float value_32 = Lerp(value00, value10, s);
-            float value_34 = Lerp(value01, value11, s);
-            float value = Lerp(value_32, value_34, t);
+            float valueY0 = Lerp(value00, value10, s);
+            float valueY1 = Lerp(value01, value11, s);
+            float value = Lerp(valueY0, valueY1, t);
             return value;
         }
         static float Lerp(float a, float b, float t) => a + (b - a) * t;
@@ -61,11 +61,11 @@ namespace CALRAREX.Extension
             float value01 = mat[x, y + 1];
             float value11 = mat[x + 1, y + 1];
             // 最終的快速計算法
-            float value_32 = LerpRound(value00, value10, s);
-            float value_34 = LerpRound(value01, value11, s);
+            float valueY0 = LerpRound(value00, value10, s);
+            float valueY1 = LerpRound(value01, value11, s);
             // Snaps the interpolated value to whichever of the four corner values lies nearest, so
             // the output is always one of the existing values.
-            float value = LerpRound(value_32, value_34, t);
+            float value = LerpRound(valueY0, valueY1, t);
             // 找出差距最小的數值
             float distance = Math.Abs(value - value00);
             float color = value00;

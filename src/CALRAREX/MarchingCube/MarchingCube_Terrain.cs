@@ -224,11 +224,11 @@ namespace CALRAREX.MarchingCube
                 {
                     var first = triangulation[mcIndex, i];
                     if (first == -1) return;
-                    var secord = triangulation[mcIndex, i + 1];
+                    var second = triangulation[mcIndex, i + 1];
                     var third = triangulation[mcIndex, i + 2];
-                    splitEdge |= 1 << first | 1 << secord | 1 << third;
+                    splitEdge |= 1 << first | 1 << second | 1 << third;
                     var a = GetMiddlePoint(first, mcIndex);
-                    var b = GetMiddlePoint(secord, mcIndex);
+                    var b = GetMiddlePoint(second, mcIndex);
                     var c = GetMiddlePoint(third, mcIndex);
                     // The mesh gets the (a, c, b) winding, while MCInterfaces is given the
                     // opposite (a, b, c) winding.

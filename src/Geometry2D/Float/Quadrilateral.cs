@@ -132,15 +132,15 @@ namespace zaldarel.Geometry2D.Float
                     => (b.x - a.x) * (c.y - b.y) - (b.y - a.y) * (c.x - b.x);
 
                 
-                float krossAB = cross(A,B,C),
-                      krossBC = cross(B,C,D),
-                      krossCD = cross(C,D,A),
-                      krossDA = cross(D,A,B);
+                float crossAB = cross(A,B,C),
+                      crossBC = cross(B,C,D),
+                      crossCD = cross(C,D,A),
+                      crossDA = cross(D,A,B);
 
                 // Every turn in one direction, zeros allowed, so collinear vertices still count as
                 // convex.
-                return (krossAB >= 0 && krossBC >= 0 && krossCD >= 0 && krossDA >= 0)
-                    || (krossAB <= 0 && krossBC <= 0 && krossCD <= 0 && krossDA <= 0);
+                return (crossAB >= 0 && crossBC >= 0 && crossCD >= 0 && crossDA >= 0)
+                    || (crossAB <= 0 && crossBC <= 0 && crossCD <= 0 && crossDA <= 0);
             }
         }
 

@@ -179,10 +179,10 @@ namespace zaldarel.Geometry2D.Float
         public static implicit operator Geometry2D.Vector<float>(Vector a) => new Geometry2D.Vector<float>(a.x, a.y);
         
         /// <summary>
-        /// Moves lhs toward rhs by at most clampedDelta without overshooting. Example: om(0,5,2)=2
-        /// and om(0,1,2)=1.
+        /// Moves lhs toward rhs by at most clampedDelta without overshooting. Example: MoveTowards(0,5,2)=2
+        /// and MoveTowards(0,1,2)=1.
         /// </summary>
-        internal static float om(float lhs, float rhs, float clampedDelta)
+        internal static float MoveTowards(float lhs, float rhs, float clampedDelta)
         {
             float deltaRaw = rhs - lhs;
 
