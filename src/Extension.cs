@@ -920,9 +920,9 @@ namespace zaldarel
             while (types.Count > compressToMaxTypeCount);
             // The grid is rebuilt from the merged groups. Larger groups are written first.
             Voxel.Clear();
-            var lPDsort = posByType.ToList();
-            lPDsort.Sort((a, b) => -a.Value.Count.CompareTo(b.Value.Count));
-            foreach (var t in lPDsort)
+            var sortedGroups = posByType.ToList();
+            sortedGroups.Sort((a, b) => -a.Value.Count.CompareTo(b.Value.Count));
+            foreach (var t in sortedGroups)
                 Voxel.Set(t.Key, t.Value, false);
         }
 
@@ -992,9 +992,9 @@ namespace zaldarel
             }
             while (typePosDistanceFrom.Count > compressToMaxTypeCount);
             Voxel.Clear();
-            var lPDsort = posByType.ToList();
-            lPDsort.Sort((a, b) => -a.Value.Count.CompareTo(b.Value.Count));
-            foreach (var t in lPDsort)
+            var sortedGroups = posByType.ToList();
+            sortedGroups.Sort((a, b) => -a.Value.Count.CompareTo(b.Value.Count));
+            foreach (var t in sortedGroups)
                 Voxel.Set(t.Key, t.Value, false);
         }
         /// <summary>
@@ -1169,9 +1169,9 @@ namespace zaldarel
                     bool yrb = y == Size.y - 1;
                     foreach (var z in Size.z.Range())
                     {
-                        var voxx = voxel[x, y, z];
+                        var value = voxel[x, y, z];
                         // Empty (default) cells produce no faces.
-                        if (voxx.IsDefault()) continue;
+                        if (value.IsDefault()) continue;
                         bool zlb = z == 0;
                         bool zrb = z == Size.z - 1;
 

@@ -12,10 +12,10 @@ namespace zaldarel
     private HashSet<Vector<int>> Edit, Display;
     private Vector<int> Position;
 
-    public LevelOfDetail(int EditDistance, int DisPlayDistance)
+    public LevelOfDetail(int EditDistance, int DisplayDistance)
     {
       this.EditDistance = EditDistance;
-      DisplayDistance = DisPlayDistance;
+      this.DisplayDistance = DisplayDistance;
       Edit = new HashSet<Vector<int>>();
       Display = new HashSet<Vector<int>>();
     }

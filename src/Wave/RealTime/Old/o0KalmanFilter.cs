@@ -46,10 +46,10 @@ namespace zaldarel.Wave.RealTime.Old
                 //更新最优对象偏移数值
                 float optimalValueDeviation = (float)Math.Sqrt((1 - kk) * pe); // 求真实值现在的新的方差
 
-                var esV = nextEstimatedValue(optimalValue, optimalValueDeviation);
+                var estimate = nextEstimatedValue(optimalValue, optimalValueDeviation);
 
-                value = esV.optimalValue_;
-                estimatedValueDeviation = esV.optimalValueDeviation_;
+                value = estimate.optimalValue_;
+                estimatedValueDeviation = estimate.optimalValueDeviation_;
             }
         }
 
