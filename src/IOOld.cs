@@ -136,7 +136,7 @@ namespace zaldarel
                                         .And.Param(nameof(Message.PackID)).Equal(0)
                                         ).Execute().ElementAt(0).Data);
                                 }
-                                var newPack = (long)SQLMessage.Select.Where(SQL.Equal(new Message(clientMessage.ClientID, clientMessage.MessageID, 0, null, 0))).ExecuteCount() + 1;
+                                var newPack = SQLMessage.Select.Where(SQL.Equal(new Message(clientMessage.ClientID, clientMessage.MessageID, 0, null, 0))).ExecuteCount() + 1;
                                 if (newPack == 1)
                                 {
                                     if (clientMessage.PackID > -1)
@@ -784,7 +784,7 @@ namespace zaldarel
                     var length = RSA.PlaintextByteSize - 8;
                     if (Plaintext == null) return RSA.Encode(ssh);
                     else if (Plaintext.Count() <= length) return RSA.Encode(ssh.Combine(Plaintext));
-                    else return RSA.Encode(ssh.Combine(Plaintext.Sub(0, (int)length))).Combine(aes.Encode(Plaintext.Sub((int)length, -1)));
+                    else return RSA.Encode(ssh.Combine(Plaintext.Sub(0, length))).Combine(aes.Encode(Plaintext.Sub(length, -1)));
                 }
                 /// <summary>
                 /// 如果解码失败，则返回null
