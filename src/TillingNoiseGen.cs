@@ -71,8 +71,8 @@ namespace zaldarel
                 rand = new Random(seed);
                 perlin = new PerlinNoise(rand);
                 GenTexture3DLDR(name, size,
-                    (int)rand.Next(3, 8), (float)rand.NextDouble() * 0.5f + 0.2f,
-                    (int)rand.Next(2, 4), (float)rand.NextDouble() * 0.4f + 0.4f);
+                    rand.Next(3, 8), (float)rand.NextDouble() * 0.5f + 0.2f,
+                    rand.Next(2, 4), (float)rand.NextDouble() * 0.4f + 0.4f);
             }
         }
         /// <summary>
@@ -125,8 +125,8 @@ namespace zaldarel
             var seeded = new Random(seed + 7);
             perlin = new PerlinNoise(seeded);
             var result = GenTexture3DLDR(name, size,
-                (int)seeded.Next(3, 8), (float)seeded.NextDouble() * 0.5f + 0.2f,
-                (int)seeded.Next(2, 4), (float)seeded.NextDouble() * 0.4f + 0.4f);
+                seeded.Next(3, 8), (float)seeded.NextDouble() * 0.5f + 0.2f,
+                seeded.Next(2, 4), (float)seeded.NextDouble() * 0.4f + 0.4f);
             return result;
         }
     }

@@ -29,12 +29,12 @@ namespace zaldarel {
             static public byte Count => 6;
             static public Direction90 operator -(Direction90 direction90) {
                 return direction90.Value switch {
-                    (byte)0=>Right,
-                    (byte)1=>Left,
-                    (byte)2=>Up,
-                    (byte)3=>Down,
-                    (byte)4=>Forward,
-                    (byte)5=>Back,
+                    0=>Right,
+                    1=>Left,
+                    2=>Up,
+                    3=>Down,
+                    4=>Forward,
+                    5=>Back,
                     _=>throw new ArgumentOutOfRangeException(nameof(direction90))
                 };
             }
