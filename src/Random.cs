@@ -106,7 +106,7 @@ namespace zaldarel
             long range = (long)maxValue - minValue;
             // Ranges wider than int.MaxValue need the signed large-range sample for enough
             // resolution.
-            if (range <= (long)int.MaxValue)
+            if (range <= int.MaxValue)
             {
                 return (int)(Sample() * range) + minValue;
             }
