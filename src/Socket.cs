@@ -9,7 +9,7 @@ using static zaldarel.Crypto;
 
 using Vector = zaldarel.Geometry2D.Float.Vector;
 
-using Async = System.Threading.Tasks.Task;
+using System.Threading.Tasks;
 
 namespace zaldarel
 {
@@ -47,7 +47,7 @@ namespace zaldarel
                     socket = new DefaultSocket();
                 }
                 
-                Async.Run(() =>
+                Task.Run(() =>
                 {
                     while(true)
                     {
@@ -207,7 +207,7 @@ namespace zaldarel
                 
                 ClientID = 0;
                 
-                Async.Run(() =>
+                Task.Run(() =>
                 {
                     while(!Disposed)
                     {
@@ -393,7 +393,7 @@ namespace zaldarel
                 
                 Disposed = false;
                 
-                Async.Run(() =>
+                Task.Run(() =>
                 {
                     while(!Disposed)
                     {
