@@ -60,7 +60,7 @@ namespace zaldarel
             }
             return list;
         }
-        public static void CheckVoxel(int count, int size = 128)
+        public static void CheakVoxel(int count, int size = 128)
         {
             for (int i = 0; i < count; i++)
             {

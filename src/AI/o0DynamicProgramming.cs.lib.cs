@@ -406,7 +406,7 @@ namespace zaldarel.AI
 
                 var Entire = 0f;
                 foreach (var item in _targetToSource)
-                    Entire += matcher.GetPossibility(item.Key, item.Value);
+                    Entire += matcher.GetPossibilty(item.Key, item.Value);
 
                 Entire /= Count;
                 return _entirePossibility = Entire;
@@ -457,7 +457,7 @@ namespace zaldarel.AI
             /// <summary>
             /// Returns the target that holds the given source, or -1 if no target holds it.
             /// </summary>
-            public int GetKey(int value)
+            public int GeyKey(int value)
             {
                 if (_sourceToTarget.ContainsKey(value))
                     return _sourceToTarget[value];
@@ -567,7 +567,7 @@ namespace zaldarel.AI
                     // source takes this target's old source. This keeps the pairing one-to-one.
                     var swapped = state.Clone() as StringMatchState;
                     swapped[cp.Item1] = cp.Item2;
-                    swapped[state.GetKey( cp.Item2)] = state[cp.Item1];
+                    swapped[state.GeyKey( cp.Item2)] = state[cp.Item1];
 
                     var CpEntirePossibility = swapped.EntirePossibility(strMatcher);
                     // Only swaps that raise the mean score become successors, each at cost 0; a
@@ -605,7 +605,7 @@ namespace zaldarel.AI
                 protected Dictionary<int, List<int>> _targetToSources = null;
                 protected Dictionary<int, List<int>> _sourceToTargets = null;
 
-                public float GetPossibility(int target,int source)
+                public float GetPossibilty(int target,int source)
                 {
                     if (_possibilties!=null && _possibilties.ContainsKey((target, source)))
                         return _possibilties[(target, source)];

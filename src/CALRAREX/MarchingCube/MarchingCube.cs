@@ -27,9 +27,9 @@ namespace CALRAREX.MarchingCube
         {
             Initialize(in position, in size);
             Values = new T[8];
-            // Values must already be allocated, because CalcValues writes corners 0-7 into it and
+            // Values must already be allocated, because ClacValues writes corners 0-7 into it and
             // reads Corners at the same indices.
-            CalcValues(calcFunc);
+            ClacValues(calcFunc);
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace CALRAREX.MarchingCube
             for (int i = 0; i < 8; i++) Corners[i] = position + (Vector<T>)offsets[i];
         }
 
-        public void CalcValues(Func<Vector<T>, T> calcFunc)
+        public void ClacValues(Func<Vector<T>, T> calcFunc)
         {
             for (int i = 0; i < 8; i++)
             {
