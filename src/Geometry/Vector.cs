@@ -168,9 +168,9 @@ namespace zaldarel.Geometry
             return double.IsNaN(a) ? Num<T>.Zero : a.To<double, T>();
         }
         /// <summary>
-        /// 57.2957... is 180/π, turning radians into degrees.
+        /// Radian(b) in degrees.
         /// </summary>
-        public T Angle(in Vector<T> b) => Radian(b).Multiply(57.29577951308232.To<double, T>());
+        public T Angle(in Vector<T> b) => Radian(b).Multiply((180 / Math.PI).To<double, T>());
 
         /// <summary>
         /// The angle is in degrees. This follows Rodrigues' formula on the normalized vector, so
