@@ -131,27 +131,27 @@ namespace zaldarel {
 			protected long LastTrySendTimestamp = 0;
 
 			protected void SendRequestClientID() {
-				var buffID = -IO.BreakPointClient.NewRandomID();
-				OnSend( Rsaaes.Encode( buffID, AcceptClientData() ) );
-				SQLClientInfo.Update().Set( "ID", buffID ).Execute();
+				var id = -IO.BreakPointClient.NewRandomID();
+				OnSend( Rsaaes.Encode( id, AcceptClientData() ) );
+				SQLClientInfo.Update().Set( "ID", id ).Execute();
 				LastTrySendTimestamp = NewTimestamp;
 			}
 
 			protected void SendSendPack() {
-				var ts = NewTimestamp - MessageTimeoutMileseconds;
-				var sends = SQLSendPack
+				var timeout = NewTimestamp - MessageTimeoutMileseconds;
+				var packs = SQLSendPack
 					.Select
-					.Where( SQL.Param( "Timestamp" ).LessOrEqualThan( ts ) )
+					.Where( SQL.Param( "Timestamp" ).LessOrEqualThan( timeout ) )
 					.Limit( 1 )
 					.Execute( "MessageID", "ID", "Data" );
-				foreach ( var i in sends ) {
+				foreach ( var pack in packs ) {
 					OnSend( Rsaaes.Encode(
 						ClientID,
-						i.MessageID.ToByte().Combine( i.ID.ToByte() ).Combine(
-							i.Data
+						pack.MessageID.ToByte().Combine( pack.ID.ToByte() ).Combine(
+							pack.Data
 						)
 					) );
-					SQLSendPack.Update().Set( "Timestamp", NewTimestamp ).Where( SQL.Param( "MessageID" ).Equal( i.MessageID ).And.Param( "ID" ).Equal( i.ID ) ).Execute();
+					SQLSendPack.Update().Set( "Timestamp", NewTimestamp ).Where( SQL.Param( "MessageID" ).Equal( pack.MessageID ).And.Param( "ID" ).Equal( pack.ID ) ).Execute();
 					LastTrySendTimestamp = NewTimestamp;
 					return;
 				}
@@ -166,13 +166,13 @@ namespace zaldarel {
 					.Execute( "ID" );
 				foreach ( var message in messages ) {
 					SQLSendPack.Update().Set( "Timestamp", NewTimestamp ).Where( SQL.Param( "MessageID" ).Equal( message.ID ).And.Param( "ID" ).Equal( 0 ) ).Execute();
-					var cnt = SQLSendPack.Select.Where( SQL.Param( "MessageID" ).Equal( message.ID ) ).ExecuteCount();
+					var count = SQLSendPack.Select.Where( SQL.Param( "MessageID" ).Equal( message.ID ) ).ExecuteCount();
 					SetPackCount( message.ID, 1 );
-					var buff = SQLSendPack.Select.Where( SQL.Param( "MessageID" ).Equal( message.ID ).And.Param( "ID" ).Equal( 0 ) ).ExecuteScalar<byte[]>( "Data", null );
+					var data = SQLSendPack.Select.Where( SQL.Param( "MessageID" ).Equal( message.ID ).And.Param( "ID" ).Equal( 0 ) ).ExecuteScalar<byte[]>( "Data", null );
 					OnSend( Rsaaes.Encode(
 						ClientID,
-						message.ID.ToByte().Combine( ( -cnt ).ToByte() ).Combine(
-							buff
+						message.ID.ToByte().Combine( ( -count ).ToByte() ).Combine(
+							data
 						)
 					) );
 					LastTrySendTimestamp = NewTimestamp;
@@ -182,19 +182,19 @@ namespace zaldarel {
 			protected void SendStoredMessages() {
 				if ( NewTimestamp - LastTrySendTimestamp < MessageSendIntervalMileseconds )
 					return;
-				var ts = NewTimestamp - MessageTimeoutMileseconds;
-				var recvs = SQLReceivePack
+				var timeout = NewTimestamp - MessageTimeoutMileseconds;
+				var packs = SQLReceivePack
 					.Select
-					.Where( SQL.Param( "Timestamp" ).LessOrEqualThan( ts ) )
+					.Where( SQL.Param( "Timestamp" ).LessOrEqualThan( timeout ) )
 					.Limit( 1 )
 					.Execute( "MessageID", "ID" );
-				foreach ( var i in recvs ) {
+				foreach ( var pack in packs ) {
 					OnSend( Rsaaes.Encode(
 						ClientID,
-						( -i.MessageID ).ToByte().Combine( i.ID.ToByte() )
+						( -pack.MessageID ).ToByte().Combine( pack.ID.ToByte() )
 					) );
 					SQLReceivePack
-						.Update( new ReceivePack( i.MessageID, i.ID, null, NewTimestamp ) )
+						.Update( new ReceivePack( pack.MessageID, pack.ID, null, NewTimestamp ) )
 						.Execute();
 					LastTrySendTimestamp = NewTimestamp;
 					return;
@@ -240,22 +240,22 @@ namespace zaldarel {
 				Disposed = false;
 				this.MessageSendIntervalMileseconds = MessageSendIntervalMileseconds;
 				this.MessageTimeoutMileseconds = MessageTimeoutMileseconds;
-				var c = new Crypto.RSA();
-				if ( DefaultPackMaxSize < c.CiphertextByteSize )
-					DefaultPackMaxSize = c.CiphertextByteSize;
+				var rsa = new Crypto.RSA();
+				if ( DefaultPackMaxSize < rsa.CiphertextByteSize )
+					DefaultPackMaxSize = rsa.CiphertextByteSize;
 				SQLClientInfo
-					.Insert( new ClientInfo( 0, 0, 0, ( c.PlaintextByteSize + DefaultPackMaxSize - c.CiphertextByteSize - ( DefaultPackMaxSize - c.CiphertextByteSize ) % Crypto.AES.BlockSize - 24 ) ) )
+					.Insert( new ClientInfo( 0, 0, 0, ( rsa.PlaintextByteSize + DefaultPackMaxSize - rsa.CiphertextByteSize - ( DefaultPackMaxSize - rsa.CiphertextByteSize ) % Crypto.AES.BlockSize - 24 ) ) )
 					.Execute();
 				System.Threading.Tasks.Task.Run( () => {
 				while ( !Disposed ) {
-					var chk = ( NewTimestamp - LastTrySendTimestamp );
-						if ( chk >= MessageSendIntervalMileseconds ) {
+					var elapsed = ( NewTimestamp - LastTrySendTimestamp );
+						if ( elapsed >= MessageSendIntervalMileseconds ) {
 							lock ( this ) {
 								TrySend();
 							}
 							System.Threading.Thread.Sleep( ( int ) MessageSendIntervalMileseconds );
 						} else
-							System.Threading.Thread.Sleep( (int)(MessageSendIntervalMileseconds - chk) );
+							System.Threading.Thread.Sleep( (int)(MessageSendIntervalMileseconds - elapsed) );
 					}
 				} );
 			}
