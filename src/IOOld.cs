@@ -153,19 +153,19 @@ namespace zaldarel
                                 }
                                 else if (clientMessage.PackID > 0)
                                 {
-                                    var backflag = SQLMessage.Select.Where(
+                                    var countRecord = SQLMessage.Select.Where(
                         SQL.Equal(new Message(clientMessage.ClientID, clientMessage.MessageID, 0, null, 0))
                         .And.Param(nameof(Message.PackID)).LessThan(0)
                         ).Execute();
-                                    if (backflag.Count() == 1 && clientMessage.PackID < -backflag.ElementAt(0).PackID)
+                                    if (countRecord.Count() == 1 && clientMessage.PackID < -countRecord.ElementAt(0).PackID)
                                     {
-                                        if (newPack < -backflag.ElementAt(0).PackID)
+                                        if (newPack < -countRecord.ElementAt(0).PackID)
                                         {
                                             SQLMessage.Insert(clientMessage).Execute();
                                             UpdateClientID(clientMessage.ClientID);
                                             return aes.Encode(Binary.ToByte(clientMessage.MessageID).Combine(Binary.ToByte(clientMessage.PackID)));
                                         }
-                                        else if (newPack == -backflag.ElementAt(0).PackID)
+                                        else if (newPack == -countRecord.ElementAt(0).PackID)
                                         {
                                             SQLMessage.Insert(clientMessage).Execute();
                                             ClientMessages = SQLMessage.Select.Where(SQL.Equal<Message>(new Message(clientMessage.ClientID, clientMessage.MessageID, 0, null, 0)))
@@ -223,13 +223,13 @@ namespace zaldarel
                     {
                         var ciphertextLength = RSA.CiphertextByteSize;
                         if (Ciphertext.Count() < ciphertextLength) return (new Message(0, 0, 0, DefaultAES.Decode(Ciphertext), DateTime.UtcNow.ToTimestampMilliseconds()), DefaultAES);
-                        IEnumerable<byte> ssh = null;
-                        if (Ciphertext.Count() == ciphertextLength) ssh = Ciphertext;
-                        else ssh = Ciphertext.Sub(0, ciphertextLength);
-                        var txt = RSA.Decode(ssh);
-                        var sskey = txt.Sub(0, 8);
-                        var aes = new Crypto.AESDynamic(sskey, sskey);
-                        return (new Message(Binary.FromByte<long>(sskey), Binary.FromByte<long>(txt.Sub(8, 16)), Binary.FromByte<long>(txt.Sub(16, 24)), txt.Sub(24, -1).Combine(aes.Decode(Ciphertext.Sub(ciphertextLength, -1))), DateTime.UtcNow.ToTimestampMilliseconds()), aes);
+                        IEnumerable<byte> rsaBlock = null;
+                        if (Ciphertext.Count() == ciphertextLength) rsaBlock = Ciphertext;
+                        else rsaBlock = Ciphertext.Sub(0, ciphertextLength);
+                        var txt = RSA.Decode(rsaBlock);
+                        var clientIDBytes = txt.Sub(0, 8);
+                        var aes = new Crypto.AESDynamic(clientIDBytes, clientIDBytes);
+                        return (new Message(Binary.FromByte<long>(clientIDBytes), Binary.FromByte<long>(txt.Sub(8, 16)), Binary.FromByte<long>(txt.Sub(16, 24)), txt.Sub(24, -1).Combine(aes.Decode(Ciphertext.Sub(ciphertextLength, -1))), DateTime.UtcNow.ToTimestampMilliseconds()), aes);
                     }
                     catch (Exception)
                     {
@@ -513,12 +513,12 @@ namespace zaldarel
                     {
                         if (!SQLClient.Select.ExecuteContain(new Client(clientMessage.ClientID, 0))) return aes.Encode(Binary.ToByte(0L));
                         UpdateClientID(clientMessage.ClientID);
-                        var olds = SQLMessage.Select.WhereEqual(new Message(clientMessage.ClientID, -Math.Abs(clientMessage.ID), null, 0)).Execute();
-                        if (olds.Count() > 0)
+                        var storedReplies = SQLMessage.Select.WhereEqual(new Message(clientMessage.ClientID, -Math.Abs(clientMessage.ID), null, 0)).Execute();
+                        if (storedReplies.Count() > 0)
                         {
-                            var data = olds.ElementAt(0).Data;
+                            var data = storedReplies.ElementAt(0).Data;
                             if (data.Count() == 0) return null;
-                            else return aes.Encode(olds.ElementAt(0).Data);
+                            else return aes.Encode(storedReplies.ElementAt(0).Data);
                         }
                         if (clientMessage.ID > 0)
                         {
@@ -573,9 +573,9 @@ namespace zaldarel
                             txt = RSA.Decode(Ciphertext.Sub(0, ciphertextLength));
                             aesCiphertext = Ciphertext.Sub(ciphertextLength, -1);
                         }
-                        var sskey = txt.Sub(0, 8); //data 64bit
-                        var id = Binary.FromByte<long>(sskey);
-                        var aes = id == 0 ? DefaultAES : new Crypto.AESDynamic(sskey, sskey);
+                        var clientIDBytes = txt.Sub(0, 8); //data 64bit
+                        var id = Binary.FromByte<long>(clientIDBytes);
+                        var aes = id == 0 ? DefaultAES : new Crypto.AESDynamic(clientIDBytes, clientIDBytes);
                         return (id > 0 ?
                             new Message(id, Binary.FromByte<long>(txt.Sub(8, 16)), txt.Sub(16, -1).Combine(aes.Decode(aesCiphertext)).ToArray(), DateTime.UtcNow.ToTimestampMilliseconds()) :
                             new Message(id, 0, txt.Sub(8, -1).Combine(aes.Decode(aesCiphertext)).ToArray(), DateTime.UtcNow.ToTimestampMilliseconds()),
@@ -779,12 +779,12 @@ namespace zaldarel
                 {
                     if (ClientID == 0)
                         return DefaultAES.Encode(0L); //请求公钥
-                    var ssh = Binary.ToByte(ClientID);
-                    var aes = new Crypto.AESDynamic(ssh, ssh);
+                    var clientIDBytes = Binary.ToByte(ClientID);
+                    var aes = new Crypto.AESDynamic(clientIDBytes, clientIDBytes);
                     var length = RSA.PlaintextByteSize - 8;
-                    if (Plaintext == null) return RSA.Encode(ssh);
-                    else if (Plaintext.Count() <= length) return RSA.Encode(ssh.Combine(Plaintext));
-                    else return RSA.Encode(ssh.Combine(Plaintext.Sub(0, length))).Combine(aes.Encode(Plaintext.Sub(length, -1)));
+                    if (Plaintext == null) return RSA.Encode(clientIDBytes);
+                    else if (Plaintext.Count() <= length) return RSA.Encode(clientIDBytes.Combine(Plaintext));
+                    else return RSA.Encode(clientIDBytes.Combine(Plaintext.Sub(0, length))).Combine(aes.Encode(Plaintext.Sub(length, -1)));
                 }
                 /// <summary>
                 /// 如果解码失败，则返回null
@@ -798,8 +798,8 @@ namespace zaldarel
                     {
                         if (ClientID == 0)
                             return DefaultAES.Decode(Ciphertext);
-                        var ssh = Binary.ToByte(ClientID);
-                        var aes = new Crypto.AESDynamic(ssh, ssh);
+                        var clientIDBytes = Binary.ToByte(ClientID);
+                        var aes = new Crypto.AESDynamic(clientIDBytes, clientIDBytes);
                         return aes.Decode(Ciphertext);
                     }
                     catch (Exception e) { System.Diagnostics.Debug.WriteLine(e.ToString()); return null; }
