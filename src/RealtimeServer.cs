@@ -122,15 +122,15 @@ namespace zaldarel
                 {
                     try
                     {
-                        var rasSplitIndex = RSA.CiphertextByteSize;
+                        var rsaSplitIndex = RSA.CiphertextByteSize;
                         IEnumerable<byte> RSADecoded;
                         IEnumerable<byte> otherCiphertext = null;
-                        if (Ciphertext.Count() < rasSplitIndex) RSADecoded = DefaultAES.Decode(Ciphertext);
-                        else if (Ciphertext.Count() == rasSplitIndex) RSADecoded = RSA.Decode(Ciphertext);
+                        if (Ciphertext.Count() < rsaSplitIndex) RSADecoded = DefaultAES.Decode(Ciphertext);
+                        else if (Ciphertext.Count() == rsaSplitIndex) RSADecoded = RSA.Decode(Ciphertext);
                         else
                         {
-                            RSADecoded = RSA.Decode(Ciphertext.Sub(0, rasSplitIndex));
-                            otherCiphertext = Ciphertext.Sub(rasSplitIndex);
+                            RSADecoded = RSA.Decode(Ciphertext.Sub(0, rsaSplitIndex));
+                            otherCiphertext = Ciphertext.Sub(rsaSplitIndex);
                         }
                         var clientIDBytes = RSADecoded.Sub(0, 8);
                         var ClientID = Binary.FromByte<long>(clientIDBytes);

@@ -30,10 +30,10 @@ namespace zaldarel
 
                         if (bodyLength < 0)
                         {
-                            var makeData = new byte[Math.Min(Socket.Available, headLength - data.Count)];
-                            Socket.GetStream().ReadExactly(makeData, 0, makeData.Length);
+                            var chunk = new byte[Math.Min(Socket.Available, headLength - data.Count)];
+                            Socket.GetStream().ReadExactly(chunk, 0, chunk.Length);
 
-                            data.AddRange(makeData);
+                            data.AddRange(chunk);
                             if (data.Count == headLength)
                             {
                                 bodyLength = getBodyLength(data.ToArray());
@@ -48,10 +48,10 @@ namespace zaldarel
                         }
                         else
                         {
-                            var makeData = new byte[Math.Min(Socket.Available, bodyLength - data.Count)];
-                            Socket.GetStream().ReadExactly(makeData, 0, makeData.Length);
+                            var chunk = new byte[Math.Min(Socket.Available, bodyLength - data.Count)];
+                            Socket.GetStream().ReadExactly(chunk, 0, chunk.Length);
 
-                            data.AddRange(makeData);
+                            data.AddRange(chunk);
                             if (data.Count == bodyLength)
                             {
                                 this.previousMessageTime = DateTime.UtcNow;
