@@ -75,9 +75,9 @@ namespace zaldarel.Serialization
                     var properties = Type.GetProperties(BindingFlags.Public | BindingFlags.Instance);
                     // Count is preferred over Length; without either, Enumerable.Count is used,
                     // which walks the whole sequence.
-                    var pc = properties.FirstOrDefault(i => i.Name == "Count") ?? properties.FirstOrDefault(i => i.Name == "Length");
-                    if (pc != null)
-                        CountByInstance = Expression.Expression.MakeDelagate<Func<object, int>>(pc, Type, typeof(int));
+                    var countProperty = properties.FirstOrDefault(i => i.Name == "Count") ?? properties.FirstOrDefault(i => i.Name == "Length");
+                    if (countProperty != null)
+                        CountByInstance = Expression.Expression.MakeDelagate<Func<object, int>>(countProperty, Type, typeof(int));
                     else
                         CountByInstance = Expression.Expression.MakeDelagate<Func<object, int>>(typeof(Enumerable).GetMethods(BindingFlags.Static | BindingFlags.Public)!.First(i => i.Name == "Count" && i.GetParameters().Length == 1).MakeGenericMethod(ElementType), Type, typeof(int));
 #pragma warning restore CS0618 // Type or member is obsolete
