@@ -56,7 +56,7 @@ namespace zaldarel.Geometry
                 // IsOn is compared against this value. 1 keeps triangles wholly outside and -1
                 // keeps triangles wholly inside, while 0 marks a triangle that must be cut
                 // further.
-                var hope = Outside ? 1 : -1;
+                var expected = Outside ? 1 : -1;
                 int isOut;
                 if (Reverse)
                 {
@@ -82,7 +82,7 @@ namespace zaldarel.Geometry
                                 }
                             })));
                         }
-                        else if (isOut == hope)
+                        else if (isOut == expected)
                         {
                             // Whole triangles are added from the loop thread while clip tasks may
                             // already be writing, so this add needs the lock as well.
@@ -107,7 +107,7 @@ namespace zaldarel.Geometry
                                 }
                             })));
                         }
-                        else if (isOut == hope)
+                        else if (isOut == expected)
                         {
                             lock (Polygon)
                             {

@@ -256,18 +256,18 @@ namespace zaldarel.Geometry
 
                 for (int i = 0; i < polygons?.Count; i++)
                 {
-                    var polygon = polygons[i].SplitSelfInOne(out var unkonws);
+                    var polygon = polygons[i].SplitSelfInOne(out var unknowns);
                     if (polygon != null)
                     {
                         polygonList.Add(polygon);
-                        topFather.Hole.AddRange(unkonws);
+                        topFather.Hole.AddRange(unknowns);
                     }
                 }
 
                 for (int i = 0; i < holes?.Count; i++)
                 {
-                    var unkonws = holes[i].SplitSelf();
-                    holeList.AddRange(unkonws);
+                    var unknowns = holes[i].SplitSelf();
+                    holeList.AddRange(unknowns);
                 }
 
                 var set = new HashSet<Polygon<T>>();
@@ -283,8 +283,8 @@ namespace zaldarel.Geometry
                         polygon.FilterHoles();
                     }
 
-                    var unkonws = polygon.GetPolygonsWithExtractedHoles(outSide);
-                    set.AddRange(unkonws);
+                    var unknowns = polygon.GetPolygonsWithExtractedHoles(outSide);
+                    set.AddRange(unknowns);
 
 
                     if (needToRemoveHoles)
@@ -309,8 +309,8 @@ namespace zaldarel.Geometry
                 {
                     topFather.Hole.AddRange(holeList);
                     foreach (MultiHolePolygon hole in topFather.Hole) hole.father = topFather;
-                    var unkonws = topFather.GetPolygonsWithExtractedHoles(outSide);
-                    set.AddRange(unkonws);
+                    var unknowns = topFather.GetPolygonsWithExtractedHoles(outSide);
+                    set.AddRange(unknowns);
                 }
 
                 return set;
@@ -345,19 +345,19 @@ namespace zaldarel.Geometry
                 return new Polygon<T>(this, hole);
             }
 
-            public MultiHolePolygon SplitSelfInOne(out HashSet<MultiHolePolygon> unkonws)
+            public MultiHolePolygon SplitSelfInOne(out HashSet<MultiHolePolygon> unknowns)
             {
-                unkonws = SplitSelf();
+                unknowns = SplitSelf();
                 // With one piece (or none) that piece is the outline and no extra holes are
                 // reported; with several, the piece of largest squared area becomes the outline
                 // and the rest become its holes.
-                var outter = unkonws.FirstOrDefault();
-                if (unkonws.Count > 1)
+                var outter = unknowns.FirstOrDefault();
+                if (unknowns.Count > 1)
                 {
                     // Areas are compared squared, which keeps the same order as the real areas and
                     // avoids a square root.
                     T maxArea = Num<T>.Zero;
-                    foreach (var unkonw in unkonws)
+                    foreach (var unkonw in unknowns)
                     {
                         var area = unkonw.AreaSquaredWithoutHole;
                         if (area.CompareTo(maxArea) > 0)
@@ -366,10 +366,10 @@ namespace zaldarel.Geometry
                             maxArea = area;
                         }
                     }
-                    unkonws.Remove(outter);
-                    outter.Hole.AddRange(unkonws);
+                    unknowns.Remove(outter);
+                    outter.Hole.AddRange(unknowns);
                 }
-                else unkonws = new HashSet<MultiHolePolygon>();
+                else unknowns = new HashSet<MultiHolePolygon>();
                 return outter;
             }
             public HashSet<Polygon<T>> GetPolygonsWithExtractedHoles(bool outside)
@@ -572,10 +572,10 @@ namespace zaldarel.Geometry
                 // The sign of the cross product projected onto the normal decides the turn
                 // direction; with the dot-over-Manhattan-length term plus one, the value for one
                 // direction is negated.
-                bool acv = normal.Dot(A.Cross(B)).CompareTo(Num<T>.Zero) >= 0;
+                bool counterClockwise = normal.Dot(A.Cross(B)).CompareTo(Num<T>.Zero) >= 0;
                 T val = A.Dot(B).Divide(A.LengthManhattan.Multiply(B.LengthManhattan)).Plus(Num<T>.One);
 
-                return acv ? val.Negative() : val;
+                return counterClockwise ? val.Negative() : val;
             }
         }
         #endregion
@@ -631,7 +631,7 @@ namespace zaldarel.Geometry
         protected Triangle<T>[] GetTriangles()
         {
             var list = new List<VertexRef>();
-            var ol = new List<VertexRef>();
+            var candidates = new List<VertexRef>();
             var pair = new Dictionary<IPolygon<T>, (VertexRef, VertexRef)>();
             var holes = new Dictionary<IPolygon<T>, List<VertexRef>>();
 
@@ -653,8 +653,8 @@ namespace zaldarel.Geometry
 
                 // In the candidate queue, result 2 goes to the front so it is clipped first, and
                 // result 1 goes to the back.
-                if (res == 1) ol.Add(curr);
-                else if (res == 2) ol.Insert(0, curr);
+                if (res == 1) candidates.Add(curr);
+                else if (res == 2) candidates.Insert(0, curr);
             }
 
             while (true)
@@ -679,7 +679,7 @@ namespace zaldarel.Geometry
                         list.InsertRange(list.IndexOf(holePrev), hole2);
                         debug.AddRange(hole2);
                         debug.Add(holePrev);
-                        if (ol.Contains(holePrev)) ol.Remove(holePrev);
+                        if (candidates.Contains(holePrev)) candidates.Remove(holePrev);
                     }
                     // Holes are removed only after the loop, because changing pair while it is
                     // being enumerated would throw.
@@ -691,14 +691,14 @@ namespace zaldarel.Geometry
                     foreach (var vertexRef in debug)
                     {
                         int res = UpdateVertexStatus(vertexRef, list, holes, pair);
-                        if (res == 1) ol.Add(vertexRef);
-                        else if (res == 2) ol.Insert(0, vertexRef);
+                        if (res == 1) candidates.Add(vertexRef);
+                        else if (res == 2) candidates.Insert(0, vertexRef);
                     }
                 }
 
-                if (ol.Count == 0)
+                if (candidates.Count == 0)
                     break;
-                var prev = ol[0];
+                var prev = candidates[0];
 
                 var index = list.IndexOf(prev); if (index < 0) throw new Exception("[o0Polygon]Separable Vertex Be Removed Incorrectly...");
                 var curr = index == 0 ? list.Last() : list[index - 1];
@@ -707,7 +707,7 @@ namespace zaldarel.Geometry
                 // Collinear ears, such as those along seam copies, are clipped but produce no
                 // triangle.
                 if (!tri.IsCollinear) triangle.Add(tri);
-                ol.RemoveAt(0);
+                candidates.RemoveAt(0);
                 list.Remove(prev);
 
 
@@ -723,10 +723,10 @@ namespace zaldarel.Geometry
                 var neighbors = new List<VertexRef>() { curr, next };
                 foreach (var neighbor in neighbors)
                 {
-                    if (ol.Contains(neighbor)) ol.Remove(neighbor);
+                    if (candidates.Contains(neighbor)) candidates.Remove(neighbor);
                     int result = UpdateVertexStatus(neighbor, list, holes, pair);
-                    if (result == 1) ol.Add(neighbor);
-                    else if (result == 2) ol.Insert(0, neighbor);
+                    if (result == 1) candidates.Add(neighbor);
+                    else if (result == 2) candidates.Insert(0, neighbor);
                 }
             }
             return triangle.ToArray();
