@@ -29,8 +29,7 @@ namespace zaldarel
         public static StaticVoxelSampled<Vector<int>> OrderedGet()
         {
             // The post-increment hands out seeds 0, 1, 2 and so on across calls.
-            StaticVoxelSampled<Vector<int>> ret = GenOrLoadTex3D(GenNumber++, 64);
-            return ret;
+            return GenOrLoadTex3D(GenNumber++, 64);
         }
         public static List<StaticVoxelSampled<Vector<int>>> RandomGet(int batchCount, int maxCount, int maxTexInMemory)
         {

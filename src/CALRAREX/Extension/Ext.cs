@@ -36,8 +36,7 @@ namespace CALRAREX.Extension
             // 最終的快速計算法
             float valueY0 = Lerp(value00, value10, s);
             float valueY1 = Lerp(value01, value11, s);
-            float value = Lerp(valueY0, valueY1, t);
-            return value;
+            return Lerp(valueY0, valueY1, t);
         }
         static float Lerp(float a, float b, float t) => a + (b - a) * t;
         /// <summary>
