@@ -326,8 +326,7 @@ namespace zaldarel.Geometry
                     order.Add(i.Polygon);
                 }
 
-                var re = CombineOrderedPolygonInSamePlane(order);
-                return re;
+                return CombineOrderedPolygonInSamePlane(order);
             }
 
             /// <summary>

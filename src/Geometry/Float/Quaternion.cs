@@ -165,8 +165,7 @@ namespace zaldarel.Geometry.Float {
             // Abs makes q and -q count as the same rotation, and Min caps rounding above 1 before
             // Acos; the factor 2 turns the half-angle into the full angle, so a dot of 0.7071
             // gives 90 degrees.
-            var answer = 2 * (float)Extension.ToDegree(Math.Acos(Math.Min(Math.Abs(dot), 1f)));  //dot点积[-1,1]根据四元数的均一性,变换先后夹角不变
-            return answer;
+            return 2 * (float)Extension.ToDegree(Math.Acos(Math.Min(Math.Abs(dot), 1f)));  //dot点积[-1,1]根据四元数的均一性,变换先后夹角不变
         }
 
         // Creates a rotation which rotates angle degrees around axis.
