@@ -56,8 +56,7 @@ namespace zaldarel
             var trace = new System.Diagnostics.StackTrace();
             var frame = trace.GetFrame(trackBack);
             var method = frame.GetMethod();
-            var type = method.ReflectedType.Name;
-            return type;
+            return method.ReflectedType.Name;
         }
 
         // https://social.msdn.microsoft.com/Forums/en-US/5b2e6746-8273-4932-bec0-7544fd7eac52/how-do-i-get-a-fieldinfo-that-refers-to-an-autoproperty?forum=csharpgeneral

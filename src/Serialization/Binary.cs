@@ -379,8 +379,7 @@ namespace zaldarel.Serialization
                                     }, delegate (System.IO.Stream stream)
                                     {
                                         if (ReadNull(stream)) return null;
-                                        var Value = ReadCountedBytes(stream);
-                                        return Value;
+                                        return ReadCountedBytes(stream);
                                     }));
                                 else if (type == typeof(object) || type == typeof(global::zaldarel.Serialize.Object))
                                     t = Add(type, new Binary(delegate (object o, System.IO.Stream stream)
