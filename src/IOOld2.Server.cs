@@ -76,8 +76,7 @@ namespace zaldarel
             {
                 try
                 {
-                    var PackCount = SQLMessage.Select.Where(SQL.Param(nameof(Message.ClientID)).Equal(ClientID).And.Param(nameof(Message.ID)).Equal(MessageID)).ExecuteScalar<long>(nameof(Message.PackCount));
-                    return PackCount;
+                    return SQLMessage.Select.Where(SQL.Param(nameof(Message.ClientID)).Equal(ClientID).And.Param(nameof(Message.ID)).Equal(MessageID)).ExecuteScalar<long>(nameof(Message.PackCount));
                 }
 
                 catch (Exception) { return 0; }
