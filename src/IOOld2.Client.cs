@@ -132,8 +132,7 @@ namespace zaldarel
 
                 SQLClientInfo.Insert(new ClientInfo(0, 0, 0, Rsaaes.PackPlaintextSize(DefaultPackMaxSize))).Execute();
 
-                Task Task = null;
-                Task = Task.Run(() =>
+                Task.Run(() =>
                 {
                     while (!Disposed)
                     {
