@@ -143,10 +143,7 @@ namespace zaldarel
             {
                 if (ClientID <= 0)
                     return false;
-                if(Maintainer.Write(Rsaaes.Encode(ClientID, Data).ToArray()))
-                    return true;
-                
-                return false;
+                return Maintainer.Write(Rsaaes.Encode(ClientID, Data).ToArray());
             }
 
             public bool Send(IEnumerable<byte> Data)
