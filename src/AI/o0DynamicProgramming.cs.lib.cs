@@ -587,10 +587,7 @@ namespace zaldarel.AI
             public bool IsGoalState(StringMatchState state)
             {
                 Last = state;
-                var _successors = GetSuccessors(state);
-                if (_successors.Count == 0)
-                    return true;
-                return false;
+                return GetSuccessors(state).Count == 0;
             }
 
             /// <summary>
