@@ -357,12 +357,12 @@ namespace zaldarel.Geometry
                     // Areas are compared squared, which keeps the same order as the real areas and
                     // avoids a square root.
                     T maxArea = Num<T>.Zero;
-                    foreach (var unkonw in unknowns)
+                    foreach (var unknown in unknowns)
                     {
-                        var area = unkonw.AreaSquaredWithoutHole;
+                        var area = unknown.AreaSquaredWithoutHole;
                         if (area.CompareTo(maxArea) > 0)
                         {
-                            outter = unkonw;
+                            outter = unknown;
                             maxArea = area;
                         }
                     }

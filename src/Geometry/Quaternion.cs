@@ -18,15 +18,15 @@ namespace zaldarel.Geometry {
 				this.z=z;
 				this.w=w;
 			} else {
-				float length = x*x+y*y+z*z+w*w;
+				float lengthSquared = x*x+y*y+z*z+w*w;
 				// An exact unit length skips the square root and the division.
-				if (length==1f) {
+				if (lengthSquared==1f) {
 					this.x=x;
 					this.y=y;
 					this.z=z;
 					this.w=w;
 				} else {
-					length=(float)Math.Sqrt(length);
+					float length=(float)Math.Sqrt(lengthSquared);
 					this.x=x/length;
 					this.y=y/length;
 					this.z=z/length;
